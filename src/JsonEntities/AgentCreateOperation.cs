@@ -1,0 +1,10 @@
+namespace NorvaTra.JsonEntities
+{ 
+internal class AgentCreateOperation
+{
+    public string deviceId { get; set; }
+    public string description { get; set; }
+    public string hr_UpgradStartTime { get; set; }
+    public AgentLanderaOperation.C8yFirmware c8y_Firmware { get; set; }
+}
+}

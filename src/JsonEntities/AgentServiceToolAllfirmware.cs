@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace NorvaTra.JsonEntities
+{
+    /// <summary>
+    /// One page of firmware managed objects, each item carrying version and url.
+    /// </summary>
+    public class AgentServiceToolAllfirmware
+    {
+        public string self { get; set; }
+        public List<ManagedObject3> managedObjects { get; set; }
+        public Statistics statistics { get; set; }
+    }
+
+}
