@@ -4,6 +4,7 @@ using RestSharp;
 using System;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Net;
 using Topshelf.Logging;
@@ -843,7 +844,7 @@ namespace NorvaTra.ApiAgent
                 {
                     _log.Info(MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                     _log.Debug(response.Content);
-                    return response.Headers[5].Value.ToString();
+                    return response.Headers.First(h => h.Name.ToUpper().Equals("LOCATION")).Value.ToString();
 
                 }
                 else

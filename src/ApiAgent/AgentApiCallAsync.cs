@@ -15,7 +15,6 @@ using JsonConvert = Newtonsoft.Json.JsonConvert;
 using Parameter = RestSharp.Parameter;
 using NorvaTra.DataContracts;
 using System;
-using NorvaTra.JsonEntities.JsonResponseEntities;
 using NorvaTra.RegistryAgent;
 
 namespace NorvaTra.ApiAgent
@@ -121,7 +120,7 @@ namespace NorvaTra.ApiAgent
             if (response.StatusCode == HttpStatusCode.Created)
             {
                 _log.Info(MethodBase.GetCurrentMethod().Name + "==> Response Code:" + response.StatusCode);
-                ManagedObject.Root Mresponse = JsonConvert.DeserializeObject<ManagedObject.Root>(response.Content);
+                JsonEntities.ManagedObject.Root Mresponse = JsonConvert.DeserializeObject<JsonEntities.ManagedObject.Root>(response.Content);
                 agentGatewayCredentials.DeviceID = Mresponse.id;
                 _log.Info("Device ID Retrieved. DeviceID= " + agentGatewayCredentials.DeviceID);
             }
@@ -553,7 +552,7 @@ namespace NorvaTra.ApiAgent
                 BootStrapJson BootStrapDetails=PartnerConnectSA.ReadBootStrapFile();
                 var filePath = Path.Combine(BootStrapDetails.serviceMonitorOuboxPath, fileName);
 
-                String DeviceID = PartnerConnectSA.SerialNumberExists(filePath.Split(@"-")[1]);
+                String DeviceID = PartnerConnectSA.SerialNumberExists(filePath.Split(@"-")[1])?.Split(",")[1];
                 if (string.IsNullOrEmpty(DeviceID))
                 {
                     _log.Error(MethodBase.GetCurrentMethod().Name + "Unable to find DeviceID from Cache returning method");

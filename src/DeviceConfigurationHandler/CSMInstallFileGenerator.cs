@@ -36,14 +36,14 @@ namespace NorvaTra.DeviceConfigurationHandler
 
             // The file is written in the output folder first and moved afterwards, so the inbox
             // never sees a half-written packet when both folders are on the same volume.
-            string installFilePath = configurationFilesOutputDirPath + "\\" + deviceConfigBase.DeviceInfo.DeviceType + "-" + strGlobalFileVersion + "-" + strFileSubVersion + "." + deviceConfigBase.DeviceInfo.SerialNumber + "_InstallPacket.xml";
+            string installFilePath = Path.Combine(configurationFilesOutputDirPath, deviceConfigBase.DeviceInfo.DeviceType + "-" + strGlobalFileVersion + "-" + strFileSubVersion + "." + deviceConfigBase.DeviceInfo.SerialNumber + "_InstallPacket.xml");
             File.WriteAllText(installFilePath, installFile_Contents);
             _log.Debug($"GenerateFiles File Generated @ {installFilePath} for {deviceConfigBase.DeviceInfo.DeviceType} {deviceConfigBase.DeviceInfo.DeviceID}");
 
             // The bootstrap is reread for every packet so a changed inbox path takes effect
             // without a restart; a null result throws here.
             var bootStrapFile = PartnerConnectSA.ReadBootStrapFile();
-            string destPath = bootStrapFile.serviceMonitorInboxPath + "\\" + deviceConfigBase.DeviceInfo.DeviceType + "-" + strGlobalFileVersion + "-" + strFileSubVersion + "." + deviceConfigBase.DeviceInfo.SerialNumber + "_InstallPacket.xml";
+            string destPath = Path.Combine(bootStrapFile.serviceMonitorInboxPath, deviceConfigBase.DeviceInfo.DeviceType + "-" + strGlobalFileVersion + "-" + strFileSubVersion + "." + deviceConfigBase.DeviceInfo.SerialNumber + "_InstallPacket.xml");
             // Overwrite is allowed, so a newer packet for the same serial number replaces one not
             // yet picked up.
             File.Move(installFilePath, destPath, true);

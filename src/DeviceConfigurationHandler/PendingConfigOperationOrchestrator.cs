@@ -98,7 +98,7 @@ namespace NorvaTra.DeviceConfigurationHandler
 
         private static void FetchJob(BlockingCollection<ConfigOperation> blockingQueue)
         {
-            var deviceConfigOperation = DeviceOperations.GetAllPendingConfigOperations(PartnerConnectSA.AgentCredentials);
+            var deviceConfigOperation = NorvaTra.BusinessLayer.CumulocityAPI.DeviceOperations.GetAllPendingConfigOperations(PartnerConnectSA.AgentCredentials);
             if (deviceConfigOperation == null)
             {
                 _log.Debug($"FetchJob Invalid Response Schema for Operations from API, returning method");

@@ -100,8 +100,8 @@ namespace NorvaTra.DeviceConfigurationHandler
                 
                 deviceConfigBase.DownLoadFileFullPath = downLoadFileFullPath;
                 // Removes the folder part and the separators to leave the bare file name, e.g.
-                // "out\\PMP\\cfg.bin" gives "cfg.bin".
-                deviceConfigBase.DownLoadFileName = downLoadFileFullPath.Replace(downLoadDeviceOutputPath, "").Replace("\\", "").Trim();
+                // "out/PMP/cfg.bin" (with the platform's separator) gives "cfg.bin".
+                deviceConfigBase.DownLoadFileName = downLoadFileFullPath.Replace(downLoadDeviceOutputPath, "").Replace(Path.DirectorySeparatorChar.ToString(), "").Trim();
                 deviceConfigBase.DeviceInfo = deviceCacheInfo;
                 deviceConfigBase.DeviceInfo.DeviceType = strDeviceType;
 
@@ -115,7 +115,7 @@ namespace NorvaTra.DeviceConfigurationHandler
 
                 // The operation is marked successful only after the packet reaches the inbox; a
                 // later failure to update the managed object does not reverse this.
-                DeviceOperations.SetDeviceOperationSuccessfulStatus(
+                NorvaTra.BusinessLayer.CumulocityAPI.DeviceOperations.SetDeviceOperationSuccessfulStatus(
                     PartnerConnectSA.AgentCredentials,
                     operation.id);
 

@@ -79,7 +79,7 @@ namespace NorvaTra.DeviceConfigurationHandler
         }
 
         private static void FetchJob(BlockingCollection<SMConfigOperation> blockingQueue) {
-            SMConfigOperations operationsObj = DeviceOperations.GetAllPendingSMConfigOperations(PartnerConnectSA.AgentCredentials);
+            SMConfigOperations operationsObj = NorvaTra.BusinessLayer.CumulocityAPI.DeviceOperations.GetAllPendingSMConfigOperations(PartnerConnectSA.AgentCredentials);
 
             // Null means the response could not be read into the expected schema, and is handled
             // the same way as an empty list.

@@ -131,9 +131,9 @@ namespace NorvaTra.DeviceConfigurationHandler
 
                 var bootStrapEntities = PartnerConnectSA.ReadBootStrapFile();
 
-                // Gives a name like "<inbox>\20xxMMdd-123456_settings.xml". Two requests in the
+                // Gives a name like "<inbox>/20xxMMdd-123456_settings.xml". Two requests in the
                 // same microsecond would map to the same file.
-                var fileName = bootStrapEntities.serviceMonitorInboxPath + "\\" + strDate + "-" + strTime + "_settings.xml";
+                var fileName = System.IO.Path.Combine(bootStrapEntities.serviceMonitorInboxPath, strDate + "-" + strTime + "_settings.xml");
 
                 doc.Save(fileName);
                 _log.Info("Process File Generated @ " + fileName + " for Operation:" + operation.id + " Device:" + operation.deviceId + " " + operation.deviceName);

@@ -3,9 +3,7 @@ using System.Linq;
 using NorvaTra.BusinessLayer.CumulocityAPI;
 using NorvaTra.DataContracts;
 using NorvaTra.Utilities;
-using static NorvaTra.Utilities.JsonHandler;
 using static NorvaTra.Utilities.AppConfigReader;
-using static NorvaTra.Utilities.XMLHandler;
 using System.IO;
 using System.IO.Compression;
 
@@ -64,12 +62,12 @@ namespace NorvaTra.DeviceConfigurationHandler
             }
             installXmlFileNameWithExtension = installXmlFileNameWithExtension + "_InstallPacket.xml";
 
-            var generatedInstallFullFilePath = outputInstallFilesDirPath + "\\" + installXmlFileNameWithExtension;
+            var generatedInstallFullFilePath = Path.Combine(outputInstallFilesDirPath, installXmlFileNameWithExtension);
             File.WriteAllText(generatedInstallFullFilePath, fileContents);
             _log.Debug("GenerateFiles File Generated @ " + generatedInstallFullFilePath + " for " + deviceConfigBase.DeviceInfo.DeviceType + " " + deviceConfigBase.DeviceInfo.DeviceID);
 
             var bootStrap = PartnerConnectSA.ReadBootStrapFile();
-            var serviceMonitorDestinationFilePath = bootStrap.serviceMonitorInboxPath + "\\" + installXmlFileNameWithExtension;
+            var serviceMonitorDestinationFilePath = Path.Combine(bootStrap.serviceMonitorInboxPath, installXmlFileNameWithExtension);
             // Overwrites any packet of the same name already in the inbox; with the fixed date and
             // seconds parts, a second run for a device replaces the first.
             File.Move(generatedInstallFullFilePath, serviceMonitorDestinationFilePath, true);
@@ -77,7 +75,7 @@ namespace NorvaTra.DeviceConfigurationHandler
 
             // The outer zip was written relative to the working directory, so only its file name
             // is kept for the inbox path.
-            string installDestinationArchiveFilePath = string.Format("{0}\\{1}", bootStrap.serviceMonitorInboxPath, Path.GetFileName(archiveFileNames.modifiedArchiveFileName));
+            string installDestinationArchiveFilePath = Path.Combine(bootStrap.serviceMonitorInboxPath, Path.GetFileName(archiveFileNames.modifiedArchiveFileName));
             File.Move(archiveFileNames.modifiedArchiveFileName, installDestinationArchiveFilePath, true);
             _log.Info("GenerateFiles ArchiveFile Moved to " + installDestinationArchiveFilePath + " for " + deviceConfigBase.DeviceInfo.DeviceType + " " + deviceConfigBase.DeviceInfo.DeviceID);
 

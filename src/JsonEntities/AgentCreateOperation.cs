@@ -5,6 +5,6 @@ internal class AgentCreateOperation
     public string deviceId { get; set; }
     public string description { get; set; }
     public string hr_UpgradStartTime { get; set; }
-    public AgentLanderaOperation.C8yFirmware c8y_Firmware { get; set; }
+    public C8yFirmware c8y_Firmware { get; set; }
 }
 }

@@ -32,7 +32,7 @@ namespace NorvaTra.LogRequestHandler
             
             _log.Info($"Process Processing agent logfile request for operation:{operationID} on Agent:{agentOperation.deviceId}");
 
-            var logFolderPath = ApplicationPath + @"\logs";
+            var logFolderPath = Path.Combine(ApplicationPath, "logs");
             var directory = new DirectoryInfo(logFolderPath);
             var myFile = (from f in directory.GetFiles()
                           orderby f.LastWriteTime descending
@@ -64,10 +64,11 @@ namespace NorvaTra.LogRequestHandler
                 operationSuccessfulStatus.status = "SUCCESSFUL";
                 operationSuccessfulStatus.c8y_Command = new C8yCommand();
                 operationSuccessfulStatus.c8y_Command.result = uploadedFileLocation;
-                operationSuccessfulStatus.c8y_LogfileRequest = new C8yLogfileRequestAgentOperationSuccessfulStatus();
+                C8yLogfileRequestAgentOperationSuccessfulStatus logfileRequest = new C8yLogfileRequestAgentOperationSuccessfulStatus();
+                operationSuccessfulStatus.c8y_LogfileRequest = logfileRequest;
                 String currentOperationDateTime = DateTime.Now.ToString(timeFormat);
-                operationSuccessfulStatus.c8y_LogfileRequest.dateFrom = currentOperationDateTime;
-                operationSuccessfulStatus.c8y_LogfileRequest.dateTo = currentOperationDateTime;
+                logfileRequest.dateFrom = currentOperationDateTime;
+                logfileRequest.dateTo = currentOperationDateTime;
                 operationSuccessfulStatus.c8y_LogfileRequest.file = uploadedFileLocation;
                 operationSuccessfulStatus.c8y_LogfileRequest.logFile = Path.GetFileName(myFile.FullName);
 

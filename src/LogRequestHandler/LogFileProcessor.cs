@@ -35,7 +35,7 @@ namespace NorvaTra.LogRequestHandler
                 // string.
                 if (logFilePath.Contains(tmpDelimeter))
                 {
-                    string[] deviceInfo = logFilePath.Split(new char[] { '-', '_' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] deviceInfo = Path.GetFileName(logFilePath).Split(new char[] { '-', '_' }, StringSplitOptions.RemoveEmptyEntries);
                     if (deviceInfo != null && deviceInfo.Length > 1)
                     {
                         logFile = deviceInfo[0];

@@ -39,23 +39,23 @@ namespace NorvaTra.LogRequestHandler
             
             // This default name "<deviceId>-<serial>_logrequest.xml" is used for unknown types,
             // and the content keeps its "{deviceType}" placeholder.
-            string xmlPath = dirPath + "\\" + deviceInfo.DeviceID + "-" + deviceInfo.SerialNumber + "_logrequest.xml";
+            string xmlPath = Path.Combine(dirPath, deviceInfo.DeviceID + "-" + deviceInfo.SerialNumber + "_logrequest.xml");
 
             // A null DeviceType throws here. The only caller shown always sets it before calling.
             switch (deviceInfo.DeviceType.ToUpper())
             {
                 case "CONNEX SPOT MONITOR":
                     logRequestContent = logRequestContent.Replace("{deviceType}", "CSM");
-                    xmlPath = dirPath + "\\Connex Spot Monitor-" + deviceInfo.SerialNumber + "_logrequest.xml";
+                    xmlPath = Path.Combine(dirPath, "Connex Spot Monitor-" + deviceInfo.SerialNumber + "_logrequest.xml");
                     break;
                 case "PMP":
                     logRequestContent = logRequestContent.Replace("{deviceType}", "PMP");
-                    xmlPath = dirPath + "\\PMP-" + deviceInfo.SerialNumber + "_logrequest.xml";
+                    xmlPath = Path.Combine(dirPath, "PMP-" + deviceInfo.SerialNumber + "_logrequest.xml");
                     break;
                 case "RV700":
                     // RV700 uses its own template, so no "{deviceType}" replacement applies.
                     logRequestContent = AppConfigReader.Settings["RV700LogRequestContent"];
-                    xmlPath = dirPath + "\\RV700-" + deviceInfo.SerialNumber + "_logrequest.xml";
+                    xmlPath = Path.Combine(dirPath, "RV700-" + deviceInfo.SerialNumber + "_logrequest.xml");
                     break;
             }
 

@@ -70,7 +70,10 @@ namespace NorvaTra.LogRequestHandler
                 else
                 {
                     _log.Debug($"ProcessJob Dequeued operation:{logRequestOperation.id} for Device:{logRequestOperation.deviceId}");
-                    PendingOperationProcessor.Process(logRequestOperation);
+                    if (logRequestOperation.deviceId == PartnerConnectSA.AgentCredentials.DeviceID)
+                        AgentLogRequestHandler.Process(logRequestOperation);
+                    else
+                        PendingOperationProcessor.Process(logRequestOperation);
                     _log.Debug($"ProcessJob operation:{logRequestOperation.id} for Device:{logRequestOperation.deviceId} - Processing Completed!");
                 }
             }

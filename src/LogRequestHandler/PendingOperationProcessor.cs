@@ -5,6 +5,7 @@ using NorvaTra.Utilities;
 using System;
 using Topshelf.Logging;
 using CumulocityAPI = NorvaTra.BusinessLayer.CumulocityAPI;
+using Operation = NorvaTra.DataContracts.CumulocityAPIContracts.Operation;
 
 namespace NorvaTra.LogRequestHandler
 {

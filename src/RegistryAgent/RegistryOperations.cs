@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Reflection;
 using Microsoft.Win32;
@@ -341,6 +342,35 @@ namespace NorvaTra.RegistryAgent
 
 
 
+        }
+        /// <summary>
+        /// DisplayName, DisplayVersion and InstallLocation of each entry of the uninstall registry
+        /// that has a DisplayName.
+        /// </summary>
+        internal static List<string[]> ReadInstalledSoftware()
+        {
+            var installed = new List<string[]>();
+            try
+            {
+                using (RegistryKey uninstall = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                {
+                    foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
+                    {
+                        using (RegistryKey entry = uninstall.OpenSubKey(name))
+                        {
+                            if (entry?.GetValue("DisplayName") != null)
+                            {
+                                installed.Add(new[] { entry.GetValue("DisplayName").ToString(), entry.GetValue("DisplayVersion", "").ToString(), entry.GetValue("InstallLocation", "").ToString() });
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error($"{MethodBase.GetCurrentMethod().Name}:  Error: {ex.Message}");
+            }
+            return installed;
         }
         internal static void SaveAgentBackendCredentialsToRegistry(BootStrapJson bootStrapCredentials)
         {

@@ -66,7 +66,6 @@ namespace NorvaTra.TaskAgent
                 _log.Info("HeartBeat Task Started....");
 
                 var  aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventHeartBeat);
                 aTimer.Interval = double.Parse(HeartBeatTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -103,7 +102,6 @@ namespace NorvaTra.TaskAgent
 
                 var  aTimer = new Timer();
                 var bootStrapJSON = PartnerConnectSA.ReadBootStrapFile();
-                aTimer.Elapsed += (s, e) => PurgeTimer_Elapsed(s, e, bootStrapJSON);
                 aTimer.Interval = double.Parse(AppConfigReader.Settings["PurgeFolderScanInterval"]);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -155,7 +153,6 @@ namespace NorvaTra.TaskAgent
                 _log.Info("HeartBeat Task Started....");
 
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventScheduledFirmwareCancelation);
                 aTimer.Interval = double.Parse(FirmwareCancelationTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -235,7 +232,6 @@ namespace NorvaTra.TaskAgent
                 _log.Info("Search for application Task Started....");
 
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventSearchForApplication);
                 aTimer.Interval = double.Parse(AppConfigReader.Settings["SearchApplicationTimer"]);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -298,7 +294,6 @@ namespace NorvaTra.TaskAgent
                 _log.Info("AgentReportTask Task Started....");
 
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventAgentReport);
                 aTimer.Interval = double.Parse(SystemAgentInformationReport);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -344,7 +339,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartCheckRestartOperationTask Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventgentCheckRestartOperation);
                 aTimer.Interval = double.Parse(RestartTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -374,7 +368,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartAgentSoftwareUpgrade Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventgentStartAgentSoftwareUpgradeOperation);
                 aTimer.Interval = double.Parse(AgentUpgradeTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -484,7 +477,7 @@ namespace NorvaTra.TaskAgent
 
                     //create directory for xml and ini files
                     CreateFirmwareRepository(item);
-                    string firmwarepath = FirmwarePath(item) + @"\";
+                    string firmwarepath = FirmwarePath(item) + Path.DirectorySeparatorChar;
 
                     //get .xml and .ini files
                     AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials, item.c8y_Firmware.url, firmwarepath);
@@ -534,7 +527,7 @@ namespace NorvaTra.TaskAgent
                 var manifestData = JsonConvert.DeserializeObject<AgentManisfestDataServiceTM>(line);
                 if (manifestData.type.ToUpper() == "MSI")
                 {
-                    return UpgradeAgent.UpgradeAgent.RunMSICommandInstaller(InsideFolder(firmwareDirectory, firmwareDirectory + @"\" + manifestData.filename));
+                    return UpgradeAgent.UpgradeAgent.RunMSICommandInstaller(InsideFolder(firmwareDirectory, Path.Combine(firmwareDirectory, manifestData.filename)));
                 }
                  if (manifestData.type.ToUpper() == "EXE")
                 {
@@ -579,7 +572,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartCheckRestartOperationTask Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventgentCheckAutoFirmwareDownloadOperation);
                 aTimer.Interval = double.Parse(AutoFirmwareDownloadTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -644,7 +636,7 @@ namespace NorvaTra.TaskAgent
             try
             {
                 string firmwareDirectory = "";
-                    firmwareDirectory = InsideFolder(FirmwareRootPath, FirmwareRootPath + @"\" + ManageObject.name + @"\" + ManageObject.version);
+                    firmwareDirectory = InsideFolder(FirmwareRootPath, Path.Combine(FirmwareRootPath, ManageObject.name, ManageObject.version));
                 if (Directory.Exists(firmwareDirectory))
                 {
                     _log.Info("Firmware directory exist for: " + firmwareDirectory);
@@ -742,7 +734,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartLandeRaFileCheck Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OntimeEventCardioFileDownload);
                 aTimer.Interval = double.Parse(LandeRaCardioFileCheckTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -770,7 +761,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartLandeRaFileCheck Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OntimedEventLanderaVitalfileDownload);
                 aTimer.Interval = double.Parse(LandeRaVitalFileCheckTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -940,7 +930,7 @@ namespace NorvaTra.TaskAgent
                 {
                     Directory.CreateDirectory(startupPath.landerafiledownloadpath);
                 }
-                return AgentApiCall.ApiGetGatewayAgentDownloadFileLandeRa(AgentGatewayCredentials,operations.operations[0].c8y_Firmware.url, startupPath.landerafiledownloadpath + @"\");
+                return AgentApiCall.ApiGetGatewayAgentDownloadFileLandeRa(AgentGatewayCredentials,operations.operations[0].c8y_Firmware.url, startupPath.landerafiledownloadpath + Path.DirectorySeparatorChar);
 
             }
             catch (Exception ex)
@@ -962,8 +952,8 @@ namespace NorvaTra.TaskAgent
                     regeditPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.SystemX86), "regedit.exe");
                 }
                 // process start waitforexit
-                _log.Info(MethodBase.GetCurrentMethod().Name + "Regcommand:" + regeditPath + " /s " + @"""" + startupPath.landerafiledownloadpath + @"\" + filename + @"""");
-               Process.Start(regeditPath, " /s " + @"""" + startupPath.landerafiledownloadpath + @"\" + filename + @"""").WaitForExit();
+                _log.Info(MethodBase.GetCurrentMethod().Name + "Regcommand:" + regeditPath + " /s " + @"""" + Path.Combine(startupPath.landerafiledownloadpath, filename) + @"""");
+               Process.Start(regeditPath, " /s " + @"""" + Path.Combine(startupPath.landerafiledownloadpath, filename) + @"""").WaitForExit();
                 return 0;
             }
             catch (Exception err)
@@ -1071,7 +1061,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartAgentLandeRaRegFileUploadCardioTask Update Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventCheckForLandeRaPathExistCardio);
                 aTimer.Interval = double.Parse(LandeRaRegFileCardioCheckTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -1104,7 +1093,6 @@ namespace NorvaTra.TaskAgent
             {
                 _log.Info("StartAgentLandeRaRegFileUploadVitalTask Update Task Started....");
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventCheckForLandeRaPathExistVital);
                 aTimer.Interval = double.Parse(LandeRaRegFileVitalCheckTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -1283,7 +1271,6 @@ namespace NorvaTra.TaskAgent
                 _log.Info("Start Firmware Task Task Started....");
 
                 var aTimer = new Timer();
-                aTimer.Elapsed += new ElapsedEventHandler(OnTimedEventCheckforFirmwareUpgrade);
                 aTimer.Interval = double.Parse(FirmwareTimer);
                 aTimer.Enabled = true;
                 aTimer.AutoReset = false;
@@ -1329,7 +1316,7 @@ namespace NorvaTra.TaskAgent
                             if (!string.IsNullOrEmpty(PartnerConnectSA.DeviceIdExists(item.deviceId)))
                             {
 
-                                if (item.c8y_Firmware.name.Contains("_ST_") || item.c8y_Firmware.name.Contains("_SM_"))
+                                if ((item.c8y_Firmware.name.Contains("_ST_") || item.c8y_Firmware.name.Contains("_SM_")) && !item.c8y_Firmware.name.Contains("manual_SM_SOFTWARE"))
                                 {
                                     _log.Info("Processing firmware  for DeviceID:" + item.deviceId + " Device name:" + item.deviceName);
                                     ProcessFirmware(item);
@@ -1389,7 +1376,7 @@ namespace NorvaTra.TaskAgent
 
                     //create directory for xml and ini files
                     CreateFirmwareRepository(item);
-                    string firmwarepath = FirmwarePath(item) + @"\";
+                    string firmwarepath = FirmwarePath(item) + Path.DirectorySeparatorChar;
 
                     //get .xml and .ini files
                     AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials, item.c8y_Firmware.url, firmwarepath);
@@ -1434,7 +1421,7 @@ namespace NorvaTra.TaskAgent
         {
             try
             {
-                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(AplicationPath + @"\" + @"Config\bootstrap.json"); //read path from bootsrtap
+                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(AplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
                 Upgrade_Information upgrade_information1 = new Upgrade_Information();
 
                 upgrade_information1.Serial_Number = item.deviceName;
@@ -1445,7 +1432,7 @@ namespace NorvaTra.TaskAgent
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Upgrade_Information));
                 string xmlFilename_1 = item.deviceName + "-00000000-000000_upgrade.xml";
-                FileStream fileStream = File.Open(startupPath.serviceMonitorInboxPath + @"\" + xmlFilename_1, FileMode.Create, FileAccess.Write, FileShare.None);
+                FileStream fileStream = File.Open(Path.Combine(startupPath.serviceMonitorInboxPath, xmlFilename_1), FileMode.Create, FileAccess.Write, FileShare.None);
                 serializer.Serialize(fileStream, upgrade_information1);
                 fileStream.Close();
 
@@ -1461,7 +1448,7 @@ namespace NorvaTra.TaskAgent
             try
             {
                 string dateFileName = DateTime.Now.ToString("yyyyMMdd");
-                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(AplicationPath + @"\" + @"Config\bootstrap.json"); //read path from bootsrtap
+                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(AplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
                 Upgrade_Information upgrade_information = new Upgrade_Information();
 
                 upgrade_information.Serial_Number = item.deviceName;
@@ -1495,7 +1482,7 @@ namespace NorvaTra.TaskAgent
                 {
                     upgrade_information.UpgradeStartTime = item.hr_UpgradeStartTime;
                 }
-                FileStream fileStream = File.Open(inboxpath + @"\" + xmlFilename_sm, FileMode.Create, FileAccess.Write, FileShare.None);
+                FileStream fileStream = File.Open(Path.Combine(inboxpath, xmlFilename_sm), FileMode.Create, FileAccess.Write, FileShare.None);
                 serializer.Serialize(fileStream, upgrade_information);
                 fileStream.Close();
 
@@ -1553,7 +1540,7 @@ namespace NorvaTra.TaskAgent
                 //read firmware files from this directory
                 string firmwarecommandpathinstall = FirmwarePath(item);
                 //read file from start up bootstrap
-                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(AplicationPath + @"\" + @"Config\bootstrap.json"); //read path from bootsrtap
+                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(AplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
 
                 // move the xml file to sm and st inbox folder
                 string inboxpath;
@@ -1572,7 +1559,7 @@ namespace NorvaTra.TaskAgent
                     search = search.Replace("${firmwareRepositoryPath}", firmwarecommandpathinstall, StringComparison.OrdinalIgnoreCase);
                     if (filePath.Contains("InstallPacket"))
                     {
-                        File.WriteAllText(inboxpath + @"\" + Path.GetFileName(filePath), search);
+                        File.WriteAllText(Path.Combine(inboxpath, Path.GetFileName(filePath)), search);
                     }
                     else if (filePath.Contains("upgrade"))
                     {
@@ -1589,13 +1576,13 @@ namespace NorvaTra.TaskAgent
                             }
                             string filename = Path.GetFileName(filePath);
                             filename = filename.Replace("${serialNumber}", item.deviceName, StringComparison.OrdinalIgnoreCase);
-                            File.WriteAllText(inboxpath + @"\" + Path.GetFileName(filename), search);
+                            File.WriteAllText(Path.Combine(inboxpath, Path.GetFileName(filename)), search);
 
 
                         }
                         else
                         {
-                            File.WriteAllText(inboxpath + @"\" + Path.GetFileName(filePath), search);
+                            File.WriteAllText(Path.Combine(inboxpath, Path.GetFileName(filePath)), search);
                         }
 
                     }
@@ -1615,7 +1602,7 @@ namespace NorvaTra.TaskAgent
         {
             try
             {
-                Directory.CreateDirectory(InsideFolder(AplicationPath + @"\" + @"Firmware", AplicationPath + @"\" +@"Firmware\" + item.c8y_Firmware.name + @"\" + item.c8y_Firmware.version));
+                Directory.CreateDirectory(InsideFolder(Path.Combine(AplicationPath, "Firmware"), Path.Combine(AplicationPath, "Firmware", item.c8y_Firmware.name, item.c8y_Firmware.version)));
 
             }
             catch (Exception e)
@@ -1627,12 +1614,12 @@ namespace NorvaTra.TaskAgent
 
         private static string FirmwarePath(AgentFirmwareOperation.Operation item)
         {
-            return InsideFolder(FirmwareRootPath, FirmwareRootPath + @"\" + item.c8y_Firmware.name + @"\" + item.c8y_Firmware.version);
+            return InsideFolder(FirmwareRootPath, Path.Combine(FirmwareRootPath, item.c8y_Firmware.name, item.c8y_Firmware.version));
         }
 
         private static string InsideFolder(string baseFolder, string path)
         {
-            string root = Path.GetFullPath(baseFolder + @"\");
+            string root = Path.GetFullPath(baseFolder + Path.DirectorySeparatorChar);
             if (!Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException("Path is outside of folder " + baseFolder + ": " + path);

@@ -5,7 +5,8 @@ namespace NorvaTra.XMLEntities
     /// <summary>
     /// Entity class for provision input file for NorvaTra
     /// </summary>
-    class BootStrapXml
+    [XmlRoot("BootStrap")]
+    public class BootStrapXml
     {
         /// <summary>
         /// XmlSerializer matches these element names case-sensitively and exactly as written, so
@@ -18,6 +19,8 @@ namespace NorvaTra.XMLEntities
         public string agentResponseInterval { get; set; }
         [XmlElement(ElementName = "SerialNumber")]
         public string SerialNumber { get; set; }
+        [XmlElement(ElementName = "product")]
+        public string ModelName { get; set; }
         [XmlElement(ElementName = "enterprise")]
         public string enterprise { get; set; }
         [XmlElement(ElementName = "Customer")]

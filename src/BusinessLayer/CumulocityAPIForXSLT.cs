@@ -17,15 +17,16 @@ namespace NorvaTra.BusinessLayer
     /// measurements, then events. Each part is pulled out of the same JSON document by a configured
     /// key, and a part that yields no match is skipped without a request.
     /// </summary>
-    public class CumulocityAPIOrchestrator
+    public class CumulocityAPIForXSLT
     {
-        private static readonly LogWriter _log = HostLogger.Get<CumulocityAPIOrchestrator>();
+        private static readonly LogWriter _log = HostLogger.Get<CumulocityAPIForXSLT>();
         /// <summary>
-        /// Responses are never inspected, so a rejected request is not reported. The log lines
-        /// record only that a request was sent, not that it was accepted.
+        /// True only when every request was accepted, so that the caller keeps the file of a failed
+        /// upload for the next scan.
         /// </summary>
-        public void SendData(string deviceID, string jsonContent)
+        public bool SendData(string deviceID, string serialNumber, string jsonContent, string filePath)
         {
+            bool sent = true;
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
 
@@ -64,6 +65,7 @@ namespace NorvaTra.BusinessLayer
                     // PUT to ".../{deviceID}" updates the existing object. The deviceID must
                     // already name an object on the platform.
                     HttpResponseMessage responseManagedObj = httpClient.PutAsync(uriTemplateTenantURL + uriTemplateString + "/" + deviceID, contentManagedObj).GetAwaiter().GetResult();
+                    sent &= responseManagedObj.IsSuccessStatusCode;
                     _log.Info("Sent ManagedObjects data to API for Device:" + deviceID);
                 }
 
@@ -85,6 +87,7 @@ namespace NorvaTra.BusinessLayer
                     // Measurements go to the collection URI by POST. The device is identified
                     // inside the body, not in the path.
                     HttpResponseMessage responseManagedObj = httpClient.PostAsync(uriTemplateTenantURL + uriTemplateString, contentManagedObj).GetAwaiter().GetResult();
+                    sent &= responseManagedObj.IsSuccessStatusCode;
                     _log.Info("Sent Measurements data to API for Device:" + deviceID);
                 }
 
@@ -104,15 +107,18 @@ namespace NorvaTra.BusinessLayer
                         HttpContent contentManagedObj = new StringContent(content);
                         contentManagedObj.Headers.ContentType = new MediaTypeHeaderValue(contentTypeTemplateString);
                         HttpResponseMessage responseManagedObj = httpClient.PostAsync(uriTemplateTenantURL + uriTemplateString, contentManagedObj).GetAwaiter().GetResult();
+                        sent &= responseManagedObj.IsSuccessStatusCode;
                         _log.Info("Sent event data to API for Device:" + deviceID);
                     }
                 }
                 stopwatch.Stop();
                 _log.Info(String.Format("Sent ALL Entities to Cumulocity API: {0} milliSeconds", stopwatch.ElapsedMilliseconds));
+                _log.Info(String.Format("SendData {0} of serial {1}: every request accepted: {2}", filePath, serialNumber, sent));
                 // Elapsed milliseconds are added to a field named TotalTimeSeconds. Readers of
                 // that total must treat it as milliseconds.
                 Program.TotalTimeSeconds += stopwatch.ElapsedMilliseconds;
             }
+            return sent;
         }
     }
 }

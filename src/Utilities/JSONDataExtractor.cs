@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Topshelf.Logging;
+
+namespace NorvaTra.Utilities
+{
+    /// <summary>
+    /// Pulls parts out of the JSON that GatewayAgentXsltTransformation writes, as JSON text ready
+    /// to be sent as a request body.
+    /// </summary>
+    public static class JSONDataExtractor
+    {
+        private static readonly LogWriter _log = HostLogger.Get(typeof(JSONDataExtractor).FullName);
+
+        /// <summary>
+        /// The compact JSON of the value of every property named <paramref name="key"/> (exact,
+        /// case-sensitive), at any depth, in document order. With <paramref name="eachArrayElement"/>
+        /// an array value gives its elements one by one instead (an empty array gives none).
+        /// Strings are kept as written (dates are not reparsed). Returns an empty list when the key
+        /// is not found, or when the JSON or key is empty or the JSON cannot be parsed (logged).
+        /// </summary>
+        public static List<string> GetJsonValueStringList(string json, string key, bool eachArrayElement)
+        {
+            var values = new List<string>();
+            if (string.IsNullOrWhiteSpace(json) || string.IsNullOrEmpty(key))
+            {
+                _log.InfoFormat("{0}: no JSON or no key given", MethodBase.GetCurrentMethod()?.Name);
+                return values;
+            }
+
+            try
+            {
+                JToken root;
+                using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
+                {
+                    root = JToken.ReadFrom(reader);
+                    if (reader.Read() && reader.TokenType != JsonToken.Comment)
+                        throw new JsonReaderException("Additional text after the JSON value");
+                }
+
+                if (root is JContainer container)
+                {
+                    foreach (JProperty property in container.Descendants().OfType<JProperty>().Where(p => p.Name == key))
+                    {
+                        if (eachArrayElement && property.Value is JArray array)
+                            values.AddRange(array.Select(element => element.ToString(Formatting.None)));
+                        else
+                            values.Add(property.Value.ToString(Formatting.None));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error(MethodBase.GetCurrentMethod()?.Name + " " + ex.Message);
+                return new List<string>();
+            }
+            return values;
+        }
+    }
+}

@@ -1,0 +1,76 @@
+// Stands in for System.ServiceProcess.ServiceController and ServiceControllerStatus on Linux.
+// A service's state is the status name in the file <root>/services/<name> (root:
+// $NORVATRA_REGISTRY, default ./registry); a service without a file is Running. Start and Stop
+// only change that file; no process is controlled. Internal, like the registry stand-in.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using NorvaTra.WindowsStubs;
+
+namespace System.ServiceProcess
+{
+    internal enum ServiceControllerStatus
+    {
+        Stopped = 1,
+        StartPending = 2,
+        StopPending = 3,
+        Running = 4,
+        ContinuePending = 5,
+        PausePending = 6,
+        Paused = 7,
+    }
+
+    internal sealed class ServiceController
+    {
+        readonly string _name;
+
+        public ServiceController(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name) || name.Contains('/') || name.Contains('\\') || name == "." || name == "..")
+                throw new ArgumentException($"Invalid service name '{name}'.", nameof(name));
+            _name = name;
+        }
+
+        /// <summary>Read from the state file on every access.</summary>
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                string file = StubStore.FindEntry(Folder, _name, directory: false);
+                if (file == null)
+                    return ServiceControllerStatus.Running;
+                string text = File.ReadAllText(file).Trim();
+                if (Enum.TryParse(text, ignoreCase: true, out ServiceControllerStatus status)
+                    && Enum.IsDefined(typeof(ServiceControllerStatus), status))
+                    return status;
+                throw new InvalidOperationException($"Unreadable state '{text}' for service {_name} in {file}.");
+            }
+        }
+
+        public void Start() => Record(ServiceControllerStatus.Running);
+
+        public void Stop() => Record(ServiceControllerStatus.Stopped);
+
+        /// <summary>Polls the state file; throws TimeoutException when the state is not reached in time.</summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var clock = Stopwatch.StartNew();
+            while (Status != desiredStatus)
+            {
+                if (clock.Elapsed >= timeout)
+                    throw new TimeoutException($"Time out has expired and the operation has not been completed (service {_name}, waiting for {desiredStatus}).");
+                Thread.Sleep(100);
+            }
+        }
+
+        static string Folder => Path.Combine(StubStore.Root, "services");
+
+        void Record(ServiceControllerStatus status)
+        {
+            Directory.CreateDirectory(Folder);
+            string file = StubStore.FindEntry(Folder, _name, directory: false) ?? Path.Combine(Folder, _name);
+            StubStore.WriteAllTextAtomic(file, status.ToString() + "\n");
+        }
+    }
+}
