@@ -275,6 +275,7 @@ namespace NorvaTra
         {
             try
             {
+                BootStrapJson bootStrap = ReadBootStrapFile();
                 bool smFound = false, stFound = false;
                 foreach (string[] installed in RegistryOperations.ReadInstalledSoftware())
                 {
@@ -291,7 +292,8 @@ namespace NorvaTra
                         continue;
                     }
                     AgentApiCall.ApiPutGatewayApplicationVersionUpdate(AgentCredentials, deviceId, installed[1], installed[0]);
-                    if (software[1].StartsWith("_Mirorio"))
+                    string uploadPath = software[1] == "_Mirorio_Cardio" ? bootStrap.cardioUploadPath : bootStrap.vitalUploadPath;
+                    if (software[1].StartsWith("_Mirorio") && uploadPath != installed[2])
                     {
                         AgentFileOperations.AppendPathToBootstrapJson(BootstrapPath, installed[2], software[2]);
                     }

@@ -201,7 +201,7 @@ namespace NorvaTra.TaskAgent
                             }
                             else
                             {
-                                _log.Info("Processing firmware  not processed for :" + item.c8y_Firmware.name);
+                                _log.Info("Processing firmware  not processed for :" + item.c8y_Firmware?.name);
                             }
                         }
 
@@ -644,7 +644,7 @@ namespace NorvaTra.TaskAgent
                 else
                 {
                     CreateFolder(firmwareDirectory);
-                    AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials,ManageObject.url, firmwareDirectory);
+                    AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials,ManageObject.url, firmwareDirectory + Path.DirectorySeparatorChar);
                     CreateFirmwwareOperationForServiceTool(ManageObject, deviceid);
 
                     _log.Info("Firmware download Task for service tool completed");

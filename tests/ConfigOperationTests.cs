@@ -1,0 +1,284 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace NorvaTra.Tests
+{
+    /// <summary>
+    /// Jobs 15 (download-config operations -> install packets), 16 (service-monitor configuration ->
+    /// settings XML) and 17a (device log requests -> request file), driven through the platform
+    /// stand-in and checked in the service-monitor inbox.
+    /// </summary>
+    [Collection("agent")]
+    public class ConfigOperationTests
+    {
+        private const string Inbox = "site/ServiceMonitor/inbox";
+        private readonly AgentFixture agent;
+
+        public ConfigOperationTests(AgentFixture agent)
+        {
+            this.agent = agent;
+        }
+
+        [Fact]
+        public void DownloadConfigForConnexSpotMonitorWritesInstallPacketAndMarksConfigAvailable()
+        {
+            string csm = Device("CONNEX SPOT MONITOR", "5002");
+            byte[] content = Encoding.ASCII.GetBytes("csm config 5002");
+            string opId = DownloadConfig(csm, agent.UploadBinary("cfg5002.bin", content), "dump5002");
+
+            agent.WaitForStatus(opId, "SUCCESSFUL");
+            string packet = Inbox + "/CONNEX SPOT MONITOR-00000000-000000.5002_InstallPacket.xml";
+            Assert.True(File.Exists(packet), packet);
+            XElement xml = XElement.Load(packet);
+            Assert.Equal("CONNEX SPOT MONITOR", (string)xml.Element("DeviceType"));
+            Assert.Equal("5002", (string)xml.Element("SerialNumber"));
+            Assert.Equal("cfg5002.bin", (string)xml.Element("ConfigurationFile"));
+            string downloaded = (string)xml.Element("ConfigurationFilePath");
+            Assert.Equal(Path.Combine("ConfigurationFiles", "CONNEX SPOT MONITOR", "cfg5002.bin"), downloaded);
+            Assert.Equal(content, File.ReadAllBytes(downloaded));
+            AgentFixture.WaitFor(() => (string)agent.ManagedObject(csm)["hr_ConfigUpdate_Status"] == "Available", "config status Available");
+            Assert.Equal("dump5002", (string)agent.ManagedObject(csm)["c8y_ConfigurationDump"]["id"]);
+        }
+
+        [Fact]
+        public void DownloadConfigForPmpWritesInstallPacketAndZipHoldingTheConfig()
+        {
+            string pmp = Device("PMP", "5001");
+            byte[] content = Encoding.ASCII.GetBytes("pmp config 5001");
+            string opId = DownloadConfig(pmp, agent.UploadBinary("cfg5001.bin", content), "dump5001");
+
+            agent.WaitForStatus(opId, "SUCCESSFUL");
+            string packet = Inbox + "/PMP-00000000-000000.5001_InstallPacket.xml";
+            Assert.True(File.Exists(packet), packet);
+            XElement xml = XElement.Load(packet);
+            Assert.Equal("PMP", (string)xml.Element("DeviceType"));
+            Assert.Equal("5001", (string)xml.Element("SerialNumber"));
+            Assert.Equal("cfg5001.bin_00000000-000000-5001.zip", (string)xml.Element("ConfigurationFile"));
+            Assert.Equal("cfg5001.bin_00000000-000000-5001", (string)xml.Element("Sequence"));
+            string zip = Inbox + "/cfg5001.bin_00000000-000000-5001.zip";
+            Assert.True(File.Exists(zip), zip);
+            Assert.Equal("cfg5001.bin_00000000-000000-5001.zip", ZippedTransferArchive(zip));
+            Assert.Equal(content, ZippedConfig(zip, "cfg5001.bin_00000000-000000.zip"));
+            AgentFixture.WaitFor(() => (string)agent.ManagedObject(pmp)["c8y_ConfigurationDump"]?["id"] == "dump5001", "configuration dump id on the PMP device");
+            // Only the monitor type gets the "Available" status.
+            Assert.Null(agent.ManagedObject(pmp)["hr_ConfigUpdate_Status"]);
+        }
+
+        [Fact]
+        public void PmpCustomDataConfigGetsItsOwnPacketNameAndCSuffixedZip()
+        {
+            string pmp = Device("PMP", "5001");
+            byte[] content = Encoding.ASCII.GetBytes("<CustomData id=\"5001\"/>");
+            string opId = DownloadConfig(pmp, agent.UploadBinary("cfg5001_CustomData.xml.settings", content), "dump5001c");
+
+            agent.WaitForStatus(opId, "SUCCESSFUL");
+            string packet = Inbox + "/PMP-00000000-000001.5001C_InstallPacket.xml";
+            Assert.True(File.Exists(packet), packet);
+            XElement xml = XElement.Load(packet);
+            Assert.Equal("cfg5001_CustomData.xml.settings_00000000-000000-5001C.zip", (string)xml.Element("ConfigurationFile"));
+            Assert.Equal("cfg5001_CustomData.xml.settings_00000000-000000-5001", (string)xml.Element("Sequence"));
+            string zip = Inbox + "/cfg5001_CustomData.xml.settings_00000000-000000-5001C.zip";
+            Assert.True(File.Exists(zip), zip);
+            // The transfer descriptor names the archive without the "C".
+            Assert.Equal("cfg5001_CustomData.xml.settings_00000000-000000-5001.zip", ZippedTransferArchive(zip));
+            Assert.Equal(content, ZippedConfig(zip, "cfg5001_CustomData.xml.settings_00000000-000000.zip"));
+        }
+
+        [Fact]
+        public void DownloadConfigOperationsThatCannotBePackedStayPending()
+        {
+            string pmp = Device("PMP", "5001");
+            string rv700 = Device("RV700", "5003");
+            string otherType = DownloadConfig(rv700, agent.UploadBinary("cfg5003.bin", new byte[] { 3 }), "dump5003");
+            string noDumpId = DownloadConfig(pmp, agent.UploadBinary("nodump5001.bin", new byte[] { 1 }), "");
+            string missingFile = DownloadConfig(pmp, agent.Http.BaseAddress + "inventory/binaries/999999999", "dump5001x");
+
+            ConfigPollPassed();
+            Assert.Equal("PENDING", (string)agent.Operation(otherType)["status"]);
+            Assert.Equal("PENDING", (string)agent.Operation(noDumpId)["status"]);
+            Assert.Equal("PENDING", (string)agent.Operation(missingFile)["status"]);
+            Assert.False(File.Exists(Inbox + "/RV700-00000000-000000.5003_InstallPacket.xml"));
+            Assert.False(File.Exists(Inbox + "/nodump5001.bin_00000000-000000-5001.zip"));
+        }
+
+        [Fact]
+        public void DownloadConfigForDeviceTypeLeavingTheOutputFolderDownloadsNothing()
+        {
+            string device = agent.Post("inventory/managedObjects", new { name = "esc5050", c8y_IsDevice = new { } })["id"].ToString();
+            agent.Post("inventory/managedObjects/" + agent.AgentId + "/childDevices", new { managedObject = new { id = device } });
+            agent.Post("identity/globalIds/" + device + "/externalIds", new { externalId = ".._5050", type = "c8y_Serial" });
+            string opId = DownloadConfig(device, agent.UploadBinary("esc5050.bin", new byte[] { 5 }), "dump5050");
+
+            ConfigPollPassed();
+            Assert.Equal("PENDING", (string)agent.Operation(opId)["status"]);
+            // "ConfigurationFiles/.." is the working folder itself.
+            Assert.False(File.Exists("esc5050.bin"));
+        }
+
+        [Fact]
+        public void ServiceMonitorConfigurationWritesSettingsFileFromTemplate()
+        {
+            string sm = agent.DeviceId("AG1000_SM");
+            string opId = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "ServerAddress = 10.1.2.3\nServerPort = 443\nLogLevel = Debug" } })["id"].ToString();
+
+            agent.WaitForStatus(opId, "SUCCESSFUL");
+            string file = SettingsFiles().Single(f => File.ReadAllText(f).Contains("10.1.2.3"));
+            string date = Path.GetFileName(file).Substring(0, 8);
+            Assert.InRange(DateTime.ParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture), DateTime.UtcNow.Date.AddDays(-1), DateTime.UtcNow.Date);
+            XElement xml = XElement.Load(file);
+            Assert.Equal("Settings", xml.Name.LocalName);
+            Assert.Equal("10.1.2.3", (string)xml.Element("ServerAddress"));
+            Assert.Equal("443", (string)xml.Element("ServerPort"));
+            Assert.Equal("Debug", (string)xml.Element("LogLevel"));
+            // Elements the configuration does not name keep the template's (empty) text.
+            Assert.Equal("", (string)xml.Element("PollingInterval"));
+            Assert.Equal("", (string)xml.Element("RetentionDays"));
+        }
+
+        [Fact]
+        public void ConfigurationForOtherDeviceOrWithoutTextStaysPending()
+        {
+            string pmp = Device("PMP", "5001");
+            string sm = agent.DeviceId("AG1000_SM");
+            string onPmp = agent.CreateOperation(pmp, new { c8y_Configuration = new { config = "ServerAddress = 10.9.8.7" } })["id"].ToString();
+            string empty = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "" } })["id"].ToString();
+            string later = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "ServerAddress = 10.4.5.6" } })["id"].ToString();
+
+            agent.WaitForStatus(later, "SUCCESSFUL");
+            Assert.Equal("PENDING", (string)agent.Operation(onPmp)["status"]);
+            Assert.Equal("PENDING", (string)agent.Operation(empty)["status"]);
+            Assert.DoesNotContain(SettingsFiles(), f => File.ReadAllText(f).Contains("10.9.8.7"));
+        }
+
+        [Fact]
+        public void PmpLogRequestIsExecutingAndWritesRequestFile()
+        {
+            string pmp = Device("PMP", "5001");
+            string file = Inbox + "/PMP-5001_logrequest.xml";
+            File.Delete(file);
+            string opId = agent.CreateOperation(pmp, new { c8y_LogfileRequest = new { logFile = "PMP device log" } })["id"].ToString();
+
+            agent.WaitForStatus(opId, "EXECUTING");
+            AgentFixture.WaitFor(() => File.Exists(file), file);
+            XElement xml = LoadWhenComplete(file);
+            Assert.Equal("PMP", (string)xml.Element("DeviceType"));
+            AssertRecentRequestTime(xml);
+        }
+
+        [Fact]
+        public void LogRequestFileNameAndContentFollowTheRequestedType()
+        {
+            string pmp = Device("PMP", "5001");
+            string rv700 = Device("RV700", "5003");
+            string csm = Device("CONNEX SPOT MONITOR", "5002");
+            string rvFile = Inbox + "/RV700-5003_logrequest.xml", csmFile = Inbox + "/Connex Spot Monitor-5002_logrequest.xml";
+            string otherFile = Inbox + "/" + pmp + "-5001_logrequest.xml", emptyFile = Inbox + "/" + rv700 + "-5003_logrequest.xml";
+            foreach (string f in new[] { rvFile, csmFile, otherFile, emptyFile }) File.Delete(f);
+            string empty = agent.CreateOperation(rv700, new { c8y_LogfileRequest = new { logFile = "" } })["id"].ToString();
+            agent.CreateOperation(csm, new { c8y_LogfileRequest = new { logFile = "CONNEX SPOT MONITOR device log" } });
+            agent.CreateOperation(pmp, new { c8y_LogfileRequest = new { logFile = "XYZ device log" } });
+            agent.CreateOperation(rv700, new { c8y_LogfileRequest = new { logFile = "RV700 device log" } });
+
+            AgentFixture.WaitFor(() => File.Exists(rvFile), rvFile);
+            XElement rv = LoadWhenComplete(rvFile);
+            Assert.Equal("RV700", (string)rv.Element("DeviceType"));
+            Assert.Equal("All", (string)rv.Element("Logs"));
+            AssertRecentRequestTime(rv);
+            Assert.Equal("CSM", (string)LoadWhenComplete(csmFile).Element("DeviceType"));
+            // An unknown type gets the "<deviceId>-<serial>" name.
+            AssertRecentRequestTime(LoadWhenComplete(otherFile));
+            // A request without a log file name is taken (EXECUTING) but writes nothing.
+            Assert.Equal("EXECUTING", (string)agent.Operation(empty)["status"]);
+            Assert.False(File.Exists(emptyFile), emptyFile);
+        }
+
+        /// <summary>The device id of a medical device, making it known through its token file first.</summary>
+        private string Device(string model, string serial)
+        {
+            string token = "site/ServiceMonitor/outbox/" + model + "-" + serial + "_token.json";
+            if (!File.Exists(token))
+            {
+                File.WriteAllText(token, "{}");
+            }
+            return agent.DeviceId(serial);
+        }
+
+        private string DownloadConfig(string deviceId, string url, string dumpId)
+        {
+            return agent.CreateOperation(deviceId, new { c8y_DownloadConfigFile = new { url, c8y_ConfigurationDump = new { id = dumpId } } })["id"].ToString();
+        }
+
+        /// <summary>
+        /// Waits until a download-config operation created now (for a device of its own) has been packed: every operation
+        /// created before it has then been through the config poll at least once.
+        /// </summary>
+        private void ConfigPollPassed()
+        {
+            string csm = Device("CONNEX SPOT MONITOR", "5012");
+            agent.WaitForStatus(DownloadConfig(csm, agent.UploadBinary("signal5012.bin", new byte[] { 2 }), "signal5012"), "SUCCESSFUL");
+        }
+
+        private static string[] SettingsFiles()
+        {
+            return Directory.GetFiles(Inbox, "*_settings.xml").Where(f => Regex.IsMatch(Path.GetFileName(f), @"^\d{8}-\d{6}_settings\.xml$")).ToArray();
+        }
+
+        private static string ZippedTransferArchive(string zip)
+        {
+            using ZipArchive archive = ZipFile.OpenRead(zip);
+            using Stream stream = archive.GetEntry("FileTransfer.xml").Open();
+            return (string)XElement.Load(stream).Element("Archive");
+        }
+
+        private static byte[] ZippedConfig(string zip, string innerName)
+        {
+            using ZipArchive archive = ZipFile.OpenRead(zip);
+            var inner = new MemoryStream();
+            using (Stream stream = archive.GetEntry(innerName).Open())
+            {
+                stream.CopyTo(inner);
+            }
+            using ZipArchive innerArchive = new ZipArchive(inner);
+            var config = new MemoryStream();
+            using (Stream stream = innerArchive.GetEntry("CONFIG.PMP").Open())
+            {
+                stream.CopyTo(config);
+            }
+            return config.ToArray();
+        }
+
+        /// <summary>The request file, read once the agent has finished writing it.</summary>
+        private static XElement LoadWhenComplete(string file)
+        {
+            XElement xml = null;
+            AgentFixture.WaitFor(() =>
+            {
+                try
+                {
+                    xml = XElement.Load(file);
+                    return true;
+                }
+                catch (Exception e) when (e is IOException || e is System.Xml.XmlException)
+                {
+                    return false;
+                }
+            }, "complete " + file);
+            return xml;
+        }
+
+        private static void AssertRecentRequestTime(XElement request)
+        {
+            DateTime time = DateTime.ParseExact((string)request.Element("RequestTime"), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CreateSpecificCulture("en-US"));
+            Assert.InRange(time, DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow.AddMinutes(1));
+        }
+    }
+}
