@@ -71,9 +71,19 @@ namespace NorvaTra.Tests
             return PartnerConnectSA.SerialNumberExists(cacheName).Split(',')[1];
         }
 
-        public JObject Post(string path, object body)
+        /// <summary>The device id of a medical device, made known to the agent through its token file.</summary>
+        public string MedicalDevice(string model, string serial)
         {
-            HttpResponseMessage response = Http.PostAsync(path, new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
+            if (PartnerConnectSA.SerialNumberExists(serial) == null)
+            {
+                File.WriteAllText("site/ServiceMonitor/outbox/" + model + "-" + serial + "_token.json", "{}");
+            }
+            return DeviceId(serial);
+        }
+
+        public JObject Post(string path, object body, HttpClient client = null)
+        {
+            HttpResponseMessage response = (client ?? Http).PostAsync(path, new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
             Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode);
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }

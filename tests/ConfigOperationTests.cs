@@ -31,7 +31,7 @@ namespace NorvaTra.Tests
         [Fact]
         public void DownloadConfigForConnexSpotMonitorWritesInstallPacketAndMarksConfigAvailable()
         {
-            string csm = Device("CONNEX SPOT MONITOR", "5002");
+            string csm = agent.MedicalDevice("CONNEX SPOT MONITOR", "5002");
             byte[] content = Encoding.ASCII.GetBytes("csm config 5002");
             string opId = DownloadConfig(csm, agent.UploadBinary("cfg5002.bin", content), "dump5002");
 
@@ -52,7 +52,7 @@ namespace NorvaTra.Tests
         [Fact]
         public void DownloadConfigForPmpWritesInstallPacketAndZipHoldingTheConfig()
         {
-            string pmp = Device("PMP", "5001");
+            string pmp = agent.MedicalDevice("PMP", "5001");
             byte[] content = Encoding.ASCII.GetBytes("pmp config 5001");
             string opId = DownloadConfig(pmp, agent.UploadBinary("cfg5001.bin", content), "dump5001");
 
@@ -76,7 +76,7 @@ namespace NorvaTra.Tests
         [Fact]
         public void PmpCustomDataConfigGetsItsOwnPacketNameAndCSuffixedZip()
         {
-            string pmp = Device("PMP", "5001");
+            string pmp = agent.MedicalDevice("PMP", "5001");
             byte[] content = Encoding.ASCII.GetBytes("<CustomData id=\"5001\"/>");
             string opId = DownloadConfig(pmp, agent.UploadBinary("cfg5001_CustomData.xml.settings", content), "dump5001c");
 
@@ -96,8 +96,8 @@ namespace NorvaTra.Tests
         [Fact]
         public void DownloadConfigOperationsThatCannotBePackedStayPending()
         {
-            string pmp = Device("PMP", "5001");
-            string rv700 = Device("RV700", "5003");
+            string pmp = agent.MedicalDevice("PMP", "5001");
+            string rv700 = agent.MedicalDevice("RV700", "5003");
             string otherType = DownloadConfig(rv700, agent.UploadBinary("cfg5003.bin", new byte[] { 3 }), "dump5003");
             string noDumpId = DownloadConfig(pmp, agent.UploadBinary("nodump5001.bin", new byte[] { 1 }), "");
             string missingFile = DownloadConfig(pmp, agent.Http.BaseAddress + "inventory/binaries/999999999", "dump5001x");
@@ -147,7 +147,7 @@ namespace NorvaTra.Tests
         [Fact]
         public void ConfigurationForOtherDeviceOrWithoutTextStaysPending()
         {
-            string pmp = Device("PMP", "5001");
+            string pmp = agent.MedicalDevice("PMP", "5001");
             string sm = agent.DeviceId("AG1000_SM");
             string onPmp = agent.CreateOperation(pmp, new { c8y_Configuration = new { config = "ServerAddress = 10.9.8.7" } })["id"].ToString();
             string empty = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "" } })["id"].ToString();
@@ -162,7 +162,7 @@ namespace NorvaTra.Tests
         [Fact]
         public void PmpLogRequestIsExecutingAndWritesRequestFile()
         {
-            string pmp = Device("PMP", "5001");
+            string pmp = agent.MedicalDevice("PMP", "5001");
             string file = Inbox + "/PMP-5001_logrequest.xml";
             File.Delete(file);
             string opId = agent.CreateOperation(pmp, new { c8y_LogfileRequest = new { logFile = "PMP device log" } })["id"].ToString();
@@ -177,9 +177,9 @@ namespace NorvaTra.Tests
         [Fact]
         public void LogRequestFileNameAndContentFollowTheRequestedType()
         {
-            string pmp = Device("PMP", "5001");
-            string rv700 = Device("RV700", "5003");
-            string csm = Device("CONNEX SPOT MONITOR", "5002");
+            string pmp = agent.MedicalDevice("PMP", "5001");
+            string rv700 = agent.MedicalDevice("RV700", "5003");
+            string csm = agent.MedicalDevice("CONNEX SPOT MONITOR", "5002");
             string rvFile = Inbox + "/RV700-5003_logrequest.xml", csmFile = Inbox + "/Connex Spot Monitor-5002_logrequest.xml";
             string otherFile = Inbox + "/" + pmp + "-5001_logrequest.xml", emptyFile = Inbox + "/" + rv700 + "-5003_logrequest.xml";
             foreach (string f in new[] { rvFile, csmFile, otherFile, emptyFile }) File.Delete(f);
@@ -201,17 +201,6 @@ namespace NorvaTra.Tests
             Assert.False(File.Exists(emptyFile), emptyFile);
         }
 
-        /// <summary>The device id of a medical device, making it known through its token file first.</summary>
-        private string Device(string model, string serial)
-        {
-            string token = "site/ServiceMonitor/outbox/" + model + "-" + serial + "_token.json";
-            if (!File.Exists(token))
-            {
-                File.WriteAllText(token, "{}");
-            }
-            return agent.DeviceId(serial);
-        }
-
         private string DownloadConfig(string deviceId, string url, string dumpId)
         {
             return agent.CreateOperation(deviceId, new { c8y_DownloadConfigFile = new { url, c8y_ConfigurationDump = new { id = dumpId } } })["id"].ToString();
@@ -223,7 +212,7 @@ namespace NorvaTra.Tests
         /// </summary>
         private void ConfigPollPassed()
         {
-            string csm = Device("CONNEX SPOT MONITOR", "5012");
+            string csm = agent.MedicalDevice("CONNEX SPOT MONITOR", "5012");
             agent.WaitForStatus(DownloadConfig(csm, agent.UploadBinary("signal5012.bin", new byte[] { 2 }), "signal5012"), "SUCCESSFUL");
         }
 

@@ -97,7 +97,7 @@ namespace NorvaTra.Tests
         public void RegisteredDeviceIsMovedFromAnotherAgentAndKeptUnderOurs()
         {
             using HttpClient other = OtherAgentClient("AG2099");
-            string otherAgentId = (string)Post(other, "inventory/managedObjects", new { name = "Other agent AG2099", c8y_IsDevice = new { } })["id"];
+            string otherAgentId = (string)agent.Post("inventory/managedObjects", new { name = "Other agent AG2099", c8y_IsDevice = new { } }, other)["id"];
             string movedId = RegisteredChild(other, otherAgentId, "PMP", "2004");
             string ownId = RegisteredChild(agent.Http, agent.AgentId, "PMP", "2005");
 
@@ -164,19 +164,12 @@ namespace NorvaTra.Tests
         }
 
         /// <summary>A medical device that is a child of that agent and has its external id.</summary>
-        private static string RegisteredChild(HttpClient client, string agentId, string model, string serial)
+        private string RegisteredChild(HttpClient client, string agentId, string model, string serial)
         {
-            string id = (string)Post(client, "inventory/managedObjects", new { name = serial, type = model, hr_SerialNumber = serial, c8y_IsDevice = new { } })["id"];
-            Post(client, "inventory/managedObjects/" + agentId + "/childDevices", new { managedObject = new { id } });
-            Post(client, "identity/globalIds/" + id + "/externalIds", new { externalId = model + "_" + serial, type = "c8y_Serial" });
+            string id = (string)agent.Post("inventory/managedObjects", new { name = serial, type = model, hr_SerialNumber = serial, c8y_IsDevice = new { } }, client)["id"];
+            agent.Post("inventory/managedObjects/" + agentId + "/childDevices", new { managedObject = new { id } }, client);
+            agent.Post("identity/globalIds/" + id + "/externalIds", new { externalId = model + "_" + serial, type = "c8y_Serial" }, client);
             return id;
-        }
-
-        private static JObject Post(HttpClient client, string path, object body)
-        {
-            HttpResponseMessage response = client.PostAsync(path, new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
-            Assert.True(response.IsSuccessStatusCode, path + ": " + response.StatusCode);
-            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
         private static AuthenticationHeaderValue Basic(string userAndPassword)

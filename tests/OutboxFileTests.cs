@@ -29,9 +29,9 @@ namespace NorvaTra.Tests
         [Fact]
         public void ConfigFilesOfKnownDevicesReachThePlatformAndLeaveTheOutbox()
         {
-            string rv700 = KnownDevice("RV700", "4001");
-            string csm = KnownDevice("CONNEX SPOT MONITOR", "4002");
-            KnownDevice("PMP", "4003");
+            string rv700 = agent.MedicalDevice("RV700", "4001");
+            string csm = agent.MedicalDevice("CONNEX SPOT MONITOR", "4002");
+            agent.MedicalDevice("PMP", "4003");
 
             DropConfig("RV700-1002_config.xml", "RV700-4099_config.xml", "1002", "4099");
             DropConfig("RV700-1004_config.xml", "PMP-4003_config.xml", null, null);
@@ -67,7 +67,7 @@ namespace NorvaTra.Tests
         [Fact]
         public async Task ConfigFileStaysInTheOutboxWhenTheDeviceUpdateFails()
         {
-            string deviceId = KnownDevice("RV700", "4004");
+            string deviceId = agent.MedicalDevice("RV700", "4004");
             Assert.True((await agent.Http.DeleteAsync("inventory/managedObjects/" + deviceId)).IsSuccessStatusCode);
             string failedPut = "PUT /inventory/managedObjects/" + deviceId + " 404";
 
@@ -88,8 +88,8 @@ namespace NorvaTra.Tests
         [Fact]
         public async Task DeviceLogFilesCompleteTheExecutingRequestOrCreateOne()
         {
-            string pmp = KnownDevice("PMP", "4003");
-            string rv700 = KnownDevice("RV700", "4001");
+            string pmp = agent.MedicalDevice("PMP", "4003");
+            string rv700 = agent.MedicalDevice("RV700", "4001");
             string requested = (string)agent.CreateOperation(pmp, new { description = "PMP log 4003", c8y_LogfileRequest = new { logFile = "PMP device log" } })["id"];
             Assert.True((await agent.Http.PutAsync("devicecontrol/operations/" + requested,
                 new StringContent("{\"status\":\"EXECUTING\"}", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
@@ -128,7 +128,7 @@ namespace NorvaTra.Tests
         [Fact]
         public void SettingsFilesOfKnownDevicesAreUploadedAndDeleted()
         {
-            string pmp = KnownDevice("PMP", "4003");
+            string pmp = agent.MedicalDevice("PMP", "4003");
             byte[] settings = Encoding.UTF8.GetBytes("<Settings><Alarm>on</Alarm><Serial>4003</Serial></Settings>");
 
             Drop("PMP-4098_CustomData.xml.settings", settings);
@@ -159,16 +159,6 @@ namespace NorvaTra.Tests
             Assert.True(File.Exists(Outbox + "/old-4003.txt"), "a file younger than purgeFileMaxAge must stay");
             File.Delete(Outbox + "/keep-4001.txt");
             File.Delete(Outbox + "/old-4003.txt");
-        }
-
-        /// <summary>The device id of a medical device, made known through its token file.</summary>
-        private string KnownDevice(string model, string serial)
-        {
-            if (PartnerConnectSA.SerialNumberExists(serial) == null)
-            {
-                Drop(model + "-" + serial + "_token.json", Encoding.UTF8.GetBytes("{}"));
-            }
-            return agent.DeviceId(serial);
         }
 
         /// <summary>A sample config file under another name, its serial number replaced.</summary>
