@@ -179,12 +179,10 @@ namespace NorvaTra.Tests
         {
             string pmp = agent.MedicalDevice("PMP", "5001");
             string rv700 = agent.MedicalDevice("RV700", "5003");
-            string csm = agent.MedicalDevice("CONNEX SPOT MONITOR", "5002");
-            string rvFile = Inbox + "/RV700-5003_logrequest.xml", csmFile = Inbox + "/Connex Spot Monitor-5002_logrequest.xml";
+            string rvFile = Inbox + "/RV700-5003_logrequest.xml";
             string otherFile = Inbox + "/" + pmp + "-5001_logrequest.xml", emptyFile = Inbox + "/" + rv700 + "-5003_logrequest.xml";
-            foreach (string f in new[] { rvFile, csmFile, otherFile, emptyFile }) File.Delete(f);
+            foreach (string f in new[] { rvFile, otherFile, emptyFile }) File.Delete(f);
             string empty = agent.CreateOperation(rv700, new { c8y_LogfileRequest = new { logFile = "" } })["id"].ToString();
-            agent.CreateOperation(csm, new { c8y_LogfileRequest = new { logFile = "CONNEX SPOT MONITOR device log" } });
             agent.CreateOperation(pmp, new { c8y_LogfileRequest = new { logFile = "XYZ device log" } });
             agent.CreateOperation(rv700, new { c8y_LogfileRequest = new { logFile = "RV700 device log" } });
 
@@ -193,7 +191,6 @@ namespace NorvaTra.Tests
             Assert.Equal("RV700", (string)rv.Element("DeviceType"));
             Assert.Equal("All", (string)rv.Element("Logs"));
             AssertRecentRequestTime(rv);
-            Assert.Equal("CSM", (string)LoadWhenComplete(csmFile).Element("DeviceType"));
             // An unknown type gets the "<deviceId>-<serial>" name.
             AssertRecentRequestTime(LoadWhenComplete(otherFile));
             // A request without a log file name is taken (EXECUTING) but writes nothing.

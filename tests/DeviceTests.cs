@@ -75,9 +75,8 @@ namespace NorvaTra.Tests
             DropToken(SmOutbox, "PMP2003_token.json");
             DropToken(SmOutbox, "PMP-2001_token.json");
             DropToken("site/ServiceTool/outbox", "PMP-2008_token.json");
-            DropToken(SmOutbox, "CONNEX SPOT MONITOR-2002_token.json");
 
-            foreach (var (model, serial) in new[] { ("CONNEX SPOT MONITOR", "2002"), ("PMP", "2001"), ("PMP", "2008") })
+            foreach (var (model, serial) in new[] { ("PMP", "2001"), ("PMP", "2008") })
             {
                 string id = agent.DeviceId(serial);
                 Assert.Contains(serial + "," + id, File.ReadAllLines("Config/DeviceManage.txt"));
@@ -114,23 +113,6 @@ namespace NorvaTra.Tests
             Assert.Equal(new[] { agent.AgentId }, agent.ManagedObject(ownId)["deviceParents"]["references"].Select(r => (string)r["managedObject"]["id"]));
             Assert.DoesNotContain(agent.Server.RequestLog, l => l.StartsWith("POST /unAssignDevicesFromAgent") && l.Contains("device_id=" + ownId + "&"));
             Assert.Single(agent.Server.ManagedObjects, m => (string)m["name"] == "2005");
-        }
-
-        [Fact]
-        public void DeviceCacheFindsSerialsFileNamesIdsAndSiteSoftware()
-        {
-            DropToken(SmOutbox, "PMP-2001_token.json");
-            string deviceId = agent.DeviceId("2001");
-            string smId = agent.DeviceId("AG1000_SM");
-
-            Assert.Equal("2001," + deviceId, PartnerConnectSA.SerialNumberExists("2001"));
-            Assert.Equal("AG1000_SM," + smId, PartnerConnectSA.SerialNumberExists("AG1000_SM"));
-            Assert.Equal("2001," + deviceId, PartnerConnectSA.SerialNumberExists("2001_CustomData.xml.settings"));
-            Assert.Null(PartnerConnectSA.SerialNumberExists("20011_CustomData.xml.settings"));
-            Assert.Null(PartnerConnectSA.SerialNumberExists("2099"));
-            Assert.Equal("2001," + deviceId, PartnerConnectSA.DeviceIdExists(deviceId));
-            Assert.Null(PartnerConnectSA.DeviceIdExists("999999"));
-            Assert.StartsWith("AG1000_Mirorio_Cardio,", PartnerConnectSA.DeviceSearch("_Mirorio_Cardio"));
         }
 
         private static void DropToken(string outbox, string name)

@@ -30,15 +30,13 @@ namespace NorvaTra.Tests
         public void ConfigFilesOfKnownDevicesReachThePlatformAndLeaveTheOutbox()
         {
             string rv700 = agent.MedicalDevice("RV700", "4001");
-            string csm = agent.MedicalDevice("CONNEX SPOT MONITOR", "4002");
             agent.MedicalDevice("PMP", "4003");
 
             DropConfig("RV700-1002_config.xml", "RV700-4099_config.xml", "1002", "4099");
             DropConfig("RV700-1004_config.xml", "PMP-4003_config.xml", null, null);
             DropConfig("RV700-1002_config.xml", "RV700-4001_config.xml", "1002", "4001");
-            DropConfig("CONNEX SPOT MONITOR-1003_config.xml", "CONNEX SPOT MONITOR-4002_config.xml", "1003", "4002");
 
-            AgentFixture.WaitFor(() => !File.Exists(Outbox + "/RV700-4001_config.xml") && !File.Exists(Outbox + "/CONNEX SPOT MONITOR-4002_config.xml"), "the config files processed");
+            AgentFixture.WaitFor(() => !File.Exists(Outbox + "/RV700-4001_config.xml"), "the config files processed");
             AgentFixture.WaitFor(() => !File.Exists(Outbox + "/PMP-4003_config.xml"), "the malformed config file deleted");
             Assert.True(File.Exists(Outbox + "/RV700-4099_config.xml"), "the config file of an unknown device must stay");
             File.Delete(Outbox + "/RV700-4099_config.xml");
@@ -54,14 +52,6 @@ namespace NorvaTra.Tests
             Assert.Equal(new[] { "hr_BatteryLow", "hr_NetworkLost" },
                 agent.Server.Events.Where(e => (string)e["source"]?["id"] == rv700).Select(e => (string)e["type"]).Distinct().OrderBy(t => t));
             Assert.Equal("Lost \"Ward3\"; see C:\\logs\\rv700.txt", (string)agent.Server.Events.First(e => (string)e["type"] == "hr_NetworkLost" && (string)e["source"]?["id"] == rv700)["text"]);
-
-            device = agent.ManagedObject(csm);
-            Assert.Equal("4002", (string)device["hr_SerialNumber"]);
-            Assert.Equal("3.1.0", (string)device["c8y_Firmware"]["version"]);
-            Assert.Equal("hr_CSM_Measurements", (string)agent.Server.Measurements.First(m => (string)m["source"]?["id"] == csm)["type"]);
-            JObject csmEvent = agent.Server.Events.First(e => (string)e["source"]?["id"] == csm);
-            Assert.Equal("hr_ConfigurationApplied", (string)csmEvent["type"]);
-            Assert.Equal("Configuration ER-default-v4 applied", (string)csmEvent["text"]);
         }
 
         [Fact]

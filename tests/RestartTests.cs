@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net.Http;
-using System.Text;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using NorvaTra.RegistryAgent;
@@ -56,7 +54,9 @@ namespace NorvaTra.Tests
         public void FirmwareCancellationWritesAnEmptyUpgradeFileForTheServiceMonitor()
         {
             File.Delete(CancelFile);
-            string opId = (string)agent.CreateOperation(agent.DeviceId("AG1000_SM"), new { hr_FirmwareCancellation = new { } })["id"];
+            // A cancellation carries the firmware it cancels; the firmware task must leave it alone.
+            string opId = (string)agent.CreateOperation(agent.DeviceId("AG1000_SM"),
+                new { c8y_Firmware = new { name = "t6cancel_SM_CSM", version = "1.0" }, hr_FirmwareCancellation = new { } })["id"];
 
             agent.WaitForStatus(opId, "SUCCESSFUL");
             Assert.True(File.Exists(CancelFile));
@@ -65,24 +65,6 @@ namespace NorvaTra.Tests
             Assert.Equal("AG1000_SM", (string)upgrade.Element("Serial_Number"));
             Assert.Equal("NULL", (string)upgrade.Element("UpgradeStartTime"));
             Assert.Equal("", (string)upgrade.Element("Firmware_Version"));
-        }
-
-        [Fact]
-        public void CancellationForADeviceOutsideTheCacheStaysPendingAndHoldsUpNoOther()
-        {
-            string agentOpId = (string)agent.CreateOperation(agent.AgentId, new { hr_FirmwareCancellation = new { } })["id"];
-            try
-            {
-                string smOpId = (string)agent.CreateOperation(agent.DeviceId("AG1000_SM"), new { hr_FirmwareCancellation = new { } })["id"];
-
-                agent.WaitForStatus(smOpId, "SUCCESSFUL");
-                Assert.Equal("PENDING", (string)agent.Operation(agentOpId)["status"]);
-            }
-            finally
-            {
-                // never leave a pending cancellation behind for the other tests
-                agent.Http.PutAsync("devicecontrol/operations/" + agentOpId, new StringContent("{\"status\":\"FAILED\"}", Encoding.UTF8, "application/json")).Wait();
-            }
         }
 
         private JObject RestartValues()

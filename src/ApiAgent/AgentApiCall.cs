@@ -16,7 +16,10 @@ namespace NorvaTra.ApiAgent
     public class AgentApiCall
     {
         private static readonly LogWriter _log = HostLogger.Get<AgentApiCall>();
-        private static readonly RestClient client = new RestClient();
+        // One client per thread: every call sets its own URL and credentials on it before it executes,
+        // so a call on another timer's thread cannot change them meanwhile.
+        private static readonly System.Threading.ThreadLocal<RestClient> clients = new System.Threading.ThreadLocal<RestClient>(() => new RestClient());
+        private static RestClient client => clients.Value;
         //--->NorvaTra Agent Autoregister
         public static AgentGatewayCredentials ApiGatewayAgentGetRetrieveAgentCredentialsAsync(BootStrapJson bootstrapConfigurationInfo)
         {

@@ -23,7 +23,9 @@ namespace NorvaTra.ApiAgent
     {
         private static readonly LogWriter _log = HostLogger.Get<AgentApiCallAsync>();
 
-        private static readonly RestClient client = new RestClient();
+        // One client per thread, as in AgentApiCall: each call sets and executes it without an await between.
+        private static readonly ThreadLocal<RestClient> clients = new ThreadLocal<RestClient>(() => new RestClient());
+        private static RestClient client => clients.Value;
         
     
 

@@ -27,8 +27,9 @@ namespace NorvaTra.ConfigXMLHandler
         public static void StartPollingForOutboxConfigFiles()
         {
             jobTimer.Interval = timerIntervalValue;
-            // AutoReset is off and the handler restarts the timer in its finally block, so ticks
-            // never overlap and the interval is counted from the end of the last tick.
+            // AutoReset is off and the handler waits for the tick's files, then restarts the timer in
+            // its finally block, so ticks never overlap and the interval is counted from the end of
+            // the last tick.
             jobTimer.AutoReset = false;
             jobTimer.Enabled = true;
             jobTimer.Elapsed += (object s, ElapsedEventArgs e) =>
@@ -40,7 +41,7 @@ namespace NorvaTra.ConfigXMLHandler
                     if (!PartnerConnectSA.hierarchyConfigInitialized)
                         PartnerConnectSA.GetOrUpdateHierarchyConfig();
                     if (PartnerConnectSA.hierarchyConfigInitialized)
-                        FetchAndProcessJobAsync();
+                        FetchAndProcessJobAsync().Wait();
                 }
                 finally
                 {
@@ -48,7 +49,7 @@ namespace NorvaTra.ConfigXMLHandler
                 }
             };
         }
-        private static async void FetchAndProcessJobAsync()
+        private static async Task FetchAndProcessJobAsync()
         {
             using var blockingQueue = new BlockingCollection<string>();
             await Task.Run(() =>
@@ -60,12 +61,12 @@ namespace NorvaTra.ConfigXMLHandler
             });
             await Task.Run(() =>
             {
-                ProcessJob(blockingQueue);
+                return ProcessJob(blockingQueue);
             });
             _log.Debug("FetchAndProcessJobAsync All Config Files Processing Completed!");
         }
 
-        private static async void ProcessJob(BlockingCollection<String> blockingQueue)
+        private static async Task ProcessJob(BlockingCollection<String> blockingQueue)
         {
             List<Task> dictionaryBuilderTasks = new List<Task>();
             // IsCompleted turns true only once adding is complete and every item has been taken;

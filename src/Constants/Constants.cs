@@ -4,13 +4,14 @@ using RestSharp;
 namespace NorvaTra.Constants
 {
     /// <summary>
-    /// One shared client of each kind for the whole process, so that code does not create a new
-    /// client for every request.
+    /// One shared HttpClient for the whole process and one RestClient per thread, so that code does
+    /// not create a new client for every request and a call's URL and credentials stay its own.
     /// </summary>
     public static class AppObjects
     {
         public static readonly HttpClient httpClient = new HttpClient();
-        public static readonly RestClient restClient = new RestClient();
+        private static readonly System.Threading.ThreadLocal<RestClient> restClients = new System.Threading.ThreadLocal<RestClient>(() => new RestClient());
+        public static RestClient restClient => restClients.Value;
     }
     public sealed class DeviceTypeQualifiedNames
     {

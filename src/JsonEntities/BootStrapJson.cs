@@ -118,14 +118,16 @@ namespace NorvaTra.JsonEntities
                 throw new ArgumentException("Passed parameter is not a BootStrapJson or BootStrapJsonModified object.  Cannot serialize.");
             }
 
-            // CreateText overwrites any existing file at fullPath and fails if its directory does
-            // not exist.
-            using (var file = System.IO.File.CreateText(fullPath))
+            // The new content is written beside fullPath and then moved over it, so a reader on
+            // another timer sees the whole old file or the whole new one. CreateText fails if the
+            // directory does not exist.
+            using (var file = System.IO.File.CreateText(fullPath + ".tmp"))
             {
                 file.Write(JsonConvert.SerializeObject(bootStrapJsonObject, Formatting.Indented));
                 // Redundant with the using block, which disposes the writer anyway.
                 file.Close();
             }
+            System.IO.File.Move(fullPath + ".tmp", fullPath, true);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace NorvaTra.SettingsHandler
                 else
                 {
                     _log.Debug($"ProcessJob Dequeued SettingsFile:{settingfile} for Processing");
-                    ApiAgent.AgentApiCallAsync.ApiPostGatewayAgentCVSMFileUploadAsync(settingfile + ".settings").GetAwaiter();
+                    ApiAgent.AgentApiCallAsync.ApiPostGatewayAgentCVSMFileUploadAsync(settingfile + ".settings").GetAwaiter().GetResult();
                     _log.Debug($"ProcessJob SettingsFile:{settingfile} - Processing Completed!");
                 }
             }

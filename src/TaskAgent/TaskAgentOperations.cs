@@ -201,7 +201,7 @@ namespace NorvaTra.TaskAgent
                             }
                             else
                             {
-                                _log.Info("Processing firmware  not processed for :" + item.c8y_Firmware?.name);
+                                _log.Info("Processing firmware  not processed for :" + item.c8y_Firmware.name);
                             }
                         }
 
@@ -407,7 +407,7 @@ namespace NorvaTra.TaskAgent
                             if (!string.IsNullOrEmpty(PartnerConnectSA.DeviceIdExists(item.deviceId)))
                             {
 
-                                if (item.c8y_Firmware.name.Contains("manual_AG")|| item.c8y_Firmware.name.Contains("manual_SM_SOFTWARE"))
+                                if ((item.c8y_Firmware.name.Contains("manual_AG")|| item.c8y_Firmware.name.Contains("manual_SM_SOFTWARE")) && item.hr_FirmwareCancellation == null)
                                 {
                                     _log.Info("Processing firmware  for DeviceID:" + item.deviceId + " Device name:" + item.deviceName);
                                     ProcessSoftwareUpgrade(item);
@@ -1316,7 +1316,7 @@ namespace NorvaTra.TaskAgent
                             if (!string.IsNullOrEmpty(PartnerConnectSA.DeviceIdExists(item.deviceId)))
                             {
 
-                                if ((item.c8y_Firmware.name.Contains("_ST_") || item.c8y_Firmware.name.Contains("_SM_")) && !item.c8y_Firmware.name.Contains("manual_SM_SOFTWARE"))
+                                if ((item.c8y_Firmware.name.Contains("_ST_") || item.c8y_Firmware.name.Contains("_SM_")) && !item.c8y_Firmware.name.Contains("manual_SM_SOFTWARE") && item.hr_FirmwareCancellation == null)
                                 {
                                     _log.Info("Processing firmware  for DeviceID:" + item.deviceId + " Device name:" + item.deviceName);
                                     ProcessFirmware(item);

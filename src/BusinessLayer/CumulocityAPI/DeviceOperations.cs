@@ -14,10 +14,10 @@ using Topshelf.Logging;
 namespace NorvaTra.BusinessLayer.CumulocityAPI
 {
     /// <summary>
-    /// Thin wrappers over the platform's operations REST endpoints. Every method reconfigures the
-    /// one shared AppObjects.restClient (base URL, timeout, authenticator) before executing. Two
-    /// calls that overlap on different threads could therefore send a request to the other call's
-    /// URL or with its credentials.
+    /// Thin wrappers over the platform's operations REST endpoints. Every method reconfigures
+    /// AppObjects.restClient (base URL, timeout, authenticator) before executing. That client is the
+    /// calling thread's own, so two calls that overlap on different threads keep their own URL and
+    /// credentials.
     /// </summary>
     public class DeviceOperations
     {
