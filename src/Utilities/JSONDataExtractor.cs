@@ -13,16 +13,15 @@ namespace NorvaTra.Utilities
     /// Pulls parts out of the JSON that GatewayAgentXsltTransformation writes, as JSON text ready
     /// to be sent as a request body.
     /// </summary>
-    public static class JSONDataExtractor
+    public class JSONDataExtractor
     {
-        private static readonly LogWriter _log = HostLogger.Get(typeof(JSONDataExtractor).FullName);
+        private static readonly LogWriter _log = HostLogger.Get<JSONDataExtractor>();
 
         /// <summary>
-        /// The compact JSON of the value of every property named <paramref name="key"/> (exact,
-        /// case-sensitive), at any depth, in document order. With <paramref name="eachArrayElement"/>
-        /// an array value gives its elements one by one instead (an empty array gives none).
-        /// Strings are kept as written (dates are not reparsed). Returns an empty list when the key
-        /// is not found, or when the JSON or key is empty or the JSON cannot be parsed (logged).
+        /// The compact JSON of the value of every property named <paramref name="key"/>, at any
+        /// depth, in document order; with <paramref name="eachArrayElement"/> an array value gives
+        /// its elements one by one. Strings are kept as written (dates are not reparsed). Empty when
+        /// nothing matches or the JSON cannot be parsed.
         /// </summary>
         public static List<string> GetJsonValueStringList(string json, string key, bool eachArrayElement)
         {
@@ -35,14 +34,7 @@ namespace NorvaTra.Utilities
 
             try
             {
-                JToken root;
-                using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
-                {
-                    root = JToken.ReadFrom(reader);
-                    if (reader.Read() && reader.TokenType != JsonToken.Comment)
-                        throw new JsonReaderException("Additional text after the JSON value");
-                }
-
+                JToken root = JToken.ReadFrom(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None });
                 if (root is JContainer container)
                 {
                     foreach (JProperty property in container.Descendants().OfType<JProperty>().Where(p => p.Name == key))
@@ -56,7 +48,7 @@ namespace NorvaTra.Utilities
             }
             catch (Exception ex)
             {
-                _log.Error(MethodBase.GetCurrentMethod()?.Name + " " + ex.Message);
+                _log.Error(MethodBase.GetCurrentMethod().Name + " Error:" + ex.Message);
                 return new List<string>();
             }
             return values;
