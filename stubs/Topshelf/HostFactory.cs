@@ -17,9 +17,6 @@ namespace Topshelf
         /// </summary>
         public static int Run(Action<HostConfigurator> configure)
         {
-            if (configure == null)
-                throw new ArgumentNullException(nameof(configure));
-
             var config = new HostConfigurator();
             configure(config);
 
@@ -45,12 +42,9 @@ namespace Topshelf
         internal string ServiceName { get; private set; }
         internal string DisplayName { get; private set; }
         internal string Description { get; private set; }
-        internal bool StartsAutomatically { get; private set; }
 
         public void Service<T>(Action<ServiceConfigurator<T>> configure) where T : class
         {
-            if (configure == null)
-                throw new ArgumentNullException(nameof(configure));
             var service = new ServiceConfigurator<T>();
             configure(service);
             _service = service;
@@ -64,8 +58,8 @@ namespace Topshelf
 
         public void SetDescription(string description) => Description = description;
 
-        /// <summary>Recorded only: the stand-in installs nothing.</summary>
-        public void StartAutomatically() => StartsAutomatically = true;
+        /// <summary>Does nothing: the stand-in installs nothing.</summary>
+        public void StartAutomatically() { }
 
         internal int RunConsole(LogWriter log)
         {
@@ -75,10 +69,6 @@ namespace Topshelf
                 log.Error("No service configured: call Service<T>(...) in HostFactory.Run.");
                 return 1;
             }
-
-            string[] args = Environment.GetCommandLineArgs();
-            if (args.Length > 1)
-                log.Info("Command line ignored by the console host: " + string.Join(" ", args, 1, args.Length - 1));
 
             using var stopRequested = new ManualResetEventSlim(false);
             void OnSignal(PosixSignalContext context)
@@ -181,8 +171,6 @@ namespace Topshelf
         /// which reads NLog.config beside the program.</summary>
         public static void UseNLog(this HostConfigurator configurator)
         {
-            if (configurator == null)
-                throw new ArgumentNullException(nameof(configurator));
             HostLogger.UseNLog();
         }
     }

@@ -79,14 +79,7 @@ namespace Topshelf.Logging
                 return "(null)";
             if (args == null || args.Length == 0)
                 return format;
-            try
-            {
-                return string.Format(CultureInfo.InvariantCulture, format, args);
-            }
-            catch (FormatException)
-            {
-                return format + " [" + string.Join(", ", args) + "]";
-            }
+            return string.Format(CultureInfo.InvariantCulture, format, args);
         }
 
         NLog.Logger NLogger()

@@ -25,34 +25,24 @@ namespace Microsoft.Win32
         static readonly JsonSerializerOptions WriteOptions = new JsonSerializerOptions { WriteIndented = true };
 
         readonly string _folder;
-        readonly bool _writable;
-        bool _closed;
 
-        RegistryKey(string folder, bool writable)
+        RegistryKey(string folder)
         {
             _folder = folder;
-            _writable = writable;
         }
 
         internal static RegistryKey OpenRoot(string hive) =>
-            new RegistryKey(Path.Combine(StubStore.Root, hive), writable: true);
+            new RegistryKey(Path.Combine(StubStore.Root, hive));
 
         public RegistryKey OpenSubKey(string name) => OpenSubKey(name, false);
 
         /// <summary>Returns null when the key does not exist.</summary>
         public RegistryKey OpenSubKey(string name, bool writable)
         {
-            EnsureOpen();
-            string folder = _folder;
-            foreach (string part in Split(name))
-            {
-                folder = StubStore.FindEntry(folder, part, directory: true);
-                if (folder == null)
-                    return null;
-            }
+            string folder = Path.Combine(_folder, Path.Combine(Split(name)));
             if (!Directory.Exists(folder))
                 return null;
-            return new RegistryKey(folder, writable);
+            return new RegistryKey(folder);
         }
 
         public RegistryKey CreateSubKey(string name) => CreateSubKey(name, true);
@@ -60,22 +50,9 @@ namespace Microsoft.Win32
         /// <summary>Opens the key, creating it and any missing parents.</summary>
         public RegistryKey CreateSubKey(string name, bool writable)
         {
-            EnsureOpen();
-            string[] parts = Split(name);
-            string folder = _folder;
-            bool exists = true;
-            foreach (string part in parts)
-            {
-                string found = exists ? StubStore.FindEntry(folder, part, directory: true) : null;
-                exists = found != null;
-                folder = found ?? Path.Combine(folder, part);
-            }
-            if (!exists || !Directory.Exists(folder))
-            {
-                EnsureWritable();
-                Directory.CreateDirectory(folder);
-            }
-            return new RegistryKey(folder, writable);
+            string folder = Path.Combine(_folder, Path.Combine(Split(name)));
+            Directory.CreateDirectory(folder);
+            return new RegistryKey(folder);
         }
 
         public object GetValue(string name) => GetValue(name, null);
@@ -83,7 +60,6 @@ namespace Microsoft.Win32
         /// <summary>The stored string, or <paramref name="defaultValue"/> when there is no such value.</summary>
         public object GetValue(string name, object defaultValue)
         {
-            EnsureOpen();
             lock (FileLock)
             {
                 return ReadValues().TryGetValue(name ?? string.Empty, out string value) ? value : defaultValue;
@@ -95,12 +71,8 @@ namespace Microsoft.Win32
         {
             if (value == null)
                 throw new ArgumentNullException(nameof(value));
-            EnsureOpen();
-            EnsureWritable();
             lock (FileLock)
             {
-                if (!Directory.Exists(_folder))
-                    throw new IOException("Illegal operation attempted on a registry key that has been marked for deletion.");
                 Dictionary<string, string> values = ReadValues();
                 values[name ?? string.Empty] = value.ToString();
                 StubStore.WriteAllTextAtomic(Path.Combine(_folder, ValuesFile), JsonSerializer.Serialize(values, WriteOptions));
@@ -109,7 +81,6 @@ namespace Microsoft.Win32
 
         public string[] GetSubKeyNames()
         {
-            EnsureOpen();
             if (!Directory.Exists(_folder))
                 return Array.Empty<string>();
             var names = new List<string>();
@@ -121,7 +92,7 @@ namespace Microsoft.Win32
 
         public void Close() => Dispose();
 
-        public void Dispose() => _closed = true;
+        public void Dispose() { }
 
         Dictionary<string, string> ReadValues()
         {
@@ -130,8 +101,6 @@ namespace Microsoft.Win32
             if (!File.Exists(path))
                 return values;
             using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(path));
-            if (doc.RootElement.ValueKind != JsonValueKind.Object)
-                throw new IOException(path + " is not a JSON object.");
             foreach (JsonProperty property in doc.RootElement.EnumerateObject())
                 values[property.Name] = property.Value.ValueKind == JsonValueKind.String
                     ? property.Value.GetString()
@@ -139,27 +108,6 @@ namespace Microsoft.Win32
             return values;
         }
 
-        static string[] Split(string name)
-        {
-            if (name == null)
-                throw new ArgumentNullException(nameof(name));
-            string[] parts = name.Split('\\', StringSplitOptions.RemoveEmptyEntries);
-            foreach (string part in parts)
-                if (part == "." || part == ".." || part.Contains('/') || part.Contains('\0'))
-                    throw new ArgumentException($"Registry key name not supported by the stand-in: '{name}'.", nameof(name));
-            return parts;
-        }
-
-        void EnsureOpen()
-        {
-            if (_closed)
-                throw new ObjectDisposedException(nameof(RegistryKey), "Cannot access a closed registry key.");
-        }
-
-        void EnsureWritable()
-        {
-            if (!_writable)
-                throw new UnauthorizedAccessException("Cannot write to the registry key.");
-        }
+        static string[] Split(string name) => name.Split('\\', StringSplitOptions.RemoveEmptyEntries);
     }
 }

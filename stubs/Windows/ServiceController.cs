@@ -13,12 +13,7 @@ namespace System.ServiceProcess
     internal enum ServiceControllerStatus
     {
         Stopped = 1,
-        StartPending = 2,
-        StopPending = 3,
         Running = 4,
-        ContinuePending = 5,
-        PausePending = 6,
-        Paused = 7,
     }
 
     internal sealed class ServiceController
@@ -27,8 +22,6 @@ namespace System.ServiceProcess
 
         public ServiceController(string name)
         {
-            if (string.IsNullOrWhiteSpace(name) || name.Contains('/') || name.Contains('\\') || name == "." || name == "..")
-                throw new ArgumentException($"Invalid service name '{name}'.", nameof(name));
             _name = name;
         }
 
@@ -37,14 +30,10 @@ namespace System.ServiceProcess
         {
             get
             {
-                string file = StubStore.FindEntry(Folder, _name, directory: false);
-                if (file == null)
+                string file = Path.Combine(Folder, _name);
+                if (!File.Exists(file))
                     return ServiceControllerStatus.Running;
-                string text = File.ReadAllText(file).Trim();
-                if (Enum.TryParse(text, ignoreCase: true, out ServiceControllerStatus status)
-                    && Enum.IsDefined(typeof(ServiceControllerStatus), status))
-                    return status;
-                throw new InvalidOperationException($"Unreadable state '{text}' for service {_name} in {file}.");
+                return Enum.Parse<ServiceControllerStatus>(File.ReadAllText(file).Trim());
             }
         }
 
@@ -69,8 +58,7 @@ namespace System.ServiceProcess
         void Record(ServiceControllerStatus status)
         {
             Directory.CreateDirectory(Folder);
-            string file = StubStore.FindEntry(Folder, _name, directory: false) ?? Path.Combine(Folder, _name);
-            StubStore.WriteAllTextAtomic(file, status.ToString() + "\n");
+            StubStore.WriteAllTextAtomic(Path.Combine(Folder, _name), status.ToString() + "\n");
         }
     }
 }

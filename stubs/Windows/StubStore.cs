@@ -20,22 +20,6 @@ namespace NorvaTra.WindowsStubs
             }
         }
 
-        /// <summary>The entry called <paramref name="name"/> in <paramref name="parent"/>, matched
-        /// without regard to case (as Windows does) when there is no exact match.</summary>
-        internal static string FindEntry(string parent, string name, bool directory)
-        {
-            string exact = Path.Combine(parent, name);
-            if (directory ? Directory.Exists(exact) : File.Exists(exact))
-                return exact;
-            if (!Directory.Exists(parent))
-                return null;
-            var entries = directory ? Directory.EnumerateDirectories(parent) : Directory.EnumerateFiles(parent);
-            foreach (string entry in entries)
-                if (string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase))
-                    return entry;
-            return null;
-        }
-
         /// <summary>Writes a whole file through a temporary file, so readers never see half of it.</summary>
         internal static void WriteAllTextAtomic(string path, string text)
         {
