@@ -255,13 +255,14 @@ namespace NorvaTra.FileAgent
                         }
                         file.Close();
                     }
-                    // The reader is closed first because File.CreateText truncates the same file;
-                    // if serialization fails afterwards, the file may be left empty.
-                    using (StreamWriter file = File.CreateText(fullPath))
+                    // Written beside the file and then moved over it, so a reader on another timer
+                    // sees the whole old file or the whole new one, never an empty one.
+                    using (StreamWriter file = File.CreateText(fullPath + ".tmp"))
                     {
                         file.Write(JsonConvert.SerializeObject(result));
                         file.Close();
                     }
+                    File.Move(fullPath + ".tmp", fullPath, true);
                     _log.InfoFormat(MethodBase.GetCurrentMethod().Name + ":  BootStrapJson File Read...");
                     return result;
                 }
