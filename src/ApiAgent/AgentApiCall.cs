@@ -16,10 +16,9 @@ namespace NorvaTra.ApiAgent
     public class AgentApiCall
     {
         private static readonly LogWriter _log = HostLogger.Get<AgentApiCall>();
-        // One client per thread: every call sets its own URL and credentials on it before it executes,
-        // so a call on another timer's thread cannot change them meanwhile.
-        private static readonly System.Threading.ThreadLocal<RestClient> clients = new System.Threading.ThreadLocal<RestClient>(() => new RestClient());
-        private static RestClient client => clients.Value;
+        // The calling thread's own client: every call sets its URL and credentials on it before it
+        // executes, so a call on another timer's thread cannot change them meanwhile.
+        private static RestClient client => NorvaTra.Constants.AppObjects.restClient;
         //--->NorvaTra Agent Autoregister
         public static AgentGatewayCredentials ApiGatewayAgentGetRetrieveAgentCredentialsAsync(BootStrapJson bootstrapConfigurationInfo)
         {

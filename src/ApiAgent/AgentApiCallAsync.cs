@@ -23,9 +23,8 @@ namespace NorvaTra.ApiAgent
     {
         private static readonly LogWriter _log = HostLogger.Get<AgentApiCallAsync>();
 
-        // One client per thread, as in AgentApiCall: each call sets and executes it without an await between.
-        private static readonly ThreadLocal<RestClient> clients = new ThreadLocal<RestClient>(() => new RestClient());
-        private static RestClient client => clients.Value;
+        // The calling thread's own client, as in AgentApiCall: each call sets and executes it without an await between.
+        private static RestClient client => NorvaTra.Constants.AppObjects.restClient;
         
     
 

@@ -26,12 +26,6 @@ namespace NorvaTra.Utilities
         public static List<string> GetJsonValueStringList(string json, string key, bool eachArrayElement)
         {
             var values = new List<string>();
-            if (string.IsNullOrWhiteSpace(json) || string.IsNullOrEmpty(key))
-            {
-                _log.InfoFormat("{0}: no JSON or no key given", MethodBase.GetCurrentMethod()?.Name);
-                return values;
-            }
-
             try
             {
                 JToken root = JToken.ReadFrom(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None });
