@@ -28,7 +28,7 @@ namespace NorvaTra
             }
             set
             {
-                lock (lockFileCountObj)
+                lock (lockInputCountObj)
                 {
                     _inputFileCount = value;
                 }

@@ -57,20 +57,28 @@ namespace NorvaTra.Tests
             string opId = DownloadConfig(pmp, agent.UploadBinary("cfg5001.bin", content), "dump5001");
 
             agent.WaitForStatus(opId, "SUCCESSFUL");
-            string packet = Inbox + "/PMP-00000000-000000.5001_InstallPacket.xml";
-            Assert.True(File.Exists(packet), packet);
+            var (packet, stamp) = PmpPacket("5001", "cfg5001.bin");
+            Assert.Equal(Inbox + "/PMP-" + stamp + ".5001_InstallPacket.xml", packet);
+            Assert.InRange(DateTime.ParseExact(stamp, "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture), DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow);
             XElement xml = XElement.Load(packet);
             Assert.Equal("PMP", (string)xml.Element("DeviceType"));
             Assert.Equal("5001", (string)xml.Element("SerialNumber"));
-            Assert.Equal("cfg5001.bin_00000000-000000-5001.zip", (string)xml.Element("ConfigurationFile"));
-            Assert.Equal("cfg5001.bin_00000000-000000-5001", (string)xml.Element("Sequence"));
-            string zip = Inbox + "/cfg5001.bin_00000000-000000-5001.zip";
+            Assert.Equal("cfg5001.bin_" + stamp + "-5001.zip", (string)xml.Element("ConfigurationFile"));
+            Assert.Equal("cfg5001.bin_" + stamp + "-5001", (string)xml.Element("Sequence"));
+            string zip = Inbox + "/cfg5001.bin_" + stamp + "-5001.zip";
             Assert.True(File.Exists(zip), zip);
-            Assert.Equal("cfg5001.bin_00000000-000000-5001.zip", ZippedTransferArchive(zip));
-            Assert.Equal(content, ZippedConfig(zip, "cfg5001.bin_00000000-000000.zip"));
+            Assert.Equal("cfg5001.bin_" + stamp + "-5001.zip", ZippedTransferArchive(zip));
+            Assert.Equal(content, ZippedConfig(zip, "cfg5001.bin_" + stamp + ".zip"));
             AgentFixture.WaitFor(() => (string)agent.ManagedObject(pmp)["c8y_ConfigurationDump"]?["id"] == "dump5001", "configuration dump id on the PMP device");
             // Only the monitor type gets the "Available" status.
             Assert.Null(agent.ManagedObject(pmp)["hr_ConfigUpdate_Status"]);
+
+            // A later configuration of the same device gets a packet of its own: the first one stays.
+            string later = DownloadConfig(pmp, agent.UploadBinary("cfg5001.bin", content), "dump5001b");
+            agent.WaitForStatus(later, "SUCCESSFUL");
+            Assert.Equal(2, Directory.GetFiles(Inbox, "PMP-*.5001_InstallPacket.xml").Count(f => ((string)XElement.Load(f).Element("ConfigurationFile")).StartsWith("cfg5001.bin_")));
+            Assert.Equal("cfg5001.bin_" + stamp + "-5001.zip", (string)XElement.Load(packet).Element("ConfigurationFile"));
+            Assert.True(File.Exists(zip), zip);
         }
 
         [Fact]
@@ -81,16 +89,16 @@ namespace NorvaTra.Tests
             string opId = DownloadConfig(pmp, agent.UploadBinary("cfg5001_CustomData.xml.settings", content), "dump5001c");
 
             agent.WaitForStatus(opId, "SUCCESSFUL");
-            string packet = Inbox + "/PMP-00000000-000001.5001C_InstallPacket.xml";
-            Assert.True(File.Exists(packet), packet);
+            var (packet, stamp) = PmpPacket("5001C", "cfg5001_CustomData.xml.settings");
+            Assert.Matches("^" + Inbox + "/PMP-" + stamp.Substring(0, 8) + @"-\d{6}\.5001C_InstallPacket\.xml$", packet);
             XElement xml = XElement.Load(packet);
-            Assert.Equal("cfg5001_CustomData.xml.settings_00000000-000000-5001C.zip", (string)xml.Element("ConfigurationFile"));
-            Assert.Equal("cfg5001_CustomData.xml.settings_00000000-000000-5001", (string)xml.Element("Sequence"));
-            string zip = Inbox + "/cfg5001_CustomData.xml.settings_00000000-000000-5001C.zip";
+            Assert.Equal("cfg5001_CustomData.xml.settings_" + stamp + "-5001C.zip", (string)xml.Element("ConfigurationFile"));
+            Assert.Equal("cfg5001_CustomData.xml.settings_" + stamp + "-5001", (string)xml.Element("Sequence"));
+            string zip = Inbox + "/cfg5001_CustomData.xml.settings_" + stamp + "-5001C.zip";
             Assert.True(File.Exists(zip), zip);
             // The transfer descriptor names the archive without the "C".
-            Assert.Equal("cfg5001_CustomData.xml.settings_00000000-000000-5001.zip", ZippedTransferArchive(zip));
-            Assert.Equal(content, ZippedConfig(zip, "cfg5001_CustomData.xml.settings_00000000-000000.zip"));
+            Assert.Equal("cfg5001_CustomData.xml.settings_" + stamp + "-5001.zip", ZippedTransferArchive(zip));
+            Assert.Equal(content, ZippedConfig(zip, "cfg5001_CustomData.xml.settings_" + stamp + ".zip"));
         }
 
         [Fact]
@@ -107,7 +115,7 @@ namespace NorvaTra.Tests
             Assert.Equal("PENDING", (string)agent.Operation(noDumpId)["status"]);
             Assert.Equal("PENDING", (string)agent.Operation(missingFile)["status"]);
             Assert.False(File.Exists(Inbox + "/RV700-00000000-000000.5003_InstallPacket.xml"));
-            Assert.False(File.Exists(Inbox + "/nodump5001.bin_00000000-000000-5001.zip"));
+            Assert.Empty(Directory.GetFiles(Inbox, "nodump5001.bin_*"));
         }
 
         [Fact]
@@ -128,20 +136,32 @@ namespace NorvaTra.Tests
         public void ServiceMonitorConfigurationWritesSettingsFileFromTemplate()
         {
             string sm = agent.DeviceId("AG1000_SM");
-            string opId = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "ServerAddress = 10.1.2.3\nServerPort = 443\nLogLevel = Debug" } })["id"].ToString();
+            string opId = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "ServerAddress = https://10.1.2.3/sm?site=north\nServerPort = 443\nLogLevel = Debug" } })["id"].ToString();
 
             agent.WaitForStatus(opId, "SUCCESSFUL");
             string file = SettingsFiles().Single(f => File.ReadAllText(f).Contains("10.1.2.3"));
-            string date = Path.GetFileName(file).Substring(0, 8);
-            Assert.InRange(DateTime.ParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture), DateTime.UtcNow.Date.AddDays(-1), DateTime.UtcNow.Date);
+            string time = Path.GetFileName(file).Substring(0, 15);
+            Assert.InRange(DateTime.ParseExact(time, "yyyyMMdd-HHmmss", CultureInfo.InvariantCulture), DateTime.UtcNow.AddMinutes(-10), DateTime.UtcNow);
             XElement xml = XElement.Load(file);
             Assert.Equal("Settings", xml.Name.LocalName);
-            Assert.Equal("10.1.2.3", (string)xml.Element("ServerAddress"));
+            Assert.Equal("https://10.1.2.3/sm?site=north", (string)xml.Element("ServerAddress"));
             Assert.Equal("443", (string)xml.Element("ServerPort"));
             Assert.Equal("Debug", (string)xml.Element("LogLevel"));
             // Elements the configuration does not name keep the template's (empty) text.
             Assert.Equal("", (string)xml.Element("PollingInterval"));
             Assert.Equal("", (string)xml.Element("RetentionDays"));
+
+            // Without the monitor's inbox no file can be written: the operation fails rather than staying EXECUTING.
+            Directory.Move(Inbox, Inbox + ".away");
+            try
+            {
+                string failed = agent.CreateOperation(sm, new { c8y_Configuration = new { config = "LogLevel = Info" } })["id"].ToString();
+                agent.WaitForStatus(failed, "FAILED");
+            }
+            finally
+            {
+                Directory.Move(Inbox + ".away", Inbox);
+            }
         }
 
         [Fact]
@@ -215,7 +235,25 @@ namespace NorvaTra.Tests
 
         private static string[] SettingsFiles()
         {
-            return Directory.GetFiles(Inbox, "*_settings.xml").Where(f => Regex.IsMatch(Path.GetFileName(f), @"^\d{8}-\d{6}_settings\.xml$")).ToArray();
+            return Directory.GetFiles(Inbox, "*_settings.xml").Where(f => Regex.IsMatch(Path.GetFileName(f), @"^\d{8}-\d{12}_settings\.xml$")).ToArray();
+        }
+
+        /// <summary>
+        /// The PMP packet of that serial ("5001", or "5001C" for custom data) that installs the download file, with the
+        /// date and time part of its archive names.
+        /// </summary>
+        private static (string Packet, string Stamp) PmpPacket(string serial, string downloadFile)
+        {
+            foreach (string packet in Directory.GetFiles(Inbox, "PMP-*." + serial + "_InstallPacket.xml"))
+            {
+                Match name = Regex.Match((string)XElement.Load(packet).Element("ConfigurationFile"), "^" + Regex.Escape(downloadFile) + @"_(\d{8}-\d{6})-");
+                if (name.Success)
+                {
+                    return (packet, name.Groups[1].Value);
+                }
+            }
+            Assert.Fail("no PMP packet for " + downloadFile);
+            return (null, null);
         }
 
         private static string ZippedTransferArchive(string zip)

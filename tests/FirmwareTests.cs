@@ -78,19 +78,24 @@ namespace NorvaTra.Tests
         {
             string st = agent.DeviceId("AG1000_ST");
             string url = agent.UploadBinary("t2tool_auto_ST_x-3.0.zip", Zip(("t2tool_InstallPacket.xml", InstallPacket, false)));
-            agent.Post("inventory/managedObjects", new { type = "c8y_Firmware", name = "t2tool_auto_ST_x", version = "3.0", url });
+            // At first the firmware's file is not there yet: a later round downloads it once it is.
+            string firmware = (string)agent.Post("inventory/managedObjects", new { type = "c8y_Firmware", name = "t2tool_auto_ST_x", version = "3.0", url = url + "-not-yet" })["id"];
+            int rounds = RepositoryQueries();
+            AgentFixture.WaitFor(() => RepositoryQueries() >= rounds + 2, "two firmware repository queries");
+            Assert.True(agent.Http.PutAsync("inventory/managedObjects/" + firmware, new StringContent(new JObject { ["url"] = url }.ToString(), Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
 
             AgentFixture.WaitFor(() => agent.Server.Operations.Any(o => (string)o["deviceId"] == st && (string)o["c8y_Firmware"]?["name"] == "t2tool_auto_ST_x"), "a firmware operation for the service tool");
             JObject operation = agent.Server.Operations.Single(o => (string)o["deviceId"] == st && (string)o["c8y_Firmware"]?["name"] == "t2tool_auto_ST_x");
             Assert.Equal("3.0", (string)operation["c8y_Firmware"]["version"]);
             Assert.Equal(url, (string)operation["c8y_Firmware"]["url"]);
+            Assert.False(string.IsNullOrEmpty((string)operation["hr_UpgradeStartTime"]), "the operation's upgrade start time");
             agent.WaitForStatus((string)operation["id"], "SUCCESSFUL");
             Assert.Equal(InstallPacket.Replace("${firmwareRepositoryPath}", Path.Combine("Firmware", "t2tool_auto_ST_x", "3.0")),
                 File.ReadAllText("site/ServiceTool/inbox/t2tool_InstallPacket.xml"));
             Assert.False(File.Exists("site/ServiceMonitor/inbox/t2tool_InstallPacket.xml"));
 
             // Two more rounds of the automatic download neither fetch it again nor ask for it again.
-            int rounds = RepositoryQueries();
+            rounds = RepositoryQueries();
             AgentFixture.WaitFor(() => RepositoryQueries() >= rounds + 2, "two more firmware repository queries");
             Assert.Single(agent.Server.Operations, o => (string)o["c8y_Firmware"]?["name"] == "t2tool_auto_ST_x");
             Assert.Single(agent.Server.RequestLog, l => l.StartsWith("GET /inventory/binaries/" + BinaryId(url) + " "));

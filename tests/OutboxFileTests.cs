@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Cumulocity;
 using Newtonsoft.Json.Linq;
@@ -133,6 +134,32 @@ namespace NorvaTra.Tests
             Assert.True(File.Exists(Outbox + "/PMP-4098_CustomData.xml.settings"), "the settings file of an unknown device must stay");
             Assert.DoesNotContain(agent.Server.Binaries, b => b.Name == "PMP-4098_CustomData.xml.settings");
             File.Delete(Outbox + "/PMP-4098_CustomData.xml.settings");
+        }
+
+        [Fact]
+        public async Task SettingsAndLogFileScansGoOnAfterScansThatCouldNotReadTheBootstrapFile()
+        {
+            string pmp = agent.MedicalDevice("PMP", "4003");
+            string bootstrap = File.ReadAllText("Config/bootstrap.json");
+            File.WriteAllText("Config/bootstrap.json", bootstrap.Substring(0, bootstrap.Length / 2));
+            try
+            {
+                // Longer than the settings and the log file scan intervals, so both scan the unreadable file.
+                Thread.Sleep(12000);
+            }
+            finally
+            {
+                File.WriteAllText("Config/bootstrap.json", bootstrap);
+            }
+            string requested = (string)agent.CreateOperation(pmp, new { c8y_LogfileRequest = new { logFile = "PMP device log" } })["id"];
+            Assert.True((await agent.Http.PutAsync("devicecontrol/operations/" + requested,
+                new StringContent("{\"status\":\"EXECUTING\"}", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+
+            Drop("PMP-4003_after.xml.settings", new byte[] { 4 });
+            Drop("PMP-4003_log.txt", new byte[] { 3 });
+
+            AgentFixture.WaitFor(() => !File.Exists(Outbox + "/PMP-4003_after.xml.settings"), "the settings file uploaded");
+            agent.WaitForStatus(requested, "SUCCESSFUL");
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace NorvaTra.AgentCommon
         public static string ApplicationPath()
         {
             // AppSettings.Get returns null when the key is absent. On an exception the message is
-            // logged and returned in place of a path, so callers get a string either way.
+            // logged and null is returned, as for an absent key.
             try
             {
                 return System.Configuration.ConfigurationManager.AppSettings.Get("ApplicationPath");
@@ -19,7 +19,7 @@ namespace NorvaTra.AgentCommon
             catch (Exception ex1)
             {
                 _log.Error("ApplicationPath Error:" + ex1.Message);
-                return ex1.Message;
+                return null;
             }
         }
 
@@ -36,7 +36,7 @@ namespace NorvaTra.AgentCommon
             catch (Exception ex1)
             {
                 _log.Error("FirmwareRootPath Error:" + ex1.Message);
-                return ex1.Message;
+                return null;
             }
         }
 

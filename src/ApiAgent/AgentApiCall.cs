@@ -24,7 +24,7 @@ namespace NorvaTra.ApiAgent
         {
             try
             {
-                client.BaseUrl = new Uri(bootstrapConfigurationInfo.url + "bootstrapAgent?serial_number=" + bootstrapConfigurationInfo.SerialNumber + "&organization=" + bootstrapConfigurationInfo.Customer);
+                client.BaseUrl = new Uri(bootstrapConfigurationInfo.url + "bootstrapAgent?serial_number=" + bootstrapConfigurationInfo.SerialNumber + "&organization=" + Uri.EscapeDataString(bootstrapConfigurationInfo.Customer));
                 client.Timeout = -1;
                 client.Authenticator = new HttpBasicAuthenticator(bootstrapConfigurationInfo.tenantid + "/" + bootstrapConfigurationInfo.userid, bootstrapConfigurationInfo.password);
                 var request = new RestRequest(Method.POST);
@@ -49,6 +49,7 @@ namespace NorvaTra.ApiAgent
                     {
                         _log.Error("ApiGatewayAgentGetRetrieveAgentCredentialsAsyncAPI Call Error --> Response Code:" + response.StatusCode.ToString());
                     }
+                    return null;
                 }
                 return responseObjects;
             }

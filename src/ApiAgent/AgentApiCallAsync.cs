@@ -31,7 +31,7 @@ namespace NorvaTra.ApiAgent
         public static async Task<AgentGatewayCredentials> ApiGatewayAgentGetRetrieveAgentCredentialsAsync(BootStrapJson bootstrapConfigurationInfo)
         {
             try { 
-            client.BaseUrl = new Uri(bootstrapConfigurationInfo.url + "bootstrapAgent" + "?serial_number=" + bootstrapConfigurationInfo.SerialNumber + "&organization=" + bootstrapConfigurationInfo.Customer);
+            client.BaseUrl = new Uri(bootstrapConfigurationInfo.url + "bootstrapAgent" + "?serial_number=" + bootstrapConfigurationInfo.SerialNumber + "&organization=" + Uri.EscapeDataString(bootstrapConfigurationInfo.Customer));
             client.Timeout = -1;
             client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(
             bootstrapConfigurationInfo.userid, bootstrapConfigurationInfo.password);
@@ -56,7 +56,7 @@ namespace NorvaTra.ApiAgent
                     {
                         _log.Error(MethodBase.GetCurrentMethod().Name + "API Call Error --> Response Code:" + response.StatusCode );
                     }
-
+                    return null;
                 }
                 return entityResponse;
             }
@@ -72,7 +72,7 @@ namespace NorvaTra.ApiAgent
         {
             try
             {
-                client.BaseUrl = new Uri(bootstrapConfigurationInfo.url + "bootstrapAgent" + "?serial_number=" + bootstrapConfigurationInfo.SerialNumber + "&organization=" + bootstrapConfigurationInfo.Customer);
+                client.BaseUrl = new Uri(bootstrapConfigurationInfo.url + "bootstrapAgent" + "?serial_number=" + bootstrapConfigurationInfo.SerialNumber + "&organization=" + Uri.EscapeDataString(bootstrapConfigurationInfo.Customer));
                 client.Timeout = -1;
                 client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(
                 bootstrapConfigurationInfo.userid, bootstrapConfigurationInfo.password);
@@ -97,7 +97,7 @@ namespace NorvaTra.ApiAgent
                     {
                         _log.Error(MethodBase.GetCurrentMethod().Name + "API Call Error --> Response Code:" + response.StatusCode);
                     }
-
+                    return null;
                 }
                 return entityResponse;
             }
@@ -553,7 +553,7 @@ namespace NorvaTra.ApiAgent
                 BootStrapJson BootStrapDetails=PartnerConnectSA.ReadBootStrapFile();
                 var filePath = Path.Combine(BootStrapDetails.serviceMonitorOuboxPath, fileName);
 
-                String DeviceID = PartnerConnectSA.SerialNumberExists(filePath.Split(@"-")[1])?.Split(",")[1];
+                String DeviceID = PartnerConnectSA.SerialNumberExists(fileName.Split(@"-")[1])?.Split(",")[1];
                 if (string.IsNullOrEmpty(DeviceID))
                 {
                     _log.Error(MethodBase.GetCurrentMethod().Name + "Unable to find DeviceID from Cache returning method");
@@ -611,7 +611,7 @@ namespace NorvaTra.ApiAgent
                 if(deviceIdResult!=null)
                 {
                     string[] deviceIdCol = deviceIdResult.Split(",");
-                    if (deviceIdCol != null && deviceIdCol.Length >= 1)
+                    if (deviceIdCol != null && deviceIdCol.Length > 1)
                     {
                       
                         deviceIdObject = deviceIdCol[1];

@@ -54,10 +54,10 @@ namespace NorvaTra.DeviceConfigurationHandler
             {
                 using (Task task1 = Task.Factory.StartNew(() =>
                 {
-                    FetchJob(blockingQueue);
-                    // This must run even when FetchJob returns early; otherwise IsCompleted never
-                    // becomes true and the worker loops forever.
-                    blockingQueue.CompleteAdding();
+                    // This must run even when FetchJob returns early or throws; otherwise IsCompleted
+                    // never becomes true and the worker loops forever.
+                    try { FetchJob(blockingQueue); }
+                    finally { blockingQueue.CompleteAdding(); }
                 }))
                 {
                     using (Task task2 = Task.Factory.StartNew(() =>

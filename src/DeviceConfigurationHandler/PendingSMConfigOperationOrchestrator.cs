@@ -45,9 +45,10 @@ namespace NorvaTra.DeviceConfigurationHandler
         private static void FetchAndProcessJobAsync()
         {
             // FetchJob fills the queue while ProcessJob drains it at the same time. CompleteAdding
-            // is called even on early return, so the consumer can finish on an empty fetch.
+            // is called even on early return or an exception, so the consumer can finish on an
+            // empty fetch.
             using (BlockingCollection<SMConfigOperation> blockingQueue = new BlockingCollection<SMConfigOperation>())
-            using (Task taskA = Task.Factory.StartNew(() => { FetchJob(blockingQueue); blockingQueue.CompleteAdding(); }))
+            using (Task taskA = Task.Factory.StartNew(() => { try { FetchJob(blockingQueue); } finally { blockingQueue.CompleteAdding(); } }))
             using (Task taskB = Task.Factory.StartNew(() => ProcessJob(blockingQueue)))
             {
                 // ProcessJob is async void, so its task completes when the method returns. Since

@@ -55,6 +55,7 @@ namespace NorvaTra.DeviceConfigurationHandler
                 return;
             }
 
+            bool executing = false;
             try
             {
 
@@ -81,12 +82,13 @@ namespace NorvaTra.DeviceConfigurationHandler
                 }
 
                 _log.Debug("ProcessEXECUTING Status  set for Operation:" + id + " Device:" + operation.deviceId + " " + operation.deviceName);
+                executing = true;
 
-                // Both parts come from one UTC reading so the name is consistent. The "ffffff"
-                // part is the fraction of the second, so 0.123456 s gives "123456".
+                // Both parts come from one UTC reading so the name is consistent. The time part is
+                // hours to microseconds, so 12:34:56.123456 gives "123456123456".
                 var now = DateTime.UtcNow;
                 var strDate = now.ToString("yyyyMMdd", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
-                var strTime = now.ToString("ffffff", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
+                var strTime = now.ToString("HHmmssffffff", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
 
                 var deviceConfigTemplatesDirPath = AppConfigReader.Settings["DeviceConfigTemplatesDirPath"];
 
@@ -110,17 +112,15 @@ namespace NorvaTra.DeviceConfigurationHandler
                 // matching line keep the template's text.
                 foreach (System.Xml.XmlNode childNode in doc.DocumentElement.ChildNodes)
                 {
-                    // Matching is a substring test, and the first line containing the element name
-                    // wins. A line for a longer name that contains a shorter element name can
-                    // therefore match that shorter element too.
-                    string fetchValue = configLines.FirstOrDefault(c => c.Contains(childNode.Name));
+                    // The first line whose name, the text before its first "=", is the element
+                    // name wins.
+                    string fetchValue = configLines.FirstOrDefault(c => c.Split('=')[0].Trim() == childNode.Name);
 
                     if (fetchValue != null)
                     {
-                        // Every occurrence of the name and every "=" is removed, then the result
-                        // is trimmed. For example, "Volume = 5" becomes "5" for element Volume.
-                        fetchValue = fetchValue.Replace(childNode.Name, "");
-                        fetchValue = fetchValue.Replace("=", "");
+                        // The value is the text after the first "=", trimmed. For example,
+                        // "Volume = 5" becomes "5" for element Volume.
+                        fetchValue = string.Join("=", fetchValue.Split('=').Skip(1));
 
                         fetchValue = fetchValue.Trim();
                         childNode.InnerText = fetchValue;
@@ -131,8 +131,8 @@ namespace NorvaTra.DeviceConfigurationHandler
 
                 var bootStrapEntities = PartnerConnectSA.ReadBootStrapFile();
 
-                // Gives a name like "<inbox>/20xxMMdd-123456_settings.xml". Two requests in the
-                // same microsecond would map to the same file.
+                // Gives a name like "<inbox>/20xxMMdd-123456123456_settings.xml". Two requests in
+                // the same microsecond would map to the same file.
                 var fileName = System.IO.Path.Combine(bootStrapEntities.serviceMonitorInboxPath, strDate + "-" + strTime + "_settings.xml");
 
                 doc.Save(fileName);
@@ -155,6 +155,9 @@ namespace NorvaTra.DeviceConfigurationHandler
             {
 
                 _log.Error("Process" + ex.Message + " Operation:" + operation.id + " Device:" + operation.deviceId + " " + operation.deviceName);
+                // An operation already EXECUTING is no longer fetched as pending, so it is failed.
+                if (executing)
+                    NorvaTra.ApiAgent.AgentApiCall.ApiPutGatewayAgentUpdateRestartOperationStatus(NorvaTra.AgentCommon.AgentUtil.RestartOperations.FAILED.ToString(), operation.id, PartnerConnectSA.AgentCredentials);
 
             }
         }

@@ -21,15 +21,15 @@ namespace NorvaTra.DeviceConfigurationHandler
         private string secondsValue;
         private string secondsValueForC;
         /// <summary>
-        /// The date and seconds parts of every generated name are fixed strings, so the same
-        /// download file and serial number give the same names on each run.
+        /// The date and time parts of every generated name come from the time of this run, so a
+        /// later run for the same download file and serial number gives new names.
         /// </summary>
         public PMPInstallFileGenerator()
         {
             DateTime date = System.DateTime.UtcNow;
-            dateValue = "00000000";
-            secondsValue = "000000";
-            secondsValueForC = "000001";
+            dateValue = date.ToString("yyyyMMdd");
+            secondsValue = date.ToString("HHmmss");
+            secondsValueForC = date.AddSeconds(1).ToString("HHmmss");
         }
 
         public bool GenerateFiles(DeviceConfigBase deviceConfigBase)
@@ -68,8 +68,8 @@ namespace NorvaTra.DeviceConfigurationHandler
 
             var bootStrap = PartnerConnectSA.ReadBootStrapFile();
             var serviceMonitorDestinationFilePath = Path.Combine(bootStrap.serviceMonitorInboxPath, installXmlFileNameWithExtension);
-            // Overwrites any packet of the same name already in the inbox; with the fixed date and
-            // seconds parts, a second run for a device replaces the first.
+            // Overwrites a packet of the same name already in the inbox, which only a run in the
+            // same second for the same device gives.
             File.Move(generatedInstallFullFilePath, serviceMonitorDestinationFilePath, true);
             _log.Info("GenerateFiles File Moved to " + serviceMonitorDestinationFilePath + " for " + deviceConfigBase.DeviceInfo.DeviceType + " " + deviceConfigBase.DeviceInfo.DeviceID);
 

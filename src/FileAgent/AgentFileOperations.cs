@@ -37,7 +37,7 @@ namespace NorvaTra.FileAgent
                 var objBootStrap = new XMLEntities.BootStrapXml();
 
                 //Read data from xml
-                XmlReader reader = XmlReader.Create(fullPath);
+                using XmlReader reader = XmlReader.Create(fullPath);
                 while (reader.Read())
                 {
                     if (reader.IsStartElement())
@@ -138,8 +138,7 @@ namespace NorvaTra.FileAgent
                         }
                     }
                 }
-                // Close and Dispose run only on success; on an exception the reader is left to the
-                // garbage collector.
+                // The using declaration also disposes the reader when reading throws.
                 reader.Close();
                 reader.Dispose();
                 _log.Error(MethodBase.GetCurrentMethod().Name + " Bootstrap file read");
@@ -196,7 +195,7 @@ namespace NorvaTra.FileAgent
             {
                 if (File.Exists(fullPath))
                 {
-                    var file = new StreamReader(fullPath);
+                    using var file = new StreamReader(fullPath);
                     var result = JsonConvert.DeserializeObject<JsonEntities.BootStrapJson>(file.ReadToEnd());
                     if (!initialStart)
                     {

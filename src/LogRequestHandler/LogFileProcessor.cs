@@ -33,7 +33,7 @@ namespace NorvaTra.LogRequestHandler
                 // "PMP-12345_log.zip" splits on '-' and '_' into "PMP", "12345", "log.zip".
                 // Without a '-', both values stay empty and the serial lookup runs with an empty
                 // string.
-                if (logFilePath.Contains(tmpDelimeter))
+                if (Path.GetFileName(logFilePath).Contains(tmpDelimeter))
                 {
                     string[] deviceInfo = Path.GetFileName(logFilePath).Split(new char[] { '-', '_' }, StringSplitOptions.RemoveEmptyEntries);
                     if (deviceInfo != null && deviceInfo.Length > 1)
@@ -49,9 +49,8 @@ namespace NorvaTra.LogRequestHandler
                 if (deviceResponse != null)
                 {
                     deviceResponseArr = deviceResponse.Split(",");
-                    // This guard lets a one-field result through, and index 1 then throws. The
-                    // exception is caught below and only logged.
-                    if (deviceResponseArr != null && deviceResponseArr.Length >= 1)
+                    // A one-field result leaves the device id empty.
+                    if (deviceResponseArr != null && deviceResponseArr.Length > 1)
                     {
                         deviceId = deviceResponseArr[1];
                     }
@@ -140,10 +139,9 @@ namespace NorvaTra.LogRequestHandler
                         }
                     }
 
-                    // The file is deleted only when every status update succeeded. It is also
-                    // deleted when SendLogFile returned null, because resultCode is still true
-                    // then.
-                    if (resultCode)
+                    // The file is deleted only when it was uploaded and every status update
+                    // succeeded; otherwise a later scan takes it up again.
+                    if (resultCode && lstHeaders != null)
                     {
                         // delete log file
                         if (File.Exists(logFilePath))

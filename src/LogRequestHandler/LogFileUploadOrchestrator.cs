@@ -38,14 +38,14 @@ namespace NorvaTra.LogRequestHandler
         static void FetchAndProcessJobAsync()
         {
            
-            // The producer fills the queue and then calls CompleteAdding. Without that call,
-            // IsCompleted never becomes true and the consumer loops forever.
+            // The producer fills the queue and then calls CompleteAdding, also when FetchJob throws.
+            // Without that call, IsCompleted never becomes true and the consumer loops forever.
             using (var blockingQueue = new BlockingCollection<string>())
             {
                 using (var addTask = Task.Factory.StartNew(() =>
                 {
-                    FetchJob(blockingQueue);
-                    blockingQueue.CompleteAdding();
+                    try { FetchJob(blockingQueue); }
+                    finally { blockingQueue.CompleteAdding(); }
                 }))
                 using (var takeTask = Task.Factory.StartNew(() => {
                     ProcessJob(blockingQueue);
@@ -56,10 +56,10 @@ namespace NorvaTra.LogRequestHandler
         }
 
         /// <summary>
-        /// The method contains no await and so runs synchronously. The task returns only when the
-        /// queue is drained.
+        /// The method runs synchronously. The task returns only when the queue is drained, and an
+        /// exception ends the task rather than the process.
         /// </summary>
-        private static async void ProcessJob(BlockingCollection<string> blockingQueue)
+        private static void ProcessJob(BlockingCollection<string> blockingQueue)
         {
             while (!blockingQueue.IsCompleted)
             {

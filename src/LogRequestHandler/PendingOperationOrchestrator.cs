@@ -38,11 +38,11 @@ namespace NorvaTra.LogRequestHandler
             {
                 using (var addTask = Task.Factory.StartNew(() =>
                                                             {
-                                                                FetchJob(blockingQueue);
                                                                 // CompleteAdding must run even when FetchJob returns
-                                                                // early, otherwise the consumer never sees
+                                                                // early or throws, otherwise the consumer never sees
                                                                 // IsCompleted.
-                                                                blockingQueue.CompleteAdding();
+                                                                try { FetchJob(blockingQueue); }
+                                                                finally { blockingQueue.CompleteAdding(); }
                                                             }))
                 using (var takeTask = Task.Factory.StartNew(() => {
                                                             ProcessJob(blockingQueue);
@@ -53,10 +53,10 @@ namespace NorvaTra.LogRequestHandler
         }
 
         /// <summary>
-        /// Despite being async void, the method has no await and runs to completion inside the
-        /// task, so WaitAll does cover it.
+        /// The method runs to completion inside the task, so WaitAll covers it, and an exception
+        /// ends the task rather than the process.
         /// </summary>
-        private static async void ProcessJob(BlockingCollection<Operation> blockingQueue)
+        private static void ProcessJob(BlockingCollection<Operation> blockingQueue)
         {
             while (!blockingQueue.IsCompleted)
             {

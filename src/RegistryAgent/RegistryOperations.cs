@@ -25,7 +25,7 @@ namespace NorvaTra.RegistryAgent
             _log.Info("GetAgentRegistrationStatus... ");
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation);
 
                 if (key != null)
                 {
@@ -131,7 +131,7 @@ namespace NorvaTra.RegistryAgent
         public static void CheckIfRestartOperationInitiated(AgentGatewayCredentials agentCredentials)
         {
             _log.Info("Checking restart flag...");
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation, true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation, true);
             if (key != null)
             {
                 string restartstate = key.GetValue(RegistryKeyAgentRestart, "9").ToString();
@@ -151,7 +151,7 @@ namespace NorvaTra.RegistryAgent
         internal static void CheckIfSoftwareAgentUpgraded(AgentGatewayCredentials agentCredentials)
         {
             _log.Info("Check If Software Agent Upgraded...");
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation, true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation, true);
             if (key != null)
             {
                 string restartstate = key.GetValue(RegistryKeyAgentUpgraded, "9").ToString();
@@ -180,6 +180,7 @@ namespace NorvaTra.RegistryAgent
                     if (key.GetValue(RegistryKeyAgentUpgraded, null) == null)
                     {
                         _log.Info("AgentUpgrade flag not found... creating AgentUpgrade...");
+                        key.Close();
                         key = Registry.CurrentUser.CreateSubKey(RegistryStoreLocation);
                         key.SetValue(RegistryKeyAgentUpgraded, "1");
                         key.SetValue(RegistryKeyAgentUpgradedOperationID, operationid);
@@ -192,6 +193,7 @@ namespace NorvaTra.RegistryAgent
                         key.SetValue(RegistryKeyAgentUpgradedOperationID, operationid);
                         _log.Info("Restart set to 1 for AgentUpgradeOperationID" + operationid);
                     }
+                    key.Close();
                 }
                 else
                 {
@@ -217,6 +219,7 @@ namespace NorvaTra.RegistryAgent
                     if (key.GetValue(RegistryKeyAgentRestart, null) == null)
                     {
                         _log.Info("Restart flag not found... creating flag...");
+                        key.Close();
                         key = Registry.CurrentUser.CreateSubKey(RegistryStoreLocation);
                         key.SetValue(RegistryKeyAgentRestart, "1");
                         key.SetValue(RegistryKeyAgentOperationID, operations.operations[0].id);
@@ -229,6 +232,7 @@ namespace NorvaTra.RegistryAgent
                         key.SetValue(RegistryKeyAgentOperationID, operations.operations[0].id);
                         _log.Info("Restart set to 1 for Operation id" + operations.operations[0].id);
                     }
+                    key.Close();
                 }
                 else
                 {
@@ -255,6 +259,7 @@ namespace NorvaTra.RegistryAgent
                     if (key.GetValue(RegistryKeyAgentRestart, null) == null)
                     {
                         _log.Info("Restart flag not found... creating flag...");
+                        key.Close();
                         key = Registry.CurrentUser.CreateSubKey(RegistryStoreLocation);
                         key.SetValue(RegistryKeyAgentRestart, "1");
                         key.SetValue(RegistryKeyAgentOperationID, operation.id);
@@ -267,6 +272,7 @@ namespace NorvaTra.RegistryAgent
                         key.SetValue(RegistryKeyAgentOperationID, operation.id);
                         _log.Info("Restart set to 1 for Operation id" + operation.id);
                     }
+                    key.Close();
                 }
                 else
                 {
@@ -288,7 +294,7 @@ namespace NorvaTra.RegistryAgent
 
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation);
 
                 if (key != null)
                 {
@@ -317,7 +323,7 @@ namespace NorvaTra.RegistryAgent
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryStoreLocation);
 
                 if (key != null)
                 {

@@ -23,7 +23,7 @@ namespace NorvaTra.RestartAgent
         }
         public void StartService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 if ("Stopped"
@@ -44,7 +44,7 @@ namespace NorvaTra.RestartAgent
         }
         public void StopService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 if ("Running"

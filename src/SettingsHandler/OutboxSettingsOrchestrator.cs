@@ -60,8 +60,8 @@ namespace NorvaTra.SettingsHandler
             }
             else if (blockingQueue.Count == 0)
             {
-                FetchJob(blockingQueue);
-                blockingQueue.CompleteAdding();
+                try { FetchJob(blockingQueue); }
+                finally { blockingQueue.CompleteAdding(); }
             }
 
 

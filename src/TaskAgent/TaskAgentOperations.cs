@@ -193,10 +193,10 @@ namespace NorvaTra.TaskAgent
                                 AgentApiCall.ApiPutGatewayAgentUpdateFirmwareOperationStatus( RestartOperations.EXECUTING.ToString(), item.id, AgentGatewayCredentials);
 
                                 // modify xml
-                                GenerateXmlFirmwareCancelFile(item);
+                                RestartOperations result = GenerateXmlFirmwareCancelFile(item) ? RestartOperations.SUCCESSFUL : RestartOperations.FAILED;
 
-                                // update operations to succes
-                                AgentApiCall.ApiPutGatewayAgentUpdateFirmwareOperationStatus(RestartOperations.SUCCESSFUL.ToString(), item.id, AgentGatewayCredentials);
+                                // update operations to succes, or to failed when the cancel file was not written
+                                AgentApiCall.ApiPutGatewayAgentUpdateFirmwareOperationStatus(result.ToString(), item.id, AgentGatewayCredentials);
 
                             }
                             else
@@ -644,7 +644,12 @@ namespace NorvaTra.TaskAgent
                 else
                 {
                     CreateFolder(firmwareDirectory);
-                    AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials,ManageObject.url, firmwareDirectory + Path.DirectorySeparatorChar);
+                    if (string.IsNullOrEmpty(AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials,ManageObject.url, firmwareDirectory + Path.DirectorySeparatorChar)))
+                    {
+                        // Without its download the folder goes again, so that a later tick tries again.
+                        Directory.Delete(firmwareDirectory, true);
+                        return;
+                    }
                     CreateFirmwwareOperationForServiceTool(ManageObject, deviceid);
 
                     _log.Info("Firmware download Task for service tool completed");
@@ -683,7 +688,7 @@ namespace NorvaTra.TaskAgent
                 {
                     description = "Update firmware to: " + ManagedObject.name + " " + ManagedObject.version,
                     deviceId = deviceid,
-                    hr_UpgradStartTime = DateTime.Now.ToString(),
+                    hr_UpgradeStartTime = DateTime.Now.ToString(),
                     c8y_Firmware = c8yFirmware
                 });
                 AgentApiCall.ApiPostGatewayAgentCreateOperation(AgentGatewayCredentials,jsonData);
@@ -1417,7 +1422,7 @@ namespace NorvaTra.TaskAgent
           
         }
 
-        private static void GenerateXmlFirmwareCancelFile(AgentFirmwareOperation.Operation item)
+        private static bool GenerateXmlFirmwareCancelFile(AgentFirmwareOperation.Operation item)
         {
             try
             {
@@ -1435,11 +1440,12 @@ namespace NorvaTra.TaskAgent
                 FileStream fileStream = File.Open(Path.Combine(startupPath.serviceMonitorInboxPath, xmlFilename_1), FileMode.Create, FileAccess.Write, FileShare.None);
                 serializer.Serialize(fileStream, upgrade_information1);
                 fileStream.Close();
-
+                return true;
             }
             catch (Exception ex)
             {
                 _log.Error(ex.Message);
+                return false;
             }
         }
 

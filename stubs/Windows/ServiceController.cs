@@ -16,7 +16,7 @@ namespace System.ServiceProcess
         Running = 4,
     }
 
-    internal sealed class ServiceController
+    internal sealed class ServiceController : IDisposable
     {
         readonly string _name;
 
@@ -40,6 +40,8 @@ namespace System.ServiceProcess
         public void Start() => Record(ServiceControllerStatus.Running);
 
         public void Stop() => Record(ServiceControllerStatus.Stopped);
+
+        public void Dispose() { }
 
         /// <summary>Polls the state file; throws TimeoutException when the state is not reached in time.</summary>
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
