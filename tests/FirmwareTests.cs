@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -74,7 +75,7 @@ namespace NorvaTra.Tests
         }
 
         [Fact]
-        public void AutomaticServiceToolFirmwareIsDownloadedOnceAndInstalledOnTheServiceTool()
+        public async Task AutomaticServiceToolFirmwareIsDownloadedOnceAndInstalledOnTheServiceTool()
         {
             string st = agent.DeviceId("AG1000_ST");
             string url = agent.UploadBinary("t2tool_auto_ST_x-3.0.zip", Zip(("t2tool_InstallPacket.xml", InstallPacket, false)));
@@ -82,7 +83,7 @@ namespace NorvaTra.Tests
             string firmware = (string)agent.Post("inventory/managedObjects", new { type = "c8y_Firmware", name = "t2tool_auto_ST_x", version = "3.0", url = url + "-not-yet" })["id"];
             int rounds = RepositoryQueries();
             AgentFixture.WaitFor(() => RepositoryQueries() >= rounds + 2, "two firmware repository queries");
-            Assert.True(agent.Http.PutAsync("inventory/managedObjects/" + firmware, new StringContent(new JObject { ["url"] = url }.ToString(), Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            Assert.True((await agent.Http.PutAsync("inventory/managedObjects/" + firmware, new StringContent(new JObject { ["url"] = url }.ToString(), Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
 
             AgentFixture.WaitFor(() => agent.Server.Operations.Any(o => (string)o["deviceId"] == st && (string)o["c8y_Firmware"]?["name"] == "t2tool_auto_ST_x"), "a firmware operation for the service tool");
             JObject operation = agent.Server.Operations.Single(o => (string)o["deviceId"] == st && (string)o["c8y_Firmware"]?["name"] == "t2tool_auto_ST_x");
