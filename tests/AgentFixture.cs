@@ -19,8 +19,9 @@ namespace NorvaTra.Tests
     }
 
     /// <summary>
-    /// One agent for all the job tests, started the way the service starts it (PartnerConnectSA.Start)
-    /// in a site folder of its own, against the platform stand-in; its timers run the jobs.
+    /// One agent for all the agent tests, started the way the service starts it
+    /// (PartnerConnectSA.Start) in a site folder of its own, against the platform stand-in; its
+    /// timers run the tasks.
     /// </summary>
     public class AgentFixture : IDisposable
     {

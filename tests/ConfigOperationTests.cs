@@ -13,9 +13,9 @@ using Xunit;
 namespace NorvaTra.Tests
 {
     /// <summary>
-    /// Jobs 15 (download-config operations -> install packets), 16 (service-monitor configuration ->
-    /// settings XML) and 17a (device log requests -> request file), driven through the platform
-    /// stand-in and checked in the service-monitor inbox.
+    /// Download-config operations (install packets), service-monitor configuration (settings XML)
+    /// and device log requests (request file), driven through the platform stand-in and checked in
+    /// the service-monitor inbox.
     /// </summary>
     [Collection("agent")]
     public class ConfigOperationTests

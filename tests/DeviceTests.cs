@@ -10,8 +10,8 @@ using Xunit;
 namespace NorvaTra.Tests
 {
     /// <summary>
-    /// Site software search (job 4), new medical devices from token files (job 5) and the device
-    /// cache the other jobs look devices up in.
+    /// Site software search, new medical devices from token files and the device cache the other
+    /// tasks look devices up in.
     /// </summary>
     [Collection("agent")]
     public class DeviceTests

@@ -11,8 +11,8 @@ using Xunit;
 namespace NorvaTra.Tests
 {
     /// <summary>
-    /// Firmware operations (job 7), agent and service-monitor software upgrade (job 9) and the
-    /// automatic service-tool firmware download (job 10).
+    /// Firmware operations, agent and service-monitor software upgrade and the automatic
+    /// service-tool firmware download.
     /// </summary>
     [Collection("agent")]
     public class FirmwareTests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace NorvaTra.Tests
 {
-    /// <summary>Mirorio .reg files: download and import (job 11), upload from the cardio folder (job 12).</summary>
+    /// <summary>Mirorio .reg files: download and import, upload from the cardio folder.</summary>
     [Collection("agent")]
     public class MirorioTests
     {

@@ -12,9 +12,8 @@ using Xunit;
 namespace NorvaTra.Tests
 {
     /// <summary>
-    /// Files the site software leaves in the outboxes: device config XML (job 13), settings files
-    /// (job 14), device log files (job 18), the agent's own log request (job 17) and the purge of
-    /// old outbox files (job 19).
+    /// Files the site software leaves in the outboxes: device config XML, settings files, device
+    /// log files, the agent's own log request and the purge of old outbox files.
     /// </summary>
     [Collection("agent")]
     public class OutboxFileTests

@@ -7,8 +7,8 @@ using Xunit;
 namespace NorvaTra.Tests
 {
     /// <summary>
-    /// Restart operations (job 6) and firmware cancellation (job 8), posted to the platform stand-in
-    /// the way the platform's UI does.
+    /// Restart operations and firmware cancellation, posted to the platform stand-in the way the
+    /// platform's UI does.
     /// </summary>
     [Collection("agent")]
     public class RestartTests
