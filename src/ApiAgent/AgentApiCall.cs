@@ -60,13 +60,13 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static JsonEntities.AgentFirmwareOperation.Root ApiGetDeviceFirmwareCancelation(AgentGatewayCredentials AGentCummunolocityCredential)
+        internal static JsonEntities.AgentFirmwareOperation.Root ApiGetDeviceFirmwareCancelation(AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?status=PENDING&fragmentType=hr_FirmwareCancellation&pageSize=2000&withTotalPages=true&revert=true&currentPage=1&agentId=" + AGentCummunolocityCredential.DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?status=PENDING&fragmentType=hr_FirmwareCancellation&pageSize=2000&withTotalPages=true&revert=true&currentPage=1&agentId=" + agentCumulocityCredentials.DeviceID);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -122,13 +122,13 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        public static void ApiGatewayAgentPutInventoryAsync(JsonEntities.AgentProvisioning.Root deviceReg, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiGatewayAgentPutInventoryAsync(JsonEntities.AgentProvisioning.Root deviceReg, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "service/agent-registration/inventory-proxy/managedObjects/" + AGentCummunolocityCredential.DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "service/agent-registration/inventory-proxy/managedObjects/" + agentCumulocityCredentials.DeviceID);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
@@ -153,14 +153,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPostGatewayAgentSetExternalIDAsync(BootStrapJson Provisioning, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPostGatewayAgentSetExternalIDAsync(BootStrapJson Provisioning, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "identity/globalIds/" + AGentCummunolocityCredential.DeviceID + "/externalIds");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "identity/globalIds/" + agentCumulocityCredentials.DeviceID + "/externalIds");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalId+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.externalId+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.externalId+json", "{\r\n\r\n    \"externalId\": \"" + Provisioning.SerialNumber + "\",\r\n\r\n    \"type\": \"c8y_Serial\"\r\n\r\n}", ParameterType.RequestBody);
@@ -184,13 +184,13 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAgentUpdateRestartOperationStatusAsync(string OperationNewStatus, string id, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPutGatewayAgentUpdateRestartOperationStatusAsync(string OperationNewStatus, string id, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations/" + id);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations/" + id);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
@@ -217,24 +217,24 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
                 var data = JsonConvert.SerializeObject(root);
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + AGentCummunolocityCredential.DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", data, ParameterType.RequestBody);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + data);
                     _log.Info(MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
-                    _log.Debug("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
+                    _log.Debug("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
                 {
@@ -278,16 +278,16 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentStartUPReadBootStrapProperties(AgentGatewayCredentials AGentCummunolocityCredential, BootStrapJson bootStrapCredentials)
+        public static void ApiPutGatewayAGentStartUPReadBootStrapProperties(AgentGatewayCredentials agentCumulocityCredentials, BootStrapJson bootStrapCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "service/agent-registration/inventory-proxy/managedObjects/" + AGentCummunolocityCredential.DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "service/agent-registration/inventory-proxy/managedObjects/" + agentCumulocityCredentials.DeviceID);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 JsonEntities.AgentProvisioning.C8yAddress c8yAddress = new JsonEntities.AgentProvisioning.C8yAddress();
                 c8yAddress.region = bootStrapCredentials.Region;
                 c8yAddress.cityCode = bootStrapCredentials.Zip;
@@ -308,7 +308,7 @@ namespace NorvaTra.ApiAgent
                 {
                     _log.Info(MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                     _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + axtra);
-                    _log.Debug("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
+                    _log.Debug("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
                 {
@@ -322,14 +322,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static string ApiPostGatewayAgentCreateDeviceAsync(string SerialNumber, string ModelName, string Version, string jsonString, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static string ApiPostGatewayAgentCreateDeviceAsync(string SerialNumber, string ModelName, string Version, string jsonString, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
                 //client Create new Device (Managed Object
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/");
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.POST);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
@@ -357,15 +357,15 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static string ApiPostGatewayAgentAddChildDeviceToAGent(string ChildDeviceId, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static string ApiPostGatewayAgentAddChildDeviceToAGent(string ChildDeviceId, AgentGatewayCredentials agentCumulocityCredentials)
         {
             string response_status = "success";
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + AGentCummunolocityCredential.DeviceID + "/childDevices");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID + "/childDevices");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedobjectreference+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedobjectreference+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedobjectreference+json", "{\n  \"managedObject\": {\"id\":\"" + ChildDeviceId + "\"}\n}", ParameterType.RequestBody);
@@ -392,14 +392,14 @@ namespace NorvaTra.ApiAgent
             return response_status;
         }
 
-        public static string ApiPostGatewayAgentSetExternalIDChildDevice(string SerialNumber, string DeviceID, AgentGatewayCredentials AGentCummunolocityCredential, string modelName)
+        public static string ApiPostGatewayAgentSetExternalIDChildDevice(string SerialNumber, string DeviceID, AgentGatewayCredentials agentCumulocityCredentials, string modelName)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "identity/globalIds/" + DeviceID + "/externalIds");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "identity/globalIds/" + DeviceID + "/externalIds");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalId+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.externalId+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.externalId+json", "{\r\n\r\n    \"externalId\": \"" + modelName.Trim() + "_" + SerialNumber.Trim() + "\",\r\n\r\n    \"type\": \"c8y_Serial\"\r\n\r\n}", ParameterType.RequestBody);
@@ -425,14 +425,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutSendHeartbeatPulse(AgentGatewayCredentials AGentCummunolocityCredential, string DeviceID)
+        public static void ApiPutSendHeartbeatPulse(AgentGatewayCredentials agentCumulocityCredentials, string DeviceID)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + DeviceID);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.externalId+json", "{}", ParameterType.RequestBody);
@@ -452,14 +452,14 @@ namespace NorvaTra.ApiAgent
                 _log.Error(MethodBase.GetCurrentMethod().Name + ":  Error: " + ex.Message);
             }
         }
-        public static string ApiPutSendDeviceHeartbeatPulse(AgentGatewayCredentials AGentCummunolocityCredential, string DeviceID)
+        public static string ApiPutSendDeviceHeartbeatPulse(AgentGatewayCredentials agentCumulocityCredentials, string DeviceID)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + DeviceID);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.externalId+json", "{}", ParameterType.RequestBody);
@@ -482,14 +482,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPostGatewayAgentSystemAgentInformationReport(AgentGatewayCredentials AGentCummunolocityCredential, JsonEntities.AgentInformationReport.Root agentreport)
+        public static void ApiPostGatewayAgentSystemAgentInformationReport(AgentGatewayCredentials agentCumulocityCredentials, JsonEntities.AgentInformationReport.Root agentreport)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "measurement/measurements");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "measurement/measurements");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.measurement+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.measurement+json");
                 string body = JsonConvert.SerializeObject(agentreport);
@@ -516,13 +516,13 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        public static AgentRestartOperation ApiGetGatewayAgentCheckRestartOperation(AgentGatewayCredentials AGentCummunolocityCredential)
+        public static AgentRestartOperation ApiGetGatewayAgentCheckRestartOperation(AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?status=PENDING&agentId=" + AGentCummunolocityCredential.DeviceID + "&fragmentType=c8y_Restart");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?status=PENDING&agentId=" + agentCumulocityCredentials.DeviceID + "&fragmentType=c8y_Restart");
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -547,13 +547,13 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAgentUpdateRestartOperationStatus(string OperationNewStatus, string id, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPutGatewayAgentUpdateRestartOperationStatus(string OperationNewStatus, string id, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations/" + id);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations/" + id);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
@@ -580,13 +580,13 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAgentUpdateFirmwareOperationStatus(string OperationNewStatus, string id, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPutGatewayAgentUpdateFirmwareOperationStatus(string OperationNewStatus, string id, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations/" + id);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations/" + id);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
@@ -613,14 +613,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static JsonEntities.AgentFirmwareOperation.Root ApiGetGatewayAgentCheckFirmwareOperation(AgentGatewayCredentials AGentCummunolocityCredential)
+        internal static JsonEntities.AgentFirmwareOperation.Root ApiGetGatewayAgentCheckFirmwareOperation(AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?status=PENDING&fragmentType=c8y_Firmware&pageSize=2000&withTotalPages=true&revert=true&currentPage=1&agentId=" + AGentCummunolocityCredential.DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?status=PENDING&fragmentType=c8y_Firmware&pageSize=2000&withTotalPages=true&revert=true&currentPage=1&agentId=" + agentCumulocityCredentials.DeviceID);
                 client.Timeout = -1;
 
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -645,7 +645,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static string ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials AGentCummunolocityCredential, string urlfile, string path)
+        internal static string ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials agentCumulocityCredentials, string urlfile, string path)
         {
 
             try
@@ -653,7 +653,7 @@ namespace NorvaTra.ApiAgent
                 string FileName = "";
                 client.BaseUrl = new Uri(urlfile);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 _log.Info("ApiGetGatewayAgentDownloadFirmwareFileFirmware download started for url:" + urlfile);
@@ -724,11 +724,11 @@ namespace NorvaTra.ApiAgent
             }
             return response;
         }
-        internal static RootObject ApiGetGatewayAgentCheckIfExternalIDexistsforDeviceSerialNumber(AgentGatewayCredentials AGentCummunolocityCredential, string SerialNumber)
+        internal static RootObject ApiGetGatewayAgentCheckIfExternalIDexistsforDeviceSerialNumber(AgentGatewayCredentials agentCumulocityCredentials, string SerialNumber)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "identity/externalIds/c8y_Serial/" + SerialNumber);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "identity/externalIds/c8y_Serial/" + SerialNumber);
             client.Timeout = -1;
-            client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+            client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
             var request = new RestRequest(Method.GET);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalidcollection+json");
             request.AddHeader("Accept", "");
@@ -754,11 +754,11 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static AgentChildDevice ApiGetGatewayAgentGetDeviceManagedObjectifexternalidexists(AgentGatewayCredentials AGentCummunolocityCredential, string SerialNumber)
+        internal static AgentChildDevice ApiGetGatewayAgentGetDeviceManagedObjectifexternalidexists(AgentGatewayCredentials agentCumulocityCredentials, string SerialNumber)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + SerialNumber + "?withParents=true");
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + SerialNumber + "?withParents=true");
             client.Timeout = -1;
-            client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+            client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
             var request = new RestRequest(Method.GET);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalidcollection+json");
             request.AddHeader("Accept", "");
@@ -779,11 +779,11 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        internal static NorvaTra.JsonEntities.AgentFirmwareOperation.Root ApiGetGatewayAgentDeleteRelationship(AgentGatewayCredentials AGentCummunolocityCredential, string child_deviceId, string oldagentid)
+        internal static NorvaTra.JsonEntities.AgentFirmwareOperation.Root ApiGetGatewayAgentDeleteRelationship(AgentGatewayCredentials agentCumulocityCredentials, string child_deviceId, string oldagentid)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + oldagentid + "/childDevices/" + child_deviceId);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + oldagentid + "/childDevices/" + child_deviceId);
             client.Timeout = -1;
-            client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+            client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
             var request = new RestRequest(Method.DELETE);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalidcollection+json");
             request.AddHeader("Accept", "");
@@ -804,9 +804,9 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        internal static string ApiGetGatewayunAssignDevicesFromAgent(AgentGatewayCredentials AGentCummunolocityCredential, BootStrapJson BootStrapCredentials, string oldagentid, string id)
+        internal static string ApiGetGatewayunAssignDevicesFromAgent(AgentGatewayCredentials agentCumulocityCredentials, BootStrapJson BootStrapCredentials, string oldagentid, string id)
         {
-            client.BaseUrl = new Uri(BootStrapCredentials.url + "unAssignDevicesFromAgent?tenant_id=" + AGentCummunolocityCredential.tenant_id + "&agent_id=" + oldagentid + "&device_id=" + id + "&new_device_owner=" + AGentCummunolocityCredential.user_id);
+            client.BaseUrl = new Uri(BootStrapCredentials.url + "unAssignDevicesFromAgent?tenant_id=" + agentCumulocityCredentials.tenant_id + "&agent_id=" + oldagentid + "&device_id=" + id + "&new_device_owner=" + agentCumulocityCredentials.user_id);
             client.Timeout = -1;
             client.Authenticator = new HttpBasicAuthenticator(BootStrapCredentials.tenantid + "/" + BootStrapCredentials.userid, BootStrapCredentials.password);
             var request = new RestRequest(Method.POST);
@@ -827,14 +827,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static string ApiPostGatewayAgentCredentialUpdateFileUoload(AgentGatewayCredentials AGentCummunolocityCredential, string filename, string Object, string filesize)
+        internal static string ApiPostGatewayAgentCredentialUpdateFileUoload(AgentGatewayCredentials agentCumulocityCredentials, string filename, string Object, string filesize)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/binaries");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/binaries");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "multipart/form-data");
                 request.AddHeader("Accept", "*/*");
                 request.AddParameter("object", Object);
@@ -863,14 +863,14 @@ namespace NorvaTra.ApiAgent
                 return "";
             }
         }
-        public static string ApiPostGatewayAgentCredentialManagedObjectMiroRio(AgentGatewayCredentials AGentCummunolocityCredential, string Object)
+        public static string ApiPostGatewayAgentCredentialManagedObjectMiroRio(AgentGatewayCredentials agentCumulocityCredentials, string Object)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", Object, ParameterType.RequestBody);
@@ -898,14 +898,14 @@ namespace NorvaTra.ApiAgent
                 return "";
             }
         }
-        public static void ApiPostGatewayAgentCredentialManagedObjectMiroRioBulkOperation(AgentGatewayCredentials AGentCummunolocityCredential, string managedObjectId, string landeradeviceid, string devicetype)
+        public static void ApiPostGatewayAgentCredentialManagedObjectMiroRioBulkOperation(AgentGatewayCredentials agentCumulocityCredentials, string managedObjectId, string landeradeviceid, string devicetype)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "service/agent-registration/createBulkOperationForMiroRio?tenant_id=" + AGentCummunolocityCredential.tenant_id + "&device_type=" + devicetype + "&inventory_id=" + managedObjectId + "&device_id=" + landeradeviceid);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "service/agent-registration/createBulkOperationForMiroRio?tenant_id=" + agentCumulocityCredentials.tenant_id + "&device_type=" + devicetype + "&inventory_id=" + managedObjectId + "&device_id=" + landeradeviceid);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 IRestResponse response = client.Execute(request);
@@ -933,13 +933,13 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        internal static AgentLanderaOperation ApiGetGatewayAgentCheckMiroRioOperation(AgentGatewayCredentials AGentCummunolocityCredential, string landeraid)
+        internal static AgentLanderaOperation ApiGetGatewayAgentCheckMiroRioOperation(AgentGatewayCredentials agentCumulocityCredentials, string landeraid)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?status=PENDING&deviceId=" + landeraid + "&type=c8y_ConfigurationDump ");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?status=PENDING&deviceId=" + landeraid + "&type=c8y_ConfigurationDump ");
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -964,14 +964,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static string ApiGetGatewayAgentDownloadFileLandeRa(AgentGatewayCredentials AGentCummunolocityCredential, string urlfile, string path)
+        internal static string ApiGetGatewayAgentDownloadFileLandeRa(AgentGatewayCredentials agentCumulocityCredentials, string urlfile, string path)
         {
             try
             {
                 string FileName = "";
                 client.BaseUrl = new Uri(urlfile);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 _log.Info("ApiGetGatewayAgentDownloadFileLandeRaLandera file download started for url:" + urlfile);
@@ -1039,13 +1039,13 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static void ApiGetGatewayAgentDeleteLanderaFile(AgentGatewayCredentials AGentCummunolocityCredential, string ManagedObjectID)
+        internal static void ApiGetGatewayAgentDeleteLanderaFile(AgentGatewayCredentials agentCumulocityCredentials, string ManagedObjectID)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + ManagedObjectID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + ManagedObjectID);
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.DELETE);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalidcollection+json");
                 request.AddHeader("Accept", "");
@@ -1069,13 +1069,13 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static AgentMirorioGetAllManagedObject ApiGetGatewayAgentCheckMiroRioCheckRepository(AgentGatewayCredentials AGentCummunolocityCredential, string devicetype)
+        internal static AgentMirorioGetAllManagedObject ApiGetGatewayAgentCheckMiroRioCheckRepository(AgentGatewayCredentials agentCumulocityCredentials, string devicetype)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects?pageSize=100&query=$filter%3D(type+eq+%27c8y_ConfigurationDump%27%20and%20deviceType+eq+%27Mirorio%20" + devicetype + "%27)&withTotalPages=true");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects?pageSize=100&query=$filter%3D(type+eq+%27c8y_ConfigurationDump%27%20and%20deviceType+eq+%27Mirorio%20" + devicetype + "%27)&withTotalPages=true");
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -1101,13 +1101,13 @@ namespace NorvaTra.ApiAgent
         }
 
         //---> CHECK FIRWARE UPGRADE
-        internal static AgentServiceToolAllfirmware ApiGetGatewayAgentCheckFirmwareRepository(AgentGatewayCredentials AGentCummunolocityCredential)
+        internal static AgentServiceToolAllfirmware ApiGetGatewayAgentCheckFirmwareRepository(AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects?pageSize=2000&query=$filter%3D(type+eq+%27c8y_Firmware%27)&withTotalPages=true");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects?pageSize=2000&query=$filter%3D(type+eq+%27c8y_Firmware%27)&withTotalPages=true");
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -1132,14 +1132,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPostGatewayAgentCreateOperation(AgentGatewayCredentials AGentCummunolocityCredential, string payload)
+        public static void ApiPostGatewayAgentCreateOperation(AgentGatewayCredentials agentCumulocityCredentials, string payload)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", payload, ParameterType.RequestBody);
@@ -1166,13 +1166,13 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        internal static NorvaTra.JsonEntities.AgentFirmwareOperation.Root ApiGetGatewayAgentSoftwareUpgradeOperation(AgentGatewayCredentials AGentCummunolocityCredential)
+        internal static NorvaTra.JsonEntities.AgentFirmwareOperation.Root ApiGetGatewayAgentSoftwareUpgradeOperation(AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?agentId=" + AGentCummunolocityCredential.DeviceID + "&status=PENDING&fragmentType=c8y_Firmware");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?agentId=" + agentCumulocityCredentials.DeviceID + "&status=PENDING&fragmentType=c8y_Firmware");
                 client.Timeout = -1;
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
                 IRestResponse response = client.Execute(request);
@@ -1197,16 +1197,16 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentFirmwareAgentStatus(AgentGatewayCredentials AGentCummunolocityCredential, string firmwarestatus, string deviceid)
+        public static void ApiPutGatewayAGentFirmwareAgentStatus(AgentGatewayCredentials agentCumulocityCredentials, string firmwarestatus, string deviceid)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + deviceid);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + deviceid);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
 
                 string status = "{\"hr_FirmwareUpgrade_Status\":" + '"' + firmwarestatus + '"' + "}";
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", status, ParameterType.RequestBody);
@@ -1215,7 +1215,7 @@ namespace NorvaTra.ApiAgent
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + status);
-                    _log.Info("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
+                    _log.Info("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
                 {
@@ -1228,16 +1228,16 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayApplicationVersionUpdate(AgentGatewayCredentials AGentCummunolocityCredential, string DeviceID, string Version, string applicationName)
+        public static void ApiPutGatewayApplicationVersionUpdate(AgentGatewayCredentials agentCumulocityCredentials, string DeviceID, string Version, string applicationName)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + DeviceID);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + DeviceID);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
                 string axtra = JsonConvert.SerializeObject(new JsonEntities.AgentProvisioning.c8y_Firmware
                 {
                     name = applicationName,
@@ -1250,7 +1250,7 @@ namespace NorvaTra.ApiAgent
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + axtra);
-                    _log.Info("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
+                    _log.Info("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
                 {
@@ -1262,18 +1262,18 @@ namespace NorvaTra.ApiAgent
                 _log.Error(MethodBase.GetCurrentMethod().Name + ":  Error: " + ex.Message);
             }
         }
-        public static void ApiPutGatewayAGentUpdateHrAgent(AgentGatewayCredentials AGentCummunolocityCredential, string deviceid, string application)
+        public static void ApiPutGatewayAGentUpdateHrAgent(AgentGatewayCredentials agentCumulocityCredentials, string deviceid, string application)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + deviceid);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + deviceid);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
 
-                string status = "{\"hr_Agent\":" + '"' + AGentCummunolocityCredential.SerialNumber + '"' + ",";
+                string status = "{\"hr_Agent\":" + '"' + agentCumulocityCredentials.SerialNumber + '"' + ",";
                 status = status + "\"hr_Application\":" + '"' + application + '"' + "}";
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", status, ParameterType.RequestBody);
 
@@ -1281,7 +1281,7 @@ namespace NorvaTra.ApiAgent
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + status);
-                    _log.Info("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
+                    _log.Info("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
                 {
@@ -1294,24 +1294,24 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentUpdateHrAgent(AgentGatewayCredentials AGentCummunolocityCredential, string deviceid)
+        public static void ApiPutGatewayAGentUpdateHrAgent(AgentGatewayCredentials agentCumulocityCredentials, string deviceid)
         {
             try
             {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + deviceid);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + deviceid);
                 client.Timeout = -1;
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
-                client.Authenticator = new HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id, AGentCummunolocityCredential.password);
-                string status = "{\"hr_Agent\":" + '"' + AGentCummunolocityCredential.SerialNumber + '"' + "}";
+                client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
+                string status = "{\"hr_Agent\":" + '"' + agentCumulocityCredentials.SerialNumber + '"' + "}";
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", status, ParameterType.RequestBody);
 
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + status);
-                    _log.Info("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
+                    _log.Info("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
                 {

@@ -134,12 +134,12 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        public static async Task ApiGatewayAgentPutInventoryAsync(AgentProvisioning.Root deviceReg, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static async Task ApiGatewayAgentPutInventoryAsync(AgentProvisioning.Root deviceReg, AgentGatewayCredentials agentCumulocityCredentials)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + AGentCummunolocityCredential.DeviceID);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID);
             client.Timeout = -1;
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             var request = new RestRequest(Method.PUT);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
@@ -159,13 +159,13 @@ namespace NorvaTra.ApiAgent
 
             }
         }
-        public static async Task ApiPostGatewayAgentSetExternalIDAsync(BootStrapJson Provisioning, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static async Task ApiPostGatewayAgentSetExternalIDAsync(BootStrapJson Provisioning, AgentGatewayCredentials agentCumulocityCredentials)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "identity/globalIds/" + AGentCummunolocityCredential.DeviceID + "/externalIds");
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "identity/globalIds/" + agentCumulocityCredentials.DeviceID + "/externalIds");
             client.Timeout = -1;
             var request = new RestRequest(Method.POST);
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
 
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalId+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.externalId+json");
@@ -183,12 +183,12 @@ namespace NorvaTra.ApiAgent
 
             }
         }
-        public static async Task ApiPutGatewayAgentUpdateRestartOperationStatusAsync(string OperationNewStatus, string id, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static async Task ApiPutGatewayAgentUpdateRestartOperationStatusAsync(string OperationNewStatus, string id, AgentGatewayCredentials agentCumulocityCredentials)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations/" + id);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations/" + id);
             client.Timeout = -1;
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             var request = new RestRequest(Method.PUT);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
@@ -210,23 +210,23 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static async Task ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static async Task ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials agentCumulocityCredentials)
         {
             string jsonString = JsonConvert.SerializeObject(root, Formatting.None);
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + AGentCummunolocityCredential.DeviceID);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID);
             client.Timeout = -1;
             var request = new RestRequest(Method.PUT);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
             request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", jsonString, ParameterType.RequestBody);
           
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             IRestResponse response = await client.ExecuteAsync(request);
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 _log.Info(MethodBase.GetCurrentMethod().Name + " payload:" + jsonString);
-                _log.Info("Api Call Device ID:" + AGentCummunolocityCredential.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode);
+                _log.Info("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode);
 
             }
             else
@@ -235,13 +235,13 @@ namespace NorvaTra.ApiAgent
 
             }
         }
-        public static async Task<String> ApiPostGatewayAgentCreateDeviceAsync(String SerialNumber, String ModelName, String Version, String jsonString, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static async Task<String> ApiPostGatewayAgentCreateDeviceAsync(String SerialNumber, String ModelName, String Version, String jsonString, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try {
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/");
                 client.Timeout = -1;
-                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-                AGentCummunolocityCredential.password);
+                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+                agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.POST);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
@@ -275,14 +275,14 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        public static void ApiPostGatewayAgentAddChildDeviceToAGent(String ChildDeviceId, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPostGatewayAgentAddChildDeviceToAGent(String ChildDeviceId, AgentGatewayCredentials agentCumulocityCredentials)
         {
             
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + AGentCummunolocityCredential.DeviceID + "/childDevices");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID + "/childDevices");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-                AGentCummunolocityCredential.password);
+                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+                agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedobjectreference+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedobjectreference+json");
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedobjectreference+json", "{\n  \"managedObject\": {\"id\":\"" + ChildDeviceId + "\"}\n}", ParameterType.RequestBody);
@@ -303,13 +303,13 @@ namespace NorvaTra.ApiAgent
             
             
         }
-        public static String ApiPostGatewayAgentSetExternalIDChildDevice(String SerialNumber, String DeviceID, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static String ApiPostGatewayAgentSetExternalIDChildDevice(String SerialNumber, String DeviceID, AgentGatewayCredentials agentCumulocityCredentials)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "identity/globalIds/" + DeviceID + "/externalIds");
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "identity/globalIds/" + DeviceID + "/externalIds");
             client.Timeout = -1;
             var request = new RestRequest(Method.POST);
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
 
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.externalId+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.externalId+json");
@@ -329,13 +329,13 @@ namespace NorvaTra.ApiAgent
         }
        
         
-        public static void ApiPutSendHeartbeatPulse(AgentGatewayCredentials AGentCummunolocityCredential, String DeviceID)
+        public static void ApiPutSendHeartbeatPulse(AgentGatewayCredentials agentCumulocityCredentials, String DeviceID)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + DeviceID);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + DeviceID);
             client.Timeout = -1;
             var request = new RestRequest(Method.PUT);
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
 
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
             request.AddHeader("Accept", "");
@@ -355,13 +355,13 @@ namespace NorvaTra.ApiAgent
         }
 
 
-        public static void ApiPostGatewayAgentSystemAgentInformationReport(AgentGatewayCredentials AGentCummunolocityCredential,AgentInformationReport.Root agentreport)
+        public static void ApiPostGatewayAgentSystemAgentInformationReport(AgentGatewayCredentials agentCumulocityCredentials,AgentInformationReport.Root agentreport)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "measurement/measurements");
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "measurement/measurements");
             client.Timeout = -1;
             var request = new RestRequest(Method.POST);
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.measurement+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.measurement+json");
             string jsonString = JsonConvert.SerializeObject(agentreport, Formatting.None);
@@ -386,15 +386,15 @@ namespace NorvaTra.ApiAgent
 
       }
 
-        public static AgentRestartOperation ApiGetGatewayAgentCheckRestartOperation(AgentGatewayCredentials AGentCummunolocityCredential)
+        public static AgentRestartOperation ApiGetGatewayAgentCheckRestartOperation(AgentGatewayCredentials agentCumulocityCredentials)
         {
 
 
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?status=PENDING&deviceId=" + AGentCummunolocityCredential.DeviceID + "&fragmentType=c8y_Restart");
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?status=PENDING&deviceId=" + agentCumulocityCredentials.DeviceID + "&fragmentType=c8y_Restart");
             client.Timeout = -1;
 
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "");
 
@@ -415,12 +415,12 @@ namespace NorvaTra.ApiAgent
             }
 
         }
-        public static void ApiPutGatewayAgentUpdateRestartOperationStatus(String OperationNewStatus,String id, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPutGatewayAgentUpdateRestartOperationStatus(String OperationNewStatus,String id, AgentGatewayCredentials agentCumulocityCredentials)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations/" + id);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations/" + id);
             client.Timeout = -1;
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             var request = new RestRequest(Method.PUT);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
@@ -441,12 +441,12 @@ namespace NorvaTra.ApiAgent
 
             }
         }
-        public static void ApiPutGatewayAgentUpdateFirmwareOperationStatus(String OperationNewStatus, String id, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void ApiPutGatewayAgentUpdateFirmwareOperationStatus(String OperationNewStatus, String id, AgentGatewayCredentials agentCumulocityCredentials)
         {
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations/" + id);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations/" + id);
             client.Timeout = -1;
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             var request = new RestRequest(Method.PUT);
             request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.operation+json");
             request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
@@ -468,14 +468,14 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static AgentFirmwareOperation.Root ApiGetGatewayAgentCheckFirmwareOperation(AgentGatewayCredentials AGentCummunolocityCredential)
+        internal static AgentFirmwareOperation.Root ApiGetGatewayAgentCheckFirmwareOperation(AgentGatewayCredentials agentCumulocityCredentials)
         {
 
-            client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "devicecontrol/operations?status=PENDING&fragmentType=c8y_Firmware&pageSize=2000&withTotalPages=true&revert=true&currentPage=1&agentId=" + AGentCummunolocityCredential.DeviceID);
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "devicecontrol/operations?status=PENDING&fragmentType=c8y_Firmware&pageSize=2000&withTotalPages=true&revert=true&currentPage=1&agentId=" + agentCumulocityCredentials.DeviceID);
             client.Timeout = -1;
 
-            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-            AGentCummunolocityCredential.password);
+            client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+            agentCumulocityCredentials.password);
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "");
 
@@ -496,7 +496,7 @@ namespace NorvaTra.ApiAgent
             }
 
         }
-        internal static void ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials AGentCummunolocityCredential, string urlfile,string path)
+        internal static void ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials agentCumulocityCredentials, string urlfile,string path)
         {
             try
             {
@@ -504,8 +504,8 @@ namespace NorvaTra.ApiAgent
                 client.BaseUrl = new Uri(urlfile);
                 client.Timeout = -1;
 
-                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-                AGentCummunolocityCredential.password);
+                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+                agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "");
 
@@ -549,7 +549,7 @@ namespace NorvaTra.ApiAgent
         {
             try
             {
-                AgentGatewayCredentials AGentCummunolocityCredential = RegistryAgent.RegistryOperations.ReadAgentRegistryCredentials();
+                AgentGatewayCredentials agentCumulocityCredentials = RegistryAgent.RegistryOperations.ReadAgentRegistryCredentials();
                 BootStrapJson BootStrapDetails=PartnerConnectSA.ReadBootStrapFile();
                 var filePath = Path.Combine(BootStrapDetails.serviceMonitorOuboxPath, fileName);
 
@@ -559,11 +559,11 @@ namespace NorvaTra.ApiAgent
                     _log.Error(MethodBase.GetCurrentMethod().Name + "Unable to find DeviceID from Cache returning method");
                     return;
                 }
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url+ "inventory/binaries");
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url+ "inventory/binaries");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
-                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-                AGentCummunolocityCredential.password);
+                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+                agentCumulocityCredentials.password);
                 request.AddHeader("Content-Type", "multipart/form-data");
                 request.AddHeader("Accept", "*/*");
                 CVSMFileUpload fileInfo = new CVSMFileUpload();
@@ -603,7 +603,7 @@ namespace NorvaTra.ApiAgent
         {
             try
             {
-                AgentGatewayCredentials AGentCummunolocityCredential = RegistryAgent.RegistryOperations.ReadAgentRegistryCredentials();
+                AgentGatewayCredentials agentCumulocityCredentials = RegistryAgent.RegistryOperations.ReadAgentRegistryCredentials();
 
                 var deviceIdObject = string.Empty;
                 //read Device ID for Service Monitoring Device ID
@@ -618,10 +618,10 @@ namespace NorvaTra.ApiAgent
                     }
                 }
 
-                client.BaseUrl = new Uri(AGentCummunolocityCredential.tenant_url + "inventory/managedObjects/" + deviceIdObject);
+                client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + deviceIdObject);
                 client.Timeout = -1;
-                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(AGentCummunolocityCredential.tenant_id + "/" + AGentCummunolocityCredential.user_id,
-                AGentCummunolocityCredential.password);
+                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id,
+                agentCumulocityCredentials.password);
                 var request = new RestRequest(Method.PUT);
                 request.AddHeader("Content-Type", "application/json");
                 request.AddHeader("Accept", "application/json");

@@ -51,12 +51,12 @@ namespace NorvaTra.RegistryAgent
 
         }
 
-        public static void SaveAgentCredentialsToRegistry(BootStrapJson bootStrapCredentials, AgentGatewayCredentials AGentCummunolocityCredential)
+        public static void SaveAgentCredentialsToRegistry(BootStrapJson bootStrapCredentials, AgentGatewayCredentials agentCumulocityCredentials)
         {
 
             string encryptedPassword, encryptedUserID, encryptedSerial;
-            encryptedPassword = SecurityEncryption.EncryptValue(AGentCummunolocityCredential.password);
-            encryptedUserID = SecurityEncryption.EncryptValue(AGentCummunolocityCredential.user_id);
+            encryptedPassword = SecurityEncryption.EncryptValue(agentCumulocityCredentials.password);
+            encryptedUserID = SecurityEncryption.EncryptValue(agentCumulocityCredentials.user_id);
             encryptedSerial = SecurityEncryption.EncryptValue(bootStrapCredentials.SerialNumber);
             _log.Info("encrypting device credentials!");
 
@@ -70,9 +70,9 @@ namespace NorvaTra.RegistryAgent
                     key.SetValue("AgentUserID", encryptedUserID);
                     key.SetValue("AgentCred", encryptedPassword);
                     key.SetValue("DeviceSerialNumber", encryptedSerial);
-                    key.SetValue("TenantID", AGentCummunolocityCredential.tenant_id);
-                    key.SetValue("Tenant_Url", AGentCummunolocityCredential.tenant_url);
-                    key.SetValue("DeviceID", AGentCummunolocityCredential.DeviceID);
+                    key.SetValue("TenantID", agentCumulocityCredentials.tenant_id);
+                    key.SetValue("Tenant_Url", agentCumulocityCredentials.tenant_url);
+                    key.SetValue("DeviceID", agentCumulocityCredentials.DeviceID);
                     _log.Info("device credentials saved to registry!");
                     key.Close();
                 }
@@ -81,9 +81,9 @@ namespace NorvaTra.RegistryAgent
                     key.SetValue("AgentUserID", encryptedUserID);
                     key.SetValue("AgentCred", encryptedPassword);
                     key.SetValue("DeviceSerialNumber", encryptedSerial);
-                    key.SetValue("TenantID", AGentCummunolocityCredential.tenant_id);
-                    key.SetValue("Tenant_Url", AGentCummunolocityCredential.tenant_url);
-                    key.SetValue("DeviceID", AGentCummunolocityCredential.DeviceID);
+                    key.SetValue("TenantID", agentCumulocityCredentials.tenant_id);
+                    key.SetValue("Tenant_Url", agentCumulocityCredentials.tenant_url);
+                    key.SetValue("DeviceID", agentCumulocityCredentials.DeviceID);
                     key.Close();
                 }
             }
