@@ -77,8 +77,8 @@ namespace NorvaTra
                 }
                 RegistryOperations.CheckIfRestartOperationInitiated(AgentCredentials);
                 RegistryOperations.CheckIfSoftwareAgentUpgraded(AgentCredentials);
-                AgentApiCall.ApiPutGatewayAGentStartUPReadBootStrapProperties(AgentCredentials, bootStrap);
-                AgentApiCall.ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WMIAgentOperations.StartUpReport(), AgentCredentials);
+                AgentApiCall.ApiPutGatewayAgentStartUpReadBootStrapProperties(AgentCredentials, bootStrap);
+                AgentApiCall.ApiPutGatewayAgentStartUpAgentWMIQueryAsync(WMIAgentOperations.StartUpReport(), AgentCredentials);
                 RunProductRegistrySearch();
                 StartTasks();
                 _log.Info("PartnerConnect service started for agent " + AgentCredentials.DeviceID);
@@ -124,7 +124,7 @@ namespace NorvaTra
             bootStrap.userid = SecurityEncryption.EncryptValue(bootStrap.userid);
             bootStrap.password = SecurityEncryption.EncryptValue(bootStrap.password);
             RegistryOperations.SaveAgentBackendCredentialsToRegistry(bootStrap);
-            AgentFileOperations.deletebackendcrendentialFromBootstrap(bootStrap, BootstrapPath);
+            AgentFileOperations.DeleteBackendCredentialFromBootstrap(bootStrap, BootstrapPath);
             _log.Info("RegisterAgent: agent " + credentials.DeviceID + " registered");
             return true;
         }
@@ -317,12 +317,12 @@ namespace NorvaTra
             }
             string body = JsonConvert.SerializeObject(new { name, type = software[2], c8y_IsDevice = new { } });
             string deviceId = AgentApiCall.ApiPostGatewayAgentCreateDeviceAsync(name, software[3], "", body, AgentCredentials);
-            if (string.IsNullOrEmpty(deviceId) || AgentApiCall.ApiPostGatewayAgentAddChildDeviceToAGent(deviceId, AgentCredentials) != "success")
+            if (string.IsNullOrEmpty(deviceId) || AgentApiCall.ApiPostGatewayAgentAddChildDeviceToAgent(deviceId, AgentCredentials) != "success")
             {
                 return null;
             }
             AgentApiCall.ApiPostGatewayAgentSetExternalIDChildDevice(AgentCredentials.SerialNumber, deviceId, AgentCredentials, software[3]);
-            AgentApiCall.ApiPutGatewayAGentUpdateHrAgent(AgentCredentials, deviceId, software[0]);
+            AgentApiCall.ApiPutGatewayAgentUpdateHrAgent(AgentCredentials, deviceId, software[0]);
             AddToDeviceCache(name, deviceId);
             return deviceId;
         }
@@ -398,7 +398,7 @@ namespace NorvaTra
             {
                 string body = JsonConvert.SerializeObject(new { name = serial, type = model, hr_SerialNumber = serial, c8y_IsDevice = new { } });
                 deviceId = AgentApiCall.ApiPostGatewayAgentCreateDeviceAsync(serial, model, "", body, AgentCredentials);
-                if (string.IsNullOrEmpty(deviceId) || AgentApiCall.ApiPostGatewayAgentAddChildDeviceToAGent(deviceId, AgentCredentials) != "success")
+                if (string.IsNullOrEmpty(deviceId) || AgentApiCall.ApiPostGatewayAgentAddChildDeviceToAgent(deviceId, AgentCredentials) != "success")
                 {
                     return;
                 }
@@ -417,7 +417,7 @@ namespace NorvaTra
                             return;
                         }
                     }
-                    if (AgentApiCall.ApiPostGatewayAgentAddChildDeviceToAGent(deviceId, AgentCredentials) != "success")
+                    if (AgentApiCall.ApiPostGatewayAgentAddChildDeviceToAgent(deviceId, AgentCredentials) != "success")
                     {
                         return;
                     }

@@ -217,7 +217,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials agentCumulocityCredentials)
+        public static void ApiPutGatewayAgentStartUpAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials agentCumulocityCredentials)
         {
             try
             {
@@ -278,7 +278,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentStartUPReadBootStrapProperties(AgentGatewayCredentials agentCumulocityCredentials, BootStrapJson bootStrapCredentials)
+        public static void ApiPutGatewayAgentStartUpReadBootStrapProperties(AgentGatewayCredentials agentCumulocityCredentials, BootStrapJson bootStrapCredentials)
         {
             try
             {
@@ -357,7 +357,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static string ApiPostGatewayAgentAddChildDeviceToAGent(string ChildDeviceId, AgentGatewayCredentials agentCumulocityCredentials)
+        public static string ApiPostGatewayAgentAddChildDeviceToAgent(string ChildDeviceId, AgentGatewayCredentials agentCumulocityCredentials)
         {
             string response_status = "success";
             try
@@ -373,7 +373,7 @@ namespace NorvaTra.ApiAgent
                 _log.Info(request.Body.ToString());
                 if (response.StatusCode == HttpStatusCode.Created)
                 {
-                    _log.Info("API_Result ApiPostGatewayAgentAddChildDeviceToAGent==> Response Code:" + response.StatusCode.ToString());
+                    _log.Info("API_Result ApiPostGatewayAgentAddChildDeviceToAgent==> Response Code:" + response.StatusCode.ToString());
                     _log.Debug(response.Content);
 
                 }
@@ -827,7 +827,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static string ApiPostGatewayAgentCredentialUpdateFileUoload(AgentGatewayCredentials agentCumulocityCredentials, string filename, string Object, string filesize)
+        internal static string ApiPostGatewayAgentCredentialUpdateFileUpload(AgentGatewayCredentials agentCumulocityCredentials, string filename, string Object, string filesize)
         {
             try
             {
@@ -1197,7 +1197,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentFirmwareAgentStatus(AgentGatewayCredentials agentCumulocityCredentials, string firmwarestatus, string deviceid)
+        public static void ApiPutGatewayAgentFirmwareAgentStatus(AgentGatewayCredentials agentCumulocityCredentials, string firmwarestatus, string deviceid)
         {
             try
             {
@@ -1262,7 +1262,7 @@ namespace NorvaTra.ApiAgent
                 _log.Error(MethodBase.GetCurrentMethod().Name + ":  Error: " + ex.Message);
             }
         }
-        public static void ApiPutGatewayAGentUpdateHrAgent(AgentGatewayCredentials agentCumulocityCredentials, string deviceid, string application)
+        public static void ApiPutGatewayAgentUpdateHrAgent(AgentGatewayCredentials agentCumulocityCredentials, string deviceid, string application)
         {
             try
             {
@@ -1294,7 +1294,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static void ApiPutGatewayAGentUpdateHrAgent(AgentGatewayCredentials agentCumulocityCredentials, string deviceid)
+        public static void ApiPutGatewayAgentUpdateHrAgent(AgentGatewayCredentials agentCumulocityCredentials, string deviceid)
         {
             try
             {

@@ -210,7 +210,7 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        public static async Task ApiPutGatewayAGentStartUPAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials agentCumulocityCredentials)
+        public static async Task ApiPutGatewayAgentStartUpAgentWMIQueryAsync(WmiAgent.AgentStartUpReport.Root root, AgentGatewayCredentials agentCumulocityCredentials)
         {
             string jsonString = JsonConvert.SerializeObject(root, Formatting.None);
             client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID);
@@ -275,7 +275,7 @@ namespace NorvaTra.ApiAgent
 
         }
 
-        public static void ApiPostGatewayAgentAddChildDeviceToAGent(String ChildDeviceId, AgentGatewayCredentials agentCumulocityCredentials)
+        public static void ApiPostGatewayAgentAddChildDeviceToAgent(String ChildDeviceId, AgentGatewayCredentials agentCumulocityCredentials)
         {
             
                 client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + agentCumulocityCredentials.DeviceID + "/childDevices");

@@ -22,7 +22,7 @@ namespace NorvaTra.BusinessLayer
             try
             {
                 string jsonSerialize = JsonConvert.SerializeObject(new { name = Path.GetFileName(filePath), type = "application/octet-stream" });
-                string location = AgentApiCall.ApiPostGatewayAgentCredentialUpdateFileUoload(credentials, filePath, jsonSerialize, new FileInfo(filePath).Length.ToString());
+                string location = AgentApiCall.ApiPostGatewayAgentCredentialUpdateFileUpload(credentials, filePath, jsonSerialize, new FileInfo(filePath).Length.ToString());
                 return location == "" ? null : new List<Parameter> { new Parameter("Location", location, ParameterType.HttpHeader) };
             }
             catch (Exception ex)

@@ -373,7 +373,7 @@ namespace NorvaTra.FileAgent
         /// </summary>
         /// <param name="bootStrapCredentials"></param>
         /// <param name="fullPath"></param>
-        internal static void deletebackendcrendentialFromBootstrap(BootStrapJson bootStrapCredentials, string fullPath)
+        internal static void DeleteBackendCredentialFromBootstrap(BootStrapJson bootStrapCredentials, string fullPath)
         {
             try
             {

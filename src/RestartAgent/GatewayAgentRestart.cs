@@ -11,9 +11,9 @@ namespace NorvaTra.RestartAgent
 
         public void Runrestart(string serviceName)
         {
-            _log.Info("OnTimedEventgentCheckRestartOperation stopping agent....");
+            _log.Info("OnTimedEventCheckRestartOperation stopping agent....");
             StopService(serviceName, 5000);
-            _log.Info("OnTimedEventgentCheckRestartOperation starting agent....");
+            _log.Info("OnTimedEventCheckRestartOperation starting agent....");
             StartService(serviceName, 5000);
 
         }

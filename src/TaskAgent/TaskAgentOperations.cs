@@ -346,7 +346,7 @@ namespace NorvaTra.TaskAgent
                 {
                     try
                     {
-                        OnTimedEventgentCheckRestartOperation(sender, args);
+                        OnTimedEventCheckRestartOperation(sender, args);
                     }
                     finally
                     {
@@ -375,7 +375,7 @@ namespace NorvaTra.TaskAgent
                 {
                     try
                     {
-                        OnTimedEventgentStartAgentSoftwareUpgradeOperation(sender, args);
+                        OnTimedEventStartAgentSoftwareUpgradeOperation(sender, args);
                     }
                     finally
                     {
@@ -389,7 +389,7 @@ namespace NorvaTra.TaskAgent
                 _log.Error("OnTimedEventScheduledFirmwareCancelation Error:" + e.Message);
             }
         }
-        private static void OnTimedEventgentStartAgentSoftwareUpgradeOperation(object sender, ElapsedEventArgs e)
+        private static void OnTimedEventStartAgentSoftwareUpgradeOperation(object sender, ElapsedEventArgs e)
         {
             try
             {
@@ -424,12 +424,12 @@ namespace NorvaTra.TaskAgent
                 }
                 else
                 {
-                    _log.Error("OnTimedEventgentStartAgentSoftwareUpgradeOperation ApiGetGatewayAgentSoftwareUpgradeOperation: returned null");
+                    _log.Error("OnTimedEventStartAgentSoftwareUpgradeOperation ApiGetGatewayAgentSoftwareUpgradeOperation: returned null");
                 }
             }
             catch (Exception err)
             {
-                _log.Error("OnTimedEventgentStartAgentSoftwareUpgradeOperation Error:" + err.Message);
+                _log.Error("OnTimedEventStartAgentSoftwareUpgradeOperation Error:" + err.Message);
             }
         }
         private static void ProcessSoftwareUpgrade(AgentFirmwareOperation.Operation item)
@@ -524,7 +524,7 @@ namespace NorvaTra.TaskAgent
                 StreamReader sr = new StreamReader(filePath[0]);
                 String line = sr.ReadToEnd();
                 sr.Close();
-                var manifestData = JsonConvert.DeserializeObject<AgentManisfestDataServiceTM>(line);
+                var manifestData = JsonConvert.DeserializeObject<AgentManifestDataServiceTM>(line);
                 if (manifestData.type.ToUpper() == "MSI")
                 {
                     return UpgradeAgent.UpgradeAgent.RunMSICommandInstaller(InsideFolder(firmwareDirectory, Path.Combine(firmwareDirectory, manifestData.filename)));
@@ -579,7 +579,7 @@ namespace NorvaTra.TaskAgent
                 {
                     try
                     {
-                        OnTimedEventgentCheckAutoFirmwareDownloadOperation(sender, args);
+                        OnTimedEventCheckAutoFirmwareDownloadOperation(sender, args);
                     }
                     finally
                     {
@@ -594,7 +594,7 @@ namespace NorvaTra.TaskAgent
             }
 
         }
-        private static void OnTimedEventgentCheckAutoFirmwareDownloadOperation(object sender, ElapsedEventArgs e)
+        private static void OnTimedEventCheckAutoFirmwareDownloadOperation(object sender, ElapsedEventArgs e)
         {
             try
             {
@@ -626,7 +626,7 @@ namespace NorvaTra.TaskAgent
             }
             catch (Exception ex)
             {
-                _log.Error("OnTimedEventgentCheckAutoFirmwareDownloadOperation Error:" + ex.Message);
+                _log.Error("OnTimedEventCheckAutoFirmwareDownloadOperation Error:" + ex.Message);
             }
           
         }
@@ -650,7 +650,7 @@ namespace NorvaTra.TaskAgent
                         Directory.Delete(firmwareDirectory, true);
                         return;
                     }
-                    CreateFirmwwareOperationForServiceTool(ManageObject, deviceid);
+                    CreateFirmwareOperationForServiceTool(ManageObject, deviceid);
 
                     _log.Info("Firmware download Task for service tool completed");
                 }
@@ -674,7 +674,7 @@ namespace NorvaTra.TaskAgent
             }
 
         }
-        private static void CreateFirmwwareOperationForServiceTool(ManagedObject3 ManagedObject, string deviceid)
+        private static void CreateFirmwareOperationForServiceTool(ManagedObject3 ManagedObject, string deviceid)
         {
             try
             {
@@ -695,13 +695,13 @@ namespace NorvaTra.TaskAgent
             }
             catch (Exception e)
             {
-                _log.Error("CreateFirmwwareOperationForServiceTool Error:" + e.Message);
+                _log.Error("CreateFirmwareOperationForServiceTool Error:" + e.Message);
             }
 
         }
         #endregion
         #region RestartTask
-        private static void OnTimedEventgentCheckRestartOperation(object sender, ElapsedEventArgs e)
+        private static void OnTimedEventCheckRestartOperation(object sender, ElapsedEventArgs e)
         {
             //Check for restart request for agent and service monitor using Cumulocity operation api
             try
@@ -726,7 +726,7 @@ namespace NorvaTra.TaskAgent
             }
             catch (Exception ex)
             {
-                _log.Error("OnTimedEventgentCheckRestartOperation Error:" + ex.Message);
+                _log.Error("OnTimedEventCheckRestartOperation Error:" + ex.Message);
             }
            
         }
@@ -746,7 +746,7 @@ namespace NorvaTra.TaskAgent
                 {
                     try
                     {
-                        OntimeEventCardioFileDownload(sender, args);
+                        OnTimedEventCardioFileDownload(sender, args);
                     }
                     finally
                     {
@@ -773,7 +773,7 @@ namespace NorvaTra.TaskAgent
                 {
                     try
                     {
-                        OntimedEventLanderaVitalfileDownload(sender, args);
+                        OnTimedEventLanderaVitalFileDownload(sender, args);
                     }
                     finally
                     {
@@ -787,7 +787,7 @@ namespace NorvaTra.TaskAgent
                 _log.Error("StartLandeRaVitalRegFileCheck Error:" + e.Message);
             }
         }
-        private static void OntimeEventCardioFileDownload(object sender, ElapsedEventArgs e)
+        private static void OnTimedEventCardioFileDownload(object sender, ElapsedEventArgs e)
         {
             try
             {
@@ -834,7 +834,7 @@ namespace NorvaTra.TaskAgent
                     }
                     else
                     {
-                        _log.Error("OntimeEventCardioFileDownload ApiGetGatewayAgentCheckMiroRioOperation: returned null");
+                        _log.Error("OnTimedEventCardioFileDownload ApiGetGatewayAgentCheckMiroRioOperation: returned null");
                     }
 
                 }
@@ -842,7 +842,7 @@ namespace NorvaTra.TaskAgent
             }
             catch (Exception ex)
             {
-                _log.Error("OntimeEventCardioFileDownload Error:" + ex.Message);
+                _log.Error("OnTimedEventCardioFileDownload Error:" + ex.Message);
             }
 
         }
@@ -869,7 +869,7 @@ namespace NorvaTra.TaskAgent
             }
 
         }
-        private static void OntimedEventLanderaVitalfileDownload(object sender, ElapsedEventArgs e)
+        private static void OnTimedEventLanderaVitalFileDownload(object sender, ElapsedEventArgs e)
         {
             try
             {
@@ -915,13 +915,13 @@ namespace NorvaTra.TaskAgent
                     }
                     else
                     {
-                        _log.Error("OntimedEventLanderaVitalfileDownload ApiGetGatewayAgentCheckMiroRioOperation: returned null");
+                        _log.Error("OnTimedEventLanderaVitalFileDownload ApiGetGatewayAgentCheckMiroRioOperation: returned null");
                     }
                 }
             }
             catch (Exception ex)
             {
-                _log.Error("OntimedEventLanderaVitalfileDownload Error:" + ex.Message);
+                _log.Error("OnTimedEventLanderaVitalFileDownload Error:" + ex.Message);
             }
 
         }
@@ -1232,7 +1232,7 @@ namespace NorvaTra.TaskAgent
                         agentRegkeyManifest.hr_organization = startupPath.Customer;
 
                         string jsonSerialize = JsonConvert.SerializeObject(agentRegkeyManifest);
-                        var url = AgentApiCall.ApiPostGatewayAgentCredentialUpdateFileUoload(AgentGatewayCredentials, filePath, jsonSerialize, length.ToString());
+                        var url = AgentApiCall.ApiPostGatewayAgentCredentialUpdateFileUpload(AgentGatewayCredentials, filePath, jsonSerialize, length.ToString());
                         File.Delete(filePath);
                         //add managed object with url
                         AgentManagedObjectDownload agentManagedregkeyManifest = new AgentManagedObjectDownload();
@@ -1413,7 +1413,7 @@ namespace NorvaTra.TaskAgent
             try
             {
                 //device Available only when doing firmware update
-                AgentApiCall.ApiPutGatewayAGentFirmwareAgentStatus(AgentGatewayCredentials, "Available", item.deviceId);
+                AgentApiCall.ApiPutGatewayAgentFirmwareAgentStatus(AgentGatewayCredentials, "Available", item.deviceId);
             }
             catch (Exception e)
             {

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace NorvaTra.JsonEntities
 {
-    internal class AgentManisfestDataServiceTM
+    internal class AgentManifestDataServiceTM
     {
         /// <summary>
         /// The JSON key contains a hyphen, which is not a legal C# identifier, so it is mapped
