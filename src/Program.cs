@@ -14,7 +14,7 @@ namespace NorvaTra
         public static readonly object lockTimeCountObj = new object();
 
         private static int _inputFileCount, _processedFileCount;
-        private static double _totalTimeSeconds;
+        private static double _totalTimeMilliseconds;
         public static int InputFileCount
         {
             get
@@ -64,14 +64,14 @@ namespace NorvaTra
         /// written total. Adding a duration still needs lockTimeCountObj held across the read and
         /// the write.
         /// </summary>
-        public static double TotalTimeSeconds
+        public static double TotalTimeMilliseconds
         {
             get
             {
                 double TimeCountValue = 0;
                 lock (lockTimeCountObj)
                 {
-                    TimeCountValue = _totalTimeSeconds;
+                    TimeCountValue = _totalTimeMilliseconds;
                 }
                 return TimeCountValue;
             }
@@ -79,7 +79,7 @@ namespace NorvaTra
             {
                 lock (lockTimeCountObj)
                 {
-                    _totalTimeSeconds = value;
+                    _totalTimeMilliseconds = value;
                 }
             }
         }

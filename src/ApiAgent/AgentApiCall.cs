@@ -196,8 +196,8 @@ namespace NorvaTra.ApiAgent
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
                 OperationStatus OperationStatus = new OperationStatus();
                 OperationStatus.status = OperationNewStatus;
-                string axtra = JsonConvert.SerializeObject(OperationStatus);
-                request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", axtra, ParameterType.RequestBody);
+                string body = JsonConvert.SerializeObject(OperationStatus);
+                request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", body, ParameterType.RequestBody);
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -294,20 +294,20 @@ namespace NorvaTra.ApiAgent
                 c8yAddress.city = bootStrapCredentials.City;
                 c8yAddress.country = bootStrapCredentials.Country;
 
-                string axtra = JsonConvert.SerializeObject(new AgentBootStrapStartup
+                string body = JsonConvert.SerializeObject(new AgentBootStrapStartup
                 {
                     hr_Enterprise = bootStrapCredentials.enterprise,
                     hr_Customer = bootStrapCredentials.Customer,
                     hr_LocationName = bootStrapCredentials.facility,
                     c8y_Address = c8yAddress
                 });
-                request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", axtra, ParameterType.RequestBody);
+                request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", body, ParameterType.RequestBody);
 
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     _log.Info(MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
-                    _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + axtra);
+                    _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + body);
                     _log.Debug("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else
@@ -559,8 +559,8 @@ namespace NorvaTra.ApiAgent
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
                 OperationStatus OperationStatus = new OperationStatus();
                 OperationStatus.status = OperationNewStatus;
-                string axtra = JsonConvert.SerializeObject(OperationStatus);
-                request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", axtra, ParameterType.RequestBody);
+                string body = JsonConvert.SerializeObject(OperationStatus);
+                request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", body, ParameterType.RequestBody);
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -592,8 +592,8 @@ namespace NorvaTra.ApiAgent
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.operation+json");
                 OperationStatus OperationStatus = new OperationStatus();
                 OperationStatus.status = OperationNewStatus;
-                string axtra = JsonConvert.SerializeObject(OperationStatus);
-                request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", axtra, ParameterType.RequestBody);
+                string body = JsonConvert.SerializeObject(OperationStatus);
+                request.AddParameter("application/vnd.com.nsn.cumulocity.operation+json", body, ParameterType.RequestBody);
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -754,9 +754,9 @@ namespace NorvaTra.ApiAgent
             }
         }
 
-        internal static AgentChildDevice ApiGetGatewayAgentGetDeviceManagedObjectifexternalidexists(AgentGatewayCredentials agentCumulocityCredentials, string SerialNumber)
+        internal static AgentChildDevice ApiGetGatewayAgentGetDeviceManagedObjectifexternalidexists(AgentGatewayCredentials agentCumulocityCredentials, string deviceId)
         {
-            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + SerialNumber + "?withParents=true");
+            client.BaseUrl = new Uri(agentCumulocityCredentials.tenant_url + "inventory/managedObjects/" + deviceId + "?withParents=true");
             client.Timeout = -1;
             client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
             var request = new RestRequest(Method.GET);
@@ -1238,18 +1238,18 @@ namespace NorvaTra.ApiAgent
                 request.AddHeader("Content-Type", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 request.AddHeader("Accept", "application/vnd.com.nsn.cumulocity.managedObject+json");
                 client.Authenticator = new HttpBasicAuthenticator(agentCumulocityCredentials.tenant_id + "/" + agentCumulocityCredentials.user_id, agentCumulocityCredentials.password);
-                string axtra = JsonConvert.SerializeObject(new JsonEntities.AgentProvisioning.c8y_Firmware
+                string firmware = JsonConvert.SerializeObject(new JsonEntities.AgentProvisioning.c8y_Firmware
                 {
                     name = applicationName,
                     version = Version
                 });
-                string status = "{\"c8y_Firmware\":" + axtra + "}";
+                string status = "{\"c8y_Firmware\":" + firmware + "}";
                 request.AddParameter("application/vnd.com.nsn.cumulocity.managedObject+json", status, ParameterType.RequestBody);
 
                 IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + axtra);
+                    _log.Debug(MethodBase.GetCurrentMethod().Name + " payload:" + firmware);
                     _log.Info("Api Call Device ID:" + agentCumulocityCredentials.DeviceID + " " + MethodBase.GetCurrentMethod().Name + " Response Code:" + response.StatusCode.ToString());
                 }
                 else

@@ -51,10 +51,10 @@ namespace NorvaTra.BusinessLayer
 
                 string acceptTemplateString = AppConfigReader.Settings["CumulocityAPIAcceptHeaderManagedObjectValue"];
                 string contentTypeTemplateString = AppConfigReader.Settings["CumulocityAPIContentTypeHeaderManagedObjectValue"];
-                string managedObjjectRegExKeyVal = AppConfigReader.Settings["MANAGEDOBJECT_KEY"];
+                string jsonKey = AppConfigReader.Settings["MANAGEDOBJECT_KEY"];
                 // Only the first match is sent as the device's managed object. Any further matches
                 // for this key are ignored.
-                List<string> lstContentManagedObj = JSONDataExtractor.GetJsonValueStringList(jsonContent, managedObjjectRegExKeyVal, false);
+                List<string> lstContentManagedObj = JSONDataExtractor.GetJsonValueStringList(jsonContent, jsonKey, false);
 
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(acceptTemplateString));
 
@@ -72,10 +72,10 @@ namespace NorvaTra.BusinessLayer
                 uriTemplateString = AppConfigReader.Settings["CumulocityAPIMeasurementsUri"];
                 acceptTemplateString = AppConfigReader.Settings["CumulocityAPIAcceptHeaderMeasurementValue"];
                 contentTypeTemplateString = AppConfigReader.Settings["CumulocityAPIContentTypeHeaderMeasurementValue"];
-                managedObjjectRegExKeyVal = AppConfigReader.Settings["MEASUREMENTS_KEY"];
+                jsonKey = AppConfigReader.Settings["MEASUREMENTS_KEY"];
                 // The final argument is false here and true for events. The shown calls only
                 // suggest that it controls how many matches the extractor returns.
-                lstContentManagedObj = JSONDataExtractor.GetJsonValueStringList(jsonContent, managedObjjectRegExKeyVal, false);
+                lstContentManagedObj = JSONDataExtractor.GetJsonValueStringList(jsonContent, jsonKey, false);
                 // The Accept list must be cleared before each step, or the previous entity's media
                 // type would be sent along with the new one.
                 httpClient.DefaultRequestHeaders.Accept.Clear();
@@ -94,8 +94,8 @@ namespace NorvaTra.BusinessLayer
                 acceptTemplateString = AppConfigReader.Settings["CumulocityAPIAcceptHeaderEventValue"];
                 contentTypeTemplateString = AppConfigReader.Settings["CumulocityAPIContentTypeHeaderEventValue"];
                 uriTemplateString = AppConfigReader.Settings["CumulocityAPIEventsUri"];
-                managedObjjectRegExKeyVal = AppConfigReader.Settings["EVENT_KEY"];
-                lstContentManagedObj = JSONDataExtractor.GetJsonValueStringList(jsonContent, managedObjjectRegExKeyVal, true);
+                jsonKey = AppConfigReader.Settings["EVENT_KEY"];
+                lstContentManagedObj = JSONDataExtractor.GetJsonValueStringList(jsonContent, jsonKey, true);
                 httpClient.DefaultRequestHeaders.Accept.Clear();
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(acceptTemplateString));
                 if (lstContentManagedObj.Count >= 1)
@@ -114,9 +114,7 @@ namespace NorvaTra.BusinessLayer
                 stopwatch.Stop();
                 _log.Info(String.Format("Sent ALL Entities to Cumulocity API: {0} milliSeconds", stopwatch.ElapsedMilliseconds));
                 _log.Info(String.Format("SendData {0} of serial {1}: every request accepted: {2}", filePath, serialNumber, sent));
-                // Elapsed milliseconds are added to a field named TotalTimeSeconds. Readers of
-                // that total must treat it as milliseconds.
-                Program.TotalTimeSeconds += stopwatch.ElapsedMilliseconds;
+                Program.TotalTimeMilliseconds += stopwatch.ElapsedMilliseconds;
             }
             return sent;
         }

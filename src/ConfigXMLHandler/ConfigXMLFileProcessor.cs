@@ -107,18 +107,18 @@ namespace NorvaTra.ConfigXMLHandler
         /// stylesheet in the folder starts with that prefix. Matching ignores case, and the first
         /// matching file is taken when several exist.
         /// </summary>
-        private static string GetXSLTFile(string fileFullPath)
+        private static string GetXSLTFile(string fileName)
         {
             var xsltFileFolder = AppConfigReader.Settings["XSLT_FOLDER_DIR"];
             var xsltDirectoryInfo = new DirectoryInfo(xsltFileFolder);
-            if (fileFullPath.ToUpper().StartsWith("BRAUN 6000"))
+            if (fileName.ToUpper().StartsWith("BRAUN 6000"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("BRAUN 6000"));
                 if (file != null)
                     xsltFileFolder = file.FullName;
             }
-            else if (fileFullPath.ToUpper().StartsWith("CP150_FMD"))
+            else if (fileName.ToUpper().StartsWith("CP150_FMD"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("CP150_FMD"));
@@ -126,28 +126,28 @@ namespace NorvaTra.ConfigXMLHandler
                     xsltFileFolder = file.FullName;
 
             }
-            else if (fileFullPath.ToUpper().StartsWith("CONNEX SPOT MONITOR"))
+            else if (fileName.ToUpper().StartsWith("CONNEX SPOT MONITOR"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("CONNEX SPOT MONITOR"));
                 if (file != null)
                     xsltFileFolder = file.FullName;
             }
-            else if (fileFullPath.ToUpper().StartsWith("PMP"))
+            else if (fileName.ToUpper().StartsWith("PMP"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("PMP"));
                 if (file != null)
                     xsltFileFolder = file.FullName;
             }
-            else if (fileFullPath.ToUpper().StartsWith("PROBP 3400"))
+            else if (fileName.ToUpper().StartsWith("PROBP 3400"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("PROBP 3400"));
                 if (file != null)
                     xsltFileFolder = file.FullName;
             }
-            else if (fileFullPath.ToUpper().StartsWith("RV700"))
+            else if (fileName.ToUpper().StartsWith("RV700"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("RV700"));
@@ -155,7 +155,7 @@ namespace NorvaTra.ConfigXMLHandler
                     xsltFileFolder = file.FullName;
 
             }
-            else if (fileFullPath.ToUpper().StartsWith("SPOT 4400"))
+            else if (fileName.ToUpper().StartsWith("SPOT 4400"))
             {
                 var file = xsltDirectoryInfo.GetFiles("*.xsl*")
                     .FirstOrDefault(file => file.Name.ToUpper().StartsWith("SPOT 4400"));

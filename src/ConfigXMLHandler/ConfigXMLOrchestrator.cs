@@ -68,7 +68,7 @@ namespace NorvaTra.ConfigXMLHandler
 
         private static async Task ProcessJob(BlockingCollection<String> blockingQueue)
         {
-            List<Task> dictionaryBuilderTasks = new List<Task>();
+            List<Task> fileProcessingTasks = new List<Task>();
             // IsCompleted turns true only once adding is complete and every item has been taken;
             // the sleep covers only an empty, still-open queue.
             while (!blockingQueue.IsCompleted)
@@ -88,10 +88,10 @@ namespace NorvaTra.ConfigXMLHandler
                         _log.Debug("ProcessJob ConfigFile:" + configFile + " - Processing Completed!");
                     });
 
-                    dictionaryBuilderTasks.Add(fileProcessingTask);
+                    fileProcessingTasks.Add(fileProcessingTask);
                 }
             }
-            await Task.WhenAll(dictionaryBuilderTasks.ToArray());
+            await Task.WhenAll(fileProcessingTasks.ToArray());
         }
 
         private static void FetchJob(BlockingCollection<string> blockingQueue)

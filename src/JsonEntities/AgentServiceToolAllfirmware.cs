@@ -8,7 +8,7 @@ namespace NorvaTra.JsonEntities
     public class AgentServiceToolAllfirmware
     {
         public string self { get; set; }
-        public List<ManagedObject3> managedObjects { get; set; }
+        public List<FirmwareManagedObject> managedObjects { get; set; }
         public Statistics statistics { get; set; }
     }
 

@@ -139,8 +139,8 @@ namespace NorvaTra.RegistryAgent
                 if (instate == 1)
                 {
 
-                    object opereationid = key.GetValue(RegistryKeyAgentOperationID);
-                    AgentApiCall.ApiPutGatewayAgentUpdateRestartOperationStatusAsync(AgentUtil.RestartOperations.SUCCESSFUL.ToString(), opereationid.ToString(), agentCredentials);
+                    object operationId = key.GetValue(RegistryKeyAgentOperationID);
+                    AgentApiCall.ApiPutGatewayAgentUpdateRestartOperationStatusAsync(AgentUtil.RestartOperations.SUCCESSFUL.ToString(), operationId.ToString(), agentCredentials);
                     key.SetValue(RegistryKeyAgentRestart, "0");
                     key.SetValue(RegistryKeyAgentOperationID, "0");
                 }
@@ -159,8 +159,8 @@ namespace NorvaTra.RegistryAgent
                 if (instate == 1)
                 {
 
-                    object opereationid = key.GetValue(RegistryKeyAgentUpgradedOperationID);
-                    AgentApiCall.ApiPutGatewayAgentUpdateRestartOperationStatusAsync(AgentUtil.RestartOperations.SUCCESSFUL.ToString(), opereationid.ToString(), agentCredentials);
+                    object operationId = key.GetValue(RegistryKeyAgentUpgradedOperationID);
+                    AgentApiCall.ApiPutGatewayAgentUpdateRestartOperationStatusAsync(AgentUtil.RestartOperations.SUCCESSFUL.ToString(), operationId.ToString(), agentCredentials);
                     key.SetValue(RegistryKeyAgentUpgraded, "0");
                     key.SetValue(RegistryKeyAgentUpgradedOperationID, "0");
                 }

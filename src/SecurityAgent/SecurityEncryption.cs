@@ -20,10 +20,10 @@ namespace NorvaTra.SecurityAgent
 
 
         }
-        public static string DecryptValue(string clearText)
+        public static string DecryptValue(string encryptedText)
         {
             var key = GetKey();
-            return DecryptAes(clearText, key, _iv);
+            return DecryptAes(encryptedText, key, _iv);
 
 
         }

@@ -48,7 +48,7 @@ namespace NorvaTra.TaskAgent
         private static readonly string RegistryStoreLocation = System.Configuration.ConfigurationManager.AppSettings.Get("RegistryStoreLocation");
         private static readonly string FirmwareRootPath =AgentUtil.FirmwareRootPath();
         private static AgentGatewayCredentials AgentGatewayCredentials = RegistryOperations.ReadAgentRegistryCredentials();
-        private static readonly string AplicationPath = AgentUtil.ApplicationPath();
+        private static readonly string ApplicationPath = AgentUtil.ApplicationPath();
 
 
         private static readonly string Release_Notes_Path= System.Configuration.ConfigurationManager.AppSettings.Get("Release_Notes_Path");
@@ -179,13 +179,13 @@ namespace NorvaTra.TaskAgent
         {
             try
             {
-                var jsonResuls = AgentApiCall.ApiGetDeviceFirmwareCancelation(AgentGatewayCredentials);
+                var jsonResults = AgentApiCall.ApiGetDeviceFirmwareCancelation(AgentGatewayCredentials);
 
-                if (jsonResuls != null )
+                if (jsonResults != null )
                 {
-                    if (jsonResuls.operations.Count > 0)
+                    if (jsonResults.operations.Count > 0)
                     {
-                        foreach (var item in jsonResuls.operations)
+                        foreach (var item in jsonResults.operations)
                         {
                             if (!string.IsNullOrEmpty(PartnerConnectSA.DeviceIdExists(item.deviceId)))
                             {
@@ -394,13 +394,13 @@ namespace NorvaTra.TaskAgent
             try
             {
                 _log.Info("API Check for Firmware Upgrade Agent and Service Monitor... ");
-                var jsonResuls = AgentApiCall.ApiGetGatewayAgentSoftwareUpgradeOperation(AgentGatewayCredentials);
+                var jsonResults = AgentApiCall.ApiGetGatewayAgentSoftwareUpgradeOperation(AgentGatewayCredentials);
 
-                if (jsonResuls != null)
+                if (jsonResults != null)
                 {
-                    if (jsonResuls.operations.Count > 0)
+                    if (jsonResults.operations.Count > 0)
                     {
-                        foreach (var item in jsonResuls.operations)
+                        foreach (var item in jsonResults.operations)
                         {
 
                             //Run only if device existing on PartnerConnect_IPconfig
@@ -631,12 +631,12 @@ namespace NorvaTra.TaskAgent
           
         }
 
-        private static void DownloadFirmware(ManagedObject3 ManageObject, string deviceid)
+        private static void DownloadFirmware(FirmwareManagedObject firmware, string deviceid)
         {
             try
             {
                 string firmwareDirectory = "";
-                    firmwareDirectory = InsideFolder(FirmwareRootPath, Path.Combine(FirmwareRootPath, ManageObject.name, ManageObject.version));
+                    firmwareDirectory = InsideFolder(FirmwareRootPath, Path.Combine(FirmwareRootPath, firmware.name, firmware.version));
                 if (Directory.Exists(firmwareDirectory))
                 {
                     _log.Info("Firmware directory exist for: " + firmwareDirectory);
@@ -644,13 +644,13 @@ namespace NorvaTra.TaskAgent
                 else
                 {
                     CreateFolder(firmwareDirectory);
-                    if (string.IsNullOrEmpty(AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials,ManageObject.url, firmwareDirectory + Path.DirectorySeparatorChar)))
+                    if (string.IsNullOrEmpty(AgentApiCall.ApiGetGatewayAgentDownloadFirmwareFile(AgentGatewayCredentials,firmware.url, firmwareDirectory + Path.DirectorySeparatorChar)))
                     {
                         // Without its download the folder goes again, so that a later tick tries again.
                         Directory.Delete(firmwareDirectory, true);
                         return;
                     }
-                    CreateFirmwareOperationForServiceTool(ManageObject, deviceid);
+                    CreateFirmwareOperationForServiceTool(firmware, deviceid);
 
                     _log.Info("Firmware download Task for service tool completed");
                 }
@@ -674,19 +674,19 @@ namespace NorvaTra.TaskAgent
             }
 
         }
-        private static void CreateFirmwareOperationForServiceTool(ManagedObject3 ManagedObject, string deviceid)
+        private static void CreateFirmwareOperationForServiceTool(FirmwareManagedObject firmware, string deviceid)
         {
             try
             {
                 C8yFirmware c8yFirmware = new C8yFirmware();
 
-                c8yFirmware.version = ManagedObject.version;
-                c8yFirmware.name = ManagedObject.name;
-                c8yFirmware.url = ManagedObject.url;
+                c8yFirmware.version = firmware.version;
+                c8yFirmware.name = firmware.name;
+                c8yFirmware.url = firmware.url;
                 c8yFirmware.status = "Pending";
                 string jsonData = JsonConvert.SerializeObject(new AgentCreateOperation
                 {
-                    description = "Update firmware to: " + ManagedObject.name + " " + ManagedObject.version,
+                    description = "Update firmware to: " + firmware.name + " " + firmware.version,
                     deviceId = deviceid,
                     hr_UpgradeStartTime = DateTime.Now.ToString(),
                     c8y_Firmware = c8yFirmware
@@ -1133,8 +1133,8 @@ namespace NorvaTra.TaskAgent
                     if (FilesList.Count > 0)
                     {
                         _log.Info("Scanning cardio Upload Path:" + setupConfig.vitalUploadPath + " Total reg files found " + FilesList.Count.ToString());
-                        string DeviceIDArray = GetMirorioVitalDeviceID();
-                        string[] deviceInfoArray = DeviceIDArray.Split(',');
+                        string deviceInfo = GetMirorioVitalDeviceID();
+                        string[] deviceInfoArray = deviceInfo.Split(',');
 
                         UploadRegLandeRa(FilesList, deviceInfoArray[1], "Vital");
                     }
@@ -1163,8 +1163,8 @@ namespace NorvaTra.TaskAgent
                     if (FilesList.Count > 0)
                     {
                         _log.Info("Scanning  cardio Upload path:" + setupConfig.cardioUploadPath + " Total reg files found " + FilesList.Count.ToString());
-                        string DeviceIDArray = GetMirorioCardioDeviceID();
-                        string[] deviceInfoArray = DeviceIDArray.Split(',');
+                        string deviceInfo = GetMirorioCardioDeviceID();
+                        string[] deviceInfoArray = deviceInfo.Split(',');
 
                         UploadRegLandeRa(FilesList, deviceInfoArray[1], "Cardio");
                     }
@@ -1308,13 +1308,13 @@ namespace NorvaTra.TaskAgent
                 //Generate firmwareinstall packet to firmware
                 //Post result back to cumlocity
 
-                var jsonResuls = AgentApiCall.ApiGetGatewayAgentCheckFirmwareOperation(AgentGatewayCredentials);
+                var jsonResults = AgentApiCall.ApiGetGatewayAgentCheckFirmwareOperation(AgentGatewayCredentials);
 
-                if (jsonResuls != null)
+                if (jsonResults != null)
                 {
-                    if (jsonResuls.operations.Count > 0)
+                    if (jsonResults.operations.Count > 0)
                     {
-                        foreach (var item in jsonResuls.operations)
+                        foreach (var item in jsonResults.operations)
                         {
 
                             //Run only if device existing on PartnerConnect_IPconfig
@@ -1426,7 +1426,7 @@ namespace NorvaTra.TaskAgent
         {
             try
             {
-                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(AplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
+                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(ApplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
                 Upgrade_Information upgrade_information1 = new Upgrade_Information();
 
                 upgrade_information1.Serial_Number = item.deviceName;
@@ -1454,7 +1454,7 @@ namespace NorvaTra.TaskAgent
             try
             {
                 string dateFileName = DateTime.Now.ToString("yyyyMMdd");
-                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(AplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
+                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(ApplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
                 Upgrade_Information upgrade_information = new Upgrade_Information();
 
                 upgrade_information.Serial_Number = item.deviceName;
@@ -1546,7 +1546,7 @@ namespace NorvaTra.TaskAgent
                 //read firmware files from this directory
                 string firmwarecommandpathinstall = FirmwarePath(item);
                 //read file from start up bootstrap
-                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(AplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
+                BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(ApplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
 
                 // move the xml file to sm and st inbox folder
                 string inboxpath;
@@ -1608,7 +1608,7 @@ namespace NorvaTra.TaskAgent
         {
             try
             {
-                Directory.CreateDirectory(InsideFolder(Path.Combine(AplicationPath, "Firmware"), Path.Combine(AplicationPath, "Firmware", item.c8y_Firmware.name, item.c8y_Firmware.version)));
+                Directory.CreateDirectory(InsideFolder(Path.Combine(ApplicationPath, "Firmware"), Path.Combine(ApplicationPath, "Firmware", item.c8y_Firmware.name, item.c8y_Firmware.version)));
 
             }
             catch (Exception e)

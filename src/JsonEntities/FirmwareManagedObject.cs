@@ -5,7 +5,7 @@ namespace NorvaTra.JsonEntities
     /// <summary>
     /// Firmware listing item; version and url are read directly from the object.
     /// </summary>
-    public class ManagedObject3
+    public class FirmwareManagedObject
     {
         public string owner { get; set; }
         public AdditionParents additionParents { get; set; }
