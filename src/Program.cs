@@ -19,12 +19,10 @@ namespace NorvaTra
         {
             get
             {
-                int InputCountValue = 0;
                 lock (lockInputCountObj)
                 {
-                    InputCountValue = _inputFileCount;
+                    return _inputFileCount;
                 }
-                return InputCountValue;
             }
             set
             {
@@ -44,12 +42,10 @@ namespace NorvaTra
         {
             get
             {
-                int OutputCountValue = 0;
                 lock (lockFileCountObj)
                 {
-                    OutputCountValue = _processedFileCount;
+                    return _processedFileCount;
                 }
-                return OutputCountValue;
             }
             set
             {
@@ -68,12 +64,10 @@ namespace NorvaTra
         {
             get
             {
-                double TimeCountValue = 0;
                 lock (lockTimeCountObj)
                 {
-                    TimeCountValue = _totalTimeMilliseconds;
+                    return _totalTimeMilliseconds;
                 }
-                return TimeCountValue;
             }
             set
             {

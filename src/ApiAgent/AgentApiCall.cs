@@ -662,10 +662,6 @@ namespace NorvaTra.ApiAgent
                 {
                     foreach (var item in response.Headers)
                     {
-                        if (item.Name == "Content-Type")
-                        {
-                            var response2 = (item.Value).ToString();
-                        }
                         if (item.Name == "Content-Disposition")
                         {
                             FileName = (item.Value).ToString();
@@ -981,10 +977,6 @@ namespace NorvaTra.ApiAgent
                     _log.Info("Api Call:ApiGetGatewayAgentDownloadFileLandeRa Response Code:" + response.StatusCode.ToString());
                     foreach (var item in response.Headers)
                     {
-                        if (item.Name == "Content-Type")
-                        {
-                            var response2 = (item.Value).ToString();
-                        }
                         if (item.Name == "Content-Disposition")
                         {
                             FileName = (item.Value).ToString();

@@ -515,10 +515,6 @@ namespace NorvaTra.ApiAgent
                     String filename="";
                     foreach (Parameter param in response.Headers)
                     {
-                        if (param.Name == "Content-Type")
-                        {
-                            string type = param.Value.ToString();
-                        }
                         if (param.Name == "Content-Disposition")
                         {
                             filename = param.Value.ToString();

@@ -45,7 +45,7 @@ namespace NorvaTra.FileAgent
                         // The reader walks every start element, so a repeated element overwrites
                         // the earlier value and unknown elements are ignored; "product" has no
                         // case here, so ModelName stays null on this path.
-                        switch (reader.Name.ToString())
+                        switch (reader.Name)
                         {
                             case "agentResponseInterval":
                                 objBootStrap.agentResponseInterval = reader.ReadString();
@@ -202,11 +202,6 @@ namespace NorvaTra.FileAgent
                         result.userid = SecurityEncryption.DecryptValue(result.userid);
                         result.password = SecurityEncryption.DecryptValue(result.password);
                     }
-                    else
-                    {
-                        result.userid = result.userid;
-                        result.password = result.password;
-                    }
 
                     file.Close();
                     return result;
@@ -239,7 +234,7 @@ namespace NorvaTra.FileAgent
             {
                 if (File.Exists(fullPath))
                 {
-                    var result = new BootStrapJson();
+                    BootStrapJson result;
                     using (StreamReader file = new StreamReader(fullPath))
                     {
                         result = JsonConvert.DeserializeObject<BootStrapJson>(file.ReadToEnd());
@@ -382,7 +377,7 @@ namespace NorvaTra.FileAgent
                     // Rewrites the file through BootStrapJsonModified, so only the properties that
                     // type declares survive the round trip; the bootStrapCredentials argument is
                     // not used.
-                    var result = new BootStrapJsonModified();
+                    BootStrapJsonModified result;
                     using (StreamReader file = new StreamReader(fullPath))
                     {
                         result = JsonConvert.DeserializeObject<BootStrapJsonModified>(file.ReadToEnd());

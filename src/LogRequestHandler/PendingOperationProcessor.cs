@@ -18,27 +18,26 @@ namespace NorvaTra.LogRequestHandler
         /// </summary>
         public static void Process(object operationObj)
         {
-            string operation;
             if (operationObj == null) { return; }
-            operation = ((Operation)operationObj).id;
+            Operation operation = (Operation)operationObj;
             DeviceCacheInfo deviceInfo = new DeviceCacheInfo();
-            deviceInfo.DeviceID = ((Operation)operationObj).deviceId;
+            deviceInfo.DeviceID = operation.deviceId;
             string deviceType = String.Empty;
             try
             {
                 // The operation is marked EXECUTING first, and the method continues even if that
                 // fails. LogFileProcessor later looks operations up by their EXECUTING status.
-                if (CumulocityAPI.DeviceOperations.SetDeviceOperationExecutingStatus(PartnerConnectSA.AgentCredentials, operation))
+                if (CumulocityAPI.DeviceOperations.SetDeviceOperationExecutingStatus(PartnerConnectSA.AgentCredentials, operation.id))
                 {
-                    _log.Debug($"Process Set EXECUTING Status successful for operation:{operation} on Device:{( (Operation)operationObj).deviceId}");
+                    _log.Debug($"Process Set EXECUTING Status successful for operation:{operation.id} on Device:{operation.deviceId}");
                 }
                 else
                 {
-                    _log.Debug($"Process Set EXECUTING Status failed for operation:{operation} on Device:{((Operation)operationObj).deviceId}");
+                    _log.Debug($"Process Set EXECUTING Status failed for operation:{operation.id} on Device:{operation.deviceId}");
                     
                 }
 
-                string deviceResult = PartnerConnectSA.DeviceIdExists(((Operation)operationObj).deviceId);
+                string deviceResult = PartnerConnectSA.DeviceIdExists(operation.deviceId);
                 if (deviceResult != null)
                 {
                     
@@ -51,21 +50,21 @@ namespace NorvaTra.LogRequestHandler
                     }
                 }
 
-                if (((Operation)operationObj).c8y_LogfileRequest == null )
+                if (operation.c8y_LogfileRequest == null )
                 {
-                    _log.Debug($"Process Error:{((Operation)operationObj).deviceId} has no LogFileRequest, returning method");
+                    _log.Debug($"Process Error:{operation.deviceId} has no LogFileRequest, returning method");
                     return;
                 }
 
-                if (string.IsNullOrEmpty(((Operation)operationObj).c8y_LogfileRequest.logFile))
+                if (string.IsNullOrEmpty(operation.c8y_LogfileRequest.logFile))
                 { 
-                    _log.Debug($"Process Error:{((Operation)operationObj).deviceId} has logFile entry as null, returning method");
+                    _log.Debug($"Process Error:{operation.deviceId} has logFile entry as null, returning method");
                     return;
                 }
 
                 // This reverses the "<prefix> device log" format, for example "PMP device log"
                 // becomes "pmp". The generator upper-cases it for its switch.
-                deviceType = ((Operation)operationObj).c8y_LogfileRequest.logFile.ToLower().Replace("device log", "").Trim();
+                deviceType = operation.c8y_LogfileRequest.logFile.ToLower().Replace("device log", "").Trim();
                 deviceInfo.DeviceType = deviceType;
 
                 BootStrapJson bootStrapJson = PartnerConnectSA.ReadBootStrapFile();
@@ -77,7 +76,7 @@ namespace NorvaTra.LogRequestHandler
             }
             catch (Exception ex)
             {
-                _log.Error($"Process {ex.Message} for operation:{operation} on Device:{((Operation)operationObj).deviceId}");
+                _log.Error($"Process {ex.Message} for operation:{operation.id} on Device:{operation.deviceId}");
             }
         }
     }

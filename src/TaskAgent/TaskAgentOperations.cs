@@ -635,8 +635,7 @@ namespace NorvaTra.TaskAgent
         {
             try
             {
-                string firmwareDirectory = "";
-                    firmwareDirectory = InsideFolder(FirmwareRootPath, Path.Combine(FirmwareRootPath, firmware.name, firmware.version));
+                string firmwareDirectory = InsideFolder(FirmwareRootPath, Path.Combine(FirmwareRootPath, firmware.name, firmware.version));
                 if (Directory.Exists(firmwareDirectory))
                 {
                     _log.Info("Firmware directory exist for: " + firmwareDirectory);
@@ -1242,8 +1241,7 @@ namespace NorvaTra.TaskAgent
                         agentManagedregkeyManifest.type = "c8y_ConfigurationDump";
                         agentManagedregkeyManifest.deviceType = "Mirorio " + devicetype;
                         agentManagedregkeyManifest.name = constLandera + devicetype + "_"+ filenameDateFormat+ ".reg";
-                        C8yGlobal c8Global = new C8yGlobal();
-                        agentManagedregkeyManifest.c8y_Global = c8Global;
+                        agentManagedregkeyManifest.c8y_Global = new C8yGlobal();
                         string jsonSetializeAgentRegkey = JsonConvert.SerializeObject(agentManagedregkeyManifest);
                         var regKeymid = AgentApiCall.ApiPostGatewayAgentCredentialManagedObjectMiroRio(AgentGatewayCredentials, jsonSetializeAgentRegkey);
 
