@@ -61,10 +61,10 @@ namespace NorvaTra.DeviceConfigurationHandler
 
                 // Only devices whose qualified name contains "_SM," go on. Any other request
                 // returns here before any status is changed.
-                var deviceDeviceQualifiedName = PartnerConnectSA.DeviceIdExists(operation.deviceId);
+                var deviceQualifiedName = PartnerConnectSA.DeviceIdExists(operation.deviceId);
                 var deviceType = operation.deviceExternalIDs.externalIds[0].externalId.Split('_', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
 
-                if (!deviceDeviceQualifiedName.Contains("_SM,"))
+                if (!deviceQualifiedName.Contains("_SM,"))
                 {
                     _log.Debug("Process Debug: Operation:" + operation.id + " does not belong to Service Monitor Device:" + operation.deviceId + " " + operation.deviceName + ", returning method");
                     return;

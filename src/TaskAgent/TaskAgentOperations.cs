@@ -1242,8 +1242,8 @@ namespace NorvaTra.TaskAgent
                         agentManagedregkeyManifest.deviceType = "Mirorio " + devicetype;
                         agentManagedregkeyManifest.name = constLandera + devicetype + "_"+ filenameDateFormat+ ".reg";
                         agentManagedregkeyManifest.c8y_Global = new C8yGlobal();
-                        string jsonSetializeAgentRegkey = JsonConvert.SerializeObject(agentManagedregkeyManifest);
-                        var regKeymid = AgentApiCall.ApiPostGatewayAgentCredentialManagedObjectMiroRio(AgentGatewayCredentials, jsonSetializeAgentRegkey);
+                        string jsonSerializeAgentRegkey = JsonConvert.SerializeObject(agentManagedregkeyManifest);
+                        var regKeymid = AgentApiCall.ApiPostGatewayAgentCredentialManagedObjectMiroRio(AgentGatewayCredentials, jsonSerializeAgentRegkey);
 
                         //link download url to device id
                         AgentApiCall.ApiPostGatewayAgentCredentialManagedObjectMiroRioBulkOperation(AgentGatewayCredentials, regKeymid, DeviceID, "Mirorio " + devicetype);
@@ -1425,18 +1425,18 @@ namespace NorvaTra.TaskAgent
             try
             {
                 BootStrapJson startupPath = AgentFileOperations.ReadBootstrapJson(Path.Combine(ApplicationPath, "Config", "bootstrap.json")); //read path from bootsrtap
-                Upgrade_Information upgrade_information1 = new Upgrade_Information();
+                Upgrade_Information upgrade_information = new Upgrade_Information();
 
-                upgrade_information1.Serial_Number = item.deviceName;
-                upgrade_information1.Release_Notes = "";
-                upgrade_information1.Firmware_Version = "";
-                upgrade_information1.Firmware_Update = "";
-                upgrade_information1.UpgradeStartTime = "NULL";
+                upgrade_information.Serial_Number = item.deviceName;
+                upgrade_information.Release_Notes = "";
+                upgrade_information.Firmware_Version = "";
+                upgrade_information.Firmware_Update = "";
+                upgrade_information.UpgradeStartTime = "NULL";
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Upgrade_Information));
-                string xmlFilename_1 = item.deviceName + "-00000000-000000_upgrade.xml";
-                FileStream fileStream = File.Open(Path.Combine(startupPath.serviceMonitorInboxPath, xmlFilename_1), FileMode.Create, FileAccess.Write, FileShare.None);
-                serializer.Serialize(fileStream, upgrade_information1);
+                string xmlFilename = item.deviceName + "-00000000-000000_upgrade.xml";
+                FileStream fileStream = File.Open(Path.Combine(startupPath.serviceMonitorInboxPath, xmlFilename), FileMode.Create, FileAccess.Write, FileShare.None);
+                serializer.Serialize(fileStream, upgrade_information);
                 fileStream.Close();
                 return true;
             }
